@@ -1,0 +1,7 @@
+namespace CodexSalaPretoTeste
+{
+	/// <summary>
+	/// Commands for arena dialogue: Summon or Dismiss.
+	/// </summary>
+	internal enum ArenaDialogueCommand { Summon, Dismiss }
+}
