@@ -253,10 +253,10 @@ namespace CodexSalaPretoTeste
                 MechanicalArenaWallHeight, 6.02f));
             var concrete = CreateMaterial(new Color(.92f, .96f, 1f), Color.black);
             concrete.mainTexture = LoadTextureAsset(
-                "Mechanical/concrete_tiles_02_diff_1k.jpg");
+                "Mechanical/concrete_tiles_02_diff_1k.jpg", false, false);
             concrete.SetFloat("_Metallic", 0f); concrete.SetFloat("_Glossiness", .2f);
             var normal = LoadTextureAsset(
-                "Mechanical/concrete_tiles_02_nor_gl_1k.jpg", true);
+                "Mechanical/concrete_tiles_02_nor_gl_1k.jpg", true, false);
             if (normal != null && concrete.HasProperty("_BumpMap"))
             {
                 concrete.SetTexture("_BumpMap", normal);

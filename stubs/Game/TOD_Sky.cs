@@ -9,5 +9,16 @@ public class TOD_Sky : MonoBehaviour
     public bool IsNight { get { return Hour < 6f || Hour >= 19f; } }
     public bool IsDay { get { return !IsNight; } }
 
+    public TOD_CycleParameters Cycle { get { return m_cycle ?? (m_cycle = new TOD_CycleParameters(this)); } }
+    private TOD_CycleParameters m_cycle;
+
     private void Awake() { Instance = this; }
+}
+
+// Stand-in for the sky's cycle parameters: its Hour is the sky's hour.
+public class TOD_CycleParameters
+{
+    private readonly TOD_Sky m_sky;
+    public TOD_CycleParameters(TOD_Sky _sky) { m_sky = _sky; }
+    public float Hour { get { return m_sky.Hour; } set { m_sky.Hour = value; } }
 }

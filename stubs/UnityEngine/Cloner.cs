@@ -13,7 +13,7 @@ namespace UnityEngine
             var map = new Dictionary<Object, Object>();
             GameObject root = CopyObjects(source, map);
             foreach (var pair in map)
-                if (pair.Value is Component c && !(c is Transform)) RemapFields(c, map);
+                if (pair.Value is Component c && !(c is Transform)) { RemapFields(c, map); c.AfterClone(); }
             root.name = source.name + "(Clone)";
             if (parent != null) root.transform.SetParent(parent, worldPositionStays);
             if (position.HasValue) root.transform.position = position.Value;

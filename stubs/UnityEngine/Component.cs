@@ -17,6 +17,8 @@ namespace UnityEngine
             go.components.Add(this);
         }
         internal void MarkDestroyed() { destroyed = true; }
+        // Called on a copy made by Instantiate once its references point at the copies: state held in plain objects is copied here.
+        internal virtual void AfterClone() { }
 
         public GameObject gameObject { get { return owner; } }
         public Transform transform { get { return owner?.transform; } }

@@ -15,7 +15,7 @@ namespace UnityEngine
         internal static void Unregister(GameObject go) { objects.Remove(go); }
         internal static void ScheduleDestroy(Object obj, float at) { pendingDestroys.Add((obj, at)); }
 
-        public static IEnumerable<GameObject> Objects() { return objects.Where(o => o).ToArray(); }
+        public static IEnumerable<GameObject> Objects() { return objects.Where(o => o && !o.IsAsset).ToArray(); }
 
         internal static IEnumerable<Object> Find(Type type, bool includeInactive)
         {
@@ -46,6 +46,9 @@ namespace UnityEngine
             foreach (MonoBehaviour b in LiveBehaviours()) if (b.isActiveAndEnabled && b.started) Messages.Send(b, "Update", null);
             foreach (MonoBehaviour b in LiveBehaviours())
                 foreach (Coroutine c in b.coroutines.ToArray()) if (b.isActiveAndEnabled) c.Step();
+            // Animators, legacy animations and navigation agents advance after Update, as the engine's own systems do.
+            foreach (Component c in Objects().Where(g => g.activeInHierarchy).SelectMany(g => g.components.ToArray()).Where(c => c is IFrameTick && c && (!(c is Behaviour b) || b.isActiveAndEnabled)).ToArray())
+                ((IFrameTick)c).Tick(Time.deltaTime);
             foreach (MonoBehaviour b in LiveBehaviours()) if (b.isActiveAndEnabled && b.started) Messages.Send(b, "LateUpdate", null);
             FrameEnd?.Invoke();
             ProcessDestroys();
@@ -62,6 +65,9 @@ namespace UnityEngine
             }
         }
     }
+
+    // An engine system driven once a frame (animation, navigation), not through messages.
+    internal interface IFrameTick { void Tick(float deltaTime); }
 
     public static class Time
     {

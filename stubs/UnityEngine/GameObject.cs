@@ -6,11 +6,14 @@ using UnityEngine.SceneManagement;
 
 namespace UnityEngine
 {
-    public sealed class GameObject : Object
+    public sealed partial class GameObject : Object
     {
         internal readonly List<Component> components = new List<Component>();
         internal bool selfActive = true;
         internal Scene sceneRef;
+        // True for the root of a prefab held by an asset bundle: not in any scene, its components get no messages.
+        internal bool asset;
+        internal bool IsAsset { get { return transformRef.root.gameObject.asset; } }
         private Transform transformRef;
 
         public GameObject() : this("New Game Object") { }
@@ -55,7 +58,7 @@ namespace UnityEngine
         // Calls Awake/OnEnable or OnDisable on this object's components to match its state.
         internal void RefreshActivation()
         {
-            bool active = activeInHierarchy;
+            bool active = activeInHierarchy && !IsAsset;
             foreach (Component c in components.ToArray())
                 if (c is Behaviour b) b.SyncActivation(active);
         }
@@ -71,7 +74,7 @@ namespace UnityEngine
             var c = (Component)Activator.CreateInstance(componentType, true);
             c.Attach(this);
             foreach (RequireComponent r in componentType.GetCustomAttributes(typeof(RequireComponent), true)) { }
-            if (c is Behaviour b) b.SyncActivation(activeInHierarchy);
+            if (c is Behaviour b) b.SyncActivation(activeInHierarchy && !IsAsset);
             return c;
         }
         public T AddComponent<T>() where T : Component { return (T)AddComponent(typeof(T)); }

@@ -100,7 +100,6 @@ namespace UnityEngine
 
     public class SerializeField : Attribute { }
     public class HideInInspector : Attribute { }
-    public class SerializableAttribute : Attribute { }
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public class RequireComponent : Attribute { public RequireComponent(Type type) { } }
     public class DisallowMultipleComponent : Attribute { }

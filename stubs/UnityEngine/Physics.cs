@@ -13,7 +13,8 @@ namespace UnityEngine
         public int value { get { return mask; } set { mask = value; } }
         public static implicit operator int(LayerMask m) { return m.mask; }
         public static implicit operator LayerMask(int v) { return new LayerMask { mask = v }; }
-        private static readonly string[] names = { "Default", "TransparentFX", "Ignore Raycast", "", "Water", "UI" };
+        // Unity's built-in layers, then the user layers the game's project defines (8 and up).
+        private static readonly string[] names = { "Default", "TransparentFX", "Ignore Raycast", "", "Water", "UI", "", "", "Hitbox", "LockingPoints" };
         public static int NameToLayer(string name) { return Array.IndexOf(names, name); }
         public static string LayerToName(int layer) { return layer >= 0 && layer < names.Length ? names[layer] : ""; }
         public static int GetMask(params string[] layerNames) { int m = 0; foreach (string n in layerNames) { int l = NameToLayer(n); if (l >= 0) m |= 1 << l; } return m; }
@@ -101,6 +102,16 @@ namespace UnityEngine
             }
         }
     }
+
+    // A mesh collider is tested as its mesh's bounding box.
+    public class MeshCollider : Collider
+    {
+        public Mesh sharedMesh { get; set; }
+        public bool convex { get; set; }
+        public MeshColliderCookingOptions cookingOptions { get; set; }
+        internal override Bounds LocalBox { get { return sharedMesh != null ? sharedMesh.bounds : new Bounds(Vector3.zero, Vector3.zero); } }
+    }
+    [Flags] public enum MeshColliderCookingOptions { None = 0, CookForFasterSimulation = 2, EnableMeshCleaning = 4, WeldColocatedVertices = 8, UseFastMidphase = 16 }
 
     public class Rigidbody : Component
     {
@@ -208,7 +219,7 @@ namespace UnityEngine
                 if (RaycastOne(c, ray, maxDistance, out RaycastHit h)) list.Add(h);
             return list.OrderBy(h => h.distance).ToArray();
         }
-        public static RaycastHit[] RaycastAll(Ray ray, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers) { return RaycastAll(ray.origin, ray.direction, maxDistance, layerMask); }
+        public static RaycastHit[] RaycastAll(Ray ray, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) { return RaycastAll(ray.origin, ray.direction, maxDistance, layerMask, q); }
         public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
         {
             return Fill(RaycastAll(origin, direction, maxDistance, layerMask, q), results);
@@ -306,8 +317,40 @@ namespace UnityEngine
         {
             return SphereCastAll(ray.origin, radius, ray.direction, maxDistance, layerMask);
         }
+        private static readonly HashSet<(int, int)> ignoredLayers = new HashSet<(int, int)>();
         public static void IgnoreCollision(Collider a, Collider b, bool ignore = true) { }
-        public static void IgnoreLayerCollision(int a, int b, bool ignore = true) { }
+        public static void IgnoreLayerCollision(int a, int b, bool ignore = true)
+        {
+            var key = (Math.Min(a, b), Math.Max(a, b));
+            if (ignore) ignoredLayers.Add(key); else ignoredLayers.Remove(key);
+        }
+        public static bool GetIgnoreLayerCollision(int a, int b) { return ignoredLayers.Contains((Math.Min(a, b), Math.Max(a, b))); }
+        // Transforms are read directly by every query, so there is nothing to push.
+        public static void SyncTransforms() { }
+        public static bool autoSyncTransforms { get; set; } = true;
+        public static int OverlapCapsuleNonAlloc(Vector3 p0, Vector3 p1, float radius, Collider[] results, int layerMask = AllLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
+        {
+            return Fill(OverlapCapsule(p0, p1, radius, layerMask, q), results);
+        }
+        // A capsule sweep: the earliest hit of spheres swept from points along the capsule's segment.
+        public static RaycastHit[] CapsuleCastAll(Vector3 point1, Vector3 point2, float radius, Vector3 direction, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
+        {
+            var best = new Dictionary<Collider, RaycastHit>();
+            for (int i = 0; i <= 4; i++)
+                foreach (RaycastHit h in SphereCastAll(Vector3.Lerp(point1, point2, i / 4f), radius, direction, maxDistance, layerMask, q))
+                    if (!best.TryGetValue(h.collider, out RaycastHit old) || h.distance < old.distance) best[h.collider] = h;
+            return best.Values.OrderBy(h => h.distance).ToArray();
+        }
+        public static bool CapsuleCast(Vector3 point1, Vector3 point2, float radius, Vector3 direction, out RaycastHit hit, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
+        {
+            RaycastHit[] hits = CapsuleCastAll(point1, point2, radius, direction, maxDistance, layerMask, q);
+            hit = hits.FirstOrDefault();
+            return hits.Length > 0;
+        }
+        public static bool CapsuleCast(Vector3 point1, Vector3 point2, float radius, Vector3 direction, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
+        {
+            return CapsuleCast(point1, point2, radius, direction, out RaycastHit h, maxDistance, layerMask, q);
+        }
         private static int Fill<T>(T[] found, T[] results)
         {
             int n = Math.Min(found.Length, results.Length);

@@ -6,7 +6,7 @@ namespace CodexCorteCarmesim
     /// <summary>
     /// Shared procedural assets, built once on first use and freed only by Release.
     /// </summary>
-    public static class CarmVisual
+    public static class InvestidaCarmVisual
     {
         static Material _material;
         static Texture2D _sprite;

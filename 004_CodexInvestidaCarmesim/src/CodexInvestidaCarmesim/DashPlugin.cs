@@ -85,7 +85,7 @@ namespace CodexInvestidaCarmesim {
 
         private void Awake() {
             Log = Logger;
-            icon = CodexSkillIcons.SkillIcon.Load(System.IO.Path.GetDirectoryName(Info.Location), () => CarmVisual.CreateIcon(), w => Log.LogWarning(w));
+            icon = CodexSkillIcons.InvestidaSkillIcon.Load(System.IO.Path.GetDirectoryName(Info.Location), () => InvestidaCarmVisual.CreateIcon(), w => Log.LogWarning(w));
             patches = new Harmony(Guid);
             patches.PatchAll(typeof(Plugin).Assembly);
             DashVisual.Paused = () => NetworkLevelLoader.Instance?.IsGameplayPaused == true;
@@ -197,8 +197,8 @@ namespace CodexInvestidaCarmesim {
             patches?.UnpatchAll(Guid);
             DashClip.Dispose();
             DashVisual.Release();
-            CodexSkillIcons.SkillIcon.Release(icon);
-            CarmVisual.Release();
+            CodexSkillIcons.InvestidaSkillIcon.Release(icon);
+            InvestidaCarmVisual.Release();
         }
     }
 }

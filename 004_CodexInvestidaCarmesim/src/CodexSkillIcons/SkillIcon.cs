@@ -6,7 +6,7 @@ using Object = UnityEngine.Object;
 
 namespace CodexSkillIcons
 {
-    internal static class SkillIcon
+    internal static class InvestidaSkillIcon
     {
         /// <summary>
         /// Only sprites created here are destroyed by Release. A fallback sprite is left alone.

@@ -144,7 +144,7 @@ namespace CodexChefeFornalha
                             // blow 34 and 55.
                             float physicalDamage=blow==FurnaceBlow.Left?26:blow==FurnaceBlow.Right?22:34;
                             float impactDamage=blow==FurnaceBlow.Left?35:blow==FurnaceBlow.Right?25:55;
-                            bool guarded=CodexCombat.PhysicalContactHit.Apply(this,_body,target,physicalDamage,offset.normalized,impactDamage,true);
+                            bool guarded=CodexCombat.ChefeFornalhaPhysicalContactHit.Apply(this,_body,target,physicalDamage,offset.normalized,impactDamage,true);
                             if(Plugin.Instance.Detailed)Plugin.Instance.Message("CONTATO:"+blow+" "+(guarded?"BLOQUEADO":"ACERTOU")+";"+physicalDamage+"fisico/"+impactDamage+"impacto;"+target.Name);
                         }
                     }

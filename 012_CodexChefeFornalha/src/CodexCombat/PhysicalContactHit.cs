@@ -3,7 +3,7 @@ using UnityEngine;
 
 namespace CodexCombat
 {
-    internal static class PhysicalContactHit
+    internal static class ChefeFornalhaPhysicalContactHit
     {
         internal static bool CanBlock(bool blockable, bool blocking, bool hasWeapon, float angle, float blockAngle)
         {

@@ -311,6 +311,8 @@ namespace CodexValePrismatico
         internal Point(float x, float z) { X = x; Z = z; }
     }
 
+    internal enum Kind { Stone, Ember, Tide, Regent }
+
     internal sealed class Lot
     {
         internal readonly string Id, Name;

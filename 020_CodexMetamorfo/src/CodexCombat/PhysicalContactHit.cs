@@ -1,6 +1,6 @@
 namespace CodexCombat
 {
-internal static class PhysicalContactHit
+internal static class MetamorfoPhysicalContactHit
 {
     /// <summary>
     /// A hit is blocked only when it can be blocked, the target is blocking with a weapon, and the

@@ -47,5 +47,4 @@ namespace CodexFlorPredadora
         }
     }
 
-    internal enum PlantPhase { Idle, WhipWarning, Whip, Recover, SeedWarning, Volley, Cooldown, Dead }
 }

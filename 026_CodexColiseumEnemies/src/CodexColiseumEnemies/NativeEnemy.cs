@@ -73,7 +73,7 @@ namespace CodexColiseumEnemies
             FieldInfo field=typeof(Character).GetField("m_hitboxes",BindingFlags.Instance|BindingFlags.NonPublic);
             if(field==null)throw new MissingFieldException("Character.m_hitboxes");
             field.SetValue(_body,new Hitbox[]{hit});
-            SummonCombat.IgnoreOwnColliders(_body,_hit);
+            TrollOrcSummonCombat.IgnoreOwnColliders(_body,_hit);
             int lockLayer=LayerMask.NameToLayer("LockingPoints");
             if(lockLayer<0)throw new Exception("No lock layer");
             GameObject aim=new GameObject("NativeAim");
@@ -86,7 +86,7 @@ namespace CodexColiseumEnemies
             _lock.isTrigger=true;
             LockingPoint point=aim.AddComponent<LockingPoint>();
             point.OwnerChar=_body;
-            _emitter=SummonCombat.EnsureEmitter(_body);
+            _emitter=TrollOrcSummonCombat.EnsureEmitter(_body);
             // The locator takes the body's layer so its CharacterController collides the way the
             // body would have.
             gameObject.layer=_body.gameObject.layer;
@@ -111,9 +111,9 @@ namespace CodexColiseumEnemies
         {
             // Retargets every 0.25 seconds, or at once if the current target can no longer be
             // targeted within 12 units; the search radius is 18.
-            if(Time.time>=_nextTarget||_target!=null&&!SummonCombat.CanTarget(_target,transform.position,12f))
+            if(Time.time>=_nextTarget||_target!=null&&!TrollOrcSummonCombat.CanTarget(_target,transform.position,12f))
             {
-                _target=SummonCombat.NearestOpponent(transform.position,18f);
+                _target=TrollOrcSummonCombat.NearestOpponent(transform.position,18f);
                 _nextTarget=Time.time+.25f;
             }
             // A target outside the arena gives null, so the enemy never chases anyone out of the
@@ -146,7 +146,7 @@ namespace CodexColiseumEnemies
             {
                 // The set stops one swing hitting the same character twice when the range search
                 // returns it more than once.
-                if(!SummonCombat.CanDamage(_body,target,transform.position)||!seen.Add(target))continue;
+                if(!TrollOrcSummonCombat.CanDamage(_body,target,transform.position)||!seen.Add(target))continue;
                 Vector3 delta=target.transform.position-transform.position;
                 // Targets more than 2.5 units above or below are skipped; height is then ignored
                 // for the reach and the 65 degree cone.

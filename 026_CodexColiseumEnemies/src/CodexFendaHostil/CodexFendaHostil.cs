@@ -4,12 +4,12 @@ using UnityEngine;
 
 namespace CodexFendaHostil
 {
-    internal static class Plugin
+    internal static class TrollOrcFendaPlugin
     {
         internal static bool AllowsDamage(Vector3 point) { return CodexColiseumEnemies.Plugin.AllowsDamage(point); }
     }
 
-    internal static class SummonCombat
+    internal static class TrollOrcSummonCombat
     {
         internal static bool CanTarget(Character candidate, Vector3 origin, float maxHeight)
         {
@@ -20,7 +20,7 @@ namespace CodexFendaHostil
             return candidate.IsLocalPlayer || candidate.Faction == Character.Factions.Player;
         }
         internal static bool CanDamage(Character attacker, Character candidate, Vector3 origin)
-        { return candidate != attacker && CanTarget(candidate, origin, 8f) && Plugin.AllowsDamage(candidate.transform.position); }
+        { return candidate != attacker && CanTarget(candidate, origin, 8f) && TrollOrcFendaPlugin.AllowsDamage(candidate.transform.position); }
 
         internal static Character NearestOpponent(Vector3 origin, float radius)
         {
@@ -30,7 +30,7 @@ namespace CodexFendaHostil
             {
                 // A 12-unit height band plus the damage-zone check. Candidates at or beyond the
                 // radius never win, so the result may be null.
-                if (!CanTarget(candidate, origin, 12f) || !Plugin.AllowsDamage(candidate.transform.position)) continue;
+                if (!CanTarget(candidate, origin, 12f) || !TrollOrcFendaPlugin.AllowsDamage(candidate.transform.position)) continue;
                 float sqr = (candidate.transform.position - origin).sqrMagnitude;
                 if (sqr >= bestSqr) continue;
                 best = candidate; bestSqr = sqr;

@@ -6,13 +6,13 @@ using UnityEngine;
 using UnityEngine.SceneManagement;
 
 namespace CodexColiseumEnemies {
-    sealed class EnemySpec {
+    sealed class MineGhoulEnemySpec {
         internal string Key = "Ghoul";
         internal string Name = "Ghoul da Galeria";
         /// <summary>
         /// Point is a spawn anchor; the actual spawn uses the floor found below it.
         /// </summary>
-        internal string Scene = Plugin.Region, UID = "codex.character.mine.ghoul";
+        internal string Scene = MineGhoulPlugin.Region, UID = "codex.character.mine.ghoul";
         internal Vector3 Point = new Vector3(17f, 0f, 237f);
         internal float Height = 1.95f, Radius = 0.45f, Health = 260f,
             Reach = 2.1f, Speed = 2.8f;
@@ -24,21 +24,21 @@ namespace CodexColiseumEnemies {
 
     [BepInPlugin("codex.outward.mine.ghoul", "Codex - Ghouls da Mina e dos Iglus", "0.2.1")]
     [BepInDependency("com.sinai.SideLoader", BepInDependency.DependencyFlags.HardDependency)]
-    public sealed class Plugin : BaseUnityPlugin {
+    public sealed class MineGhoulPlugin : BaseUnityPlugin {
         internal const string Region = "OCK_codexfrozenmine";
         internal const string FrostRegion = "OCK_codexfrostoutskirts";
         /// <summary>
         /// The first entry uses every default: the mine ghoul in Region.
         /// </summary>
-        readonly EnemySpec[] _enemies = {
-            new EnemySpec(),
-            new EnemySpec { Key = "IglooNorth", Name = "Ghoul da Neve",
+        readonly MineGhoulEnemySpec[] _enemies = {
+            new MineGhoulEnemySpec(),
+            new MineGhoulEnemySpec { Key = "IglooNorth", Name = "Ghoul da Neve",
                 Scene = FrostRegion, UID = "codex.character.frost.ghoul.north",
                 Point = new Vector3(133f, .45f, 115f) },
-            new EnemySpec { Key = "IglooEast", Name = "Ghoul dos Iglus",
+            new MineGhoulEnemySpec { Key = "IglooEast", Name = "Ghoul dos Iglus",
                 Scene = FrostRegion, UID = "codex.character.frost.ghoul.east",
                 Point = new Vector3(178f, .45f, 65f) } };
-        internal static Plugin Instance; AssetBundle _bundle;
+        internal static MineGhoulPlugin Instance; AssetBundle _bundle;
         /// <summary>
         /// _generation is raised on each cleanup so spawn coroutines from an earlier scene notice
         /// and stop.
@@ -55,7 +55,7 @@ namespace CodexColiseumEnemies {
         void Prepare() {
             // Templates are built only once, so repeated pack-load events do not register
             // duplicates.
-            foreach (EnemySpec spec in _enemies) if (spec.Template == null) {
+            foreach (MineGhoulEnemySpec spec in _enemies) if (spec.Template == null) {
                 spec.Template = new SL_Character {
                     UID = spec.UID, Name = spec.Name,
                     SaveType = CharSaveType.Temporary, SceneToSpawn = "",
@@ -83,7 +83,7 @@ namespace CodexColiseumEnemies {
                 !NetworkLevelLoader.Instance.IsOverallLoadingDone ||
                 NetworkLevelLoader.Instance.IsGameplayPaused) return;
             _next = Time.realtimeSinceStartup + 1f;
-            foreach (EnemySpec spec in _enemies) {
+            foreach (MineGhoulEnemySpec spec in _enemies) {
                 if (spec.Scene != scene || spec.Template == null || spec.Spawned ||
                     NearestPlayer(spec.Point, 55f) == null) continue;
                 try {
@@ -103,9 +103,9 @@ namespace CodexColiseumEnemies {
                 break;
             }
         }
-        System.Collections.IEnumerator Spawn(EnemySpec spec, Vector3 point, int token) {
+        System.Collections.IEnumerator Spawn(MineGhoulEnemySpec spec, Vector3 point, int token) {
             _creating = true; spec.AppliedBody = null;
-            try { spec.Body = spec.Template.Spawn(point); spec.Body.gameObject.AddComponent<InvisibleReceiver>(); }
+            try { spec.Body = spec.Template.Spawn(point); spec.Body.gameObject.AddComponent<MineGhoulInvisibleReceiver>(); }
             catch (Exception e) { Logger.LogError(e); }
             float deadline = Time.realtimeSinceStartup + 25f;
             // Waits up to 25 s for the body to be fully initialised, stopping early if a cleanup
@@ -134,7 +134,7 @@ namespace CodexColiseumEnemies {
             } catch (Exception e) { Logger.LogError(e); Clear(spec); _next = Time.realtimeSinceStartup + 10f; }
             _creating = false;
         }
-        static bool Ready(EnemySpec s) {
+        static bool Ready(MineGhoulEnemySpec s) {
             return s.Body != null && s.Body == s.AppliedBody && s.Body.Initialized &&
                 s.Body.IsLateInitDone && s.Body.gameObject.activeInHierarchy &&
                 s.Body.Visuals != null && s.Body.Stats != null && s.Body.Animator != null &&
@@ -173,7 +173,7 @@ namespace CodexColiseumEnemies {
         /// </summary>
         void SceneLoaded(Scene scene, LoadSceneMode mode) { if (mode == LoadSceneMode.Single) Cleanup(); }
         void SceneUnloaded(Scene scene) { if (OwnsScene(scene.name)) Cleanup(); }
-        void Clear(EnemySpec s) {
+        void Clear(MineGhoulEnemySpec s) {
             if (s.Loot != null) s.Loot.Cancel();
             if (s.Actor != null) Destroy(s.Actor);
             // The body is removed through the network RPC so every client drops it as well.
@@ -183,13 +183,13 @@ namespace CodexColiseumEnemies {
         void Cleanup() {
             // Raising the generation before stopping coroutines invalidates any token still held.
             _generation++; StopAllCoroutines();
-            foreach (EnemySpec spec in _enemies) Clear(spec);
+            foreach (MineGhoulEnemySpec spec in _enemies) Clear(spec);
             _creating = false; _next = 0f;
         }
         void OnDestroy() {
             SL.OnPacksLoaded -= Prepare;
             SceneManager.sceneLoaded -= SceneLoaded; SceneManager.sceneUnloaded -= SceneUnloaded;
-            Cleanup(); foreach (EnemySpec spec in _enemies) if (spec.Template != null) spec.Template.Unregister();
+            Cleanup(); foreach (MineGhoulEnemySpec spec in _enemies) if (spec.Template != null) spec.Template.Unregister();
             if (_bundle != null) _bundle.Unload(true); if (Instance == this) Instance = null;
         }
     }
@@ -198,7 +198,7 @@ namespace CodexColiseumEnemies {
     /// Keeps every renderer under the body switched off, rescanning every 0.15 s for the first 4 s
     /// and every second after that to catch renderers added late.
     /// </summary>
-    sealed class InvisibleReceiver : MonoBehaviour {
+    sealed class MineGhoulInvisibleReceiver : MonoBehaviour {
         readonly List<Renderer> _renderers = new List<Renderer>();
         float _next, _started = -1f;
         void LateUpdate() {

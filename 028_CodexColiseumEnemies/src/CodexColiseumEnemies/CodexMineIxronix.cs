@@ -12,7 +12,7 @@ using UnityEngine.SceneManagement;
 
 namespace CodexColiseumEnemies
 {
-    internal sealed class EnemySpec
+    internal sealed class IxronixEnemySpec
     {
         internal SL_Character Template;
         internal Character Body;
@@ -35,12 +35,12 @@ namespace CodexColiseumEnemies
 
     [BepInPlugin("codex.outward.mine.ixronix","Codex - Ixronix da Mina","0.3.1")]
     [BepInDependency("com.sinai.SideLoader",BepInDependency.DependencyFlags.HardDependency)]
-    public sealed class Plugin : BaseUnityPlugin
+    public sealed class IxronixPlugin : BaseUnityPlugin
     {
         internal const string Region = "OCK_codexfrozenmine";
-        internal static Plugin Instance;
+        internal static IxronixPlugin Instance;
 
-        private readonly EnemySpec _enemy = new EnemySpec();
+        private readonly IxronixEnemySpec _enemy = new IxronixEnemySpec();
         private AssetBundle _bundle;
         private Harmony _harmony;
         private bool _creating;
@@ -135,7 +135,7 @@ namespace CodexColiseumEnemies
             {
                 _enemy.Body=_enemy.Template.Spawn(point,null,null);
                 NativeCombatGuard.Register(_enemy.Body);
-                _enemy.Body.gameObject.AddComponent<InvisibleReceiver>();
+                _enemy.Body.gameObject.AddComponent<IxronixInvisibleReceiver>();
             }catch(Exception ex){Logger.LogError(ex);}
             // The wait lasts at most 25 seconds, polled every 0.25 seconds. It also ends early if
             // the body is lost or the generation changes.
@@ -170,7 +170,7 @@ namespace CodexColiseumEnemies
                 // in proportion. For example, a local position of (0,1,0) becomes (0,1.75,0).
                 fit.localScale*=1.75f;
                 fit.localPosition*=1.75f;
-                _enemy.Actor.AddComponent<NativeEnemy>().Initialize(_enemy);
+                _enemy.Actor.AddComponent<IxronixNativeEnemy>().Initialize(_enemy);
                 _enemy.Loot=_enemy.Actor.AddComponent<IxronixDeathLoot>();
                 _enemy.Loot.Initialize(_enemy.Body);
                 _enemy.Spawned=true;
@@ -278,7 +278,7 @@ namespace CodexColiseumEnemies
     /// Keeps every renderer under the native body switched off. It rescans every 0.15 seconds for
     /// the first 4 seconds, while renderers may still be added, and every second after that.
     /// </summary>
-    internal sealed class InvisibleReceiver : MonoBehaviour
+    internal sealed class IxronixInvisibleReceiver : MonoBehaviour
     {
         private readonly List<Renderer> _renderers=new List<Renderer>();
         private float _started=-1,_next;
@@ -302,11 +302,11 @@ namespace CodexColiseumEnemies
     /// Links the hidden native body, which takes hits and lock-on, with the visible actor, which
     /// moves and animates. The body follows the actor every frame.
     /// </summary>
-    internal sealed class NativeEnemy : MonoBehaviour
+    internal sealed class IxronixNativeEnemy : MonoBehaviour
     {
-        private EnemySpec _spec;
+        private IxronixEnemySpec _spec;
         private Character _body;
-        private EnemyMotor _motor;
+        private IxronixEnemyMotor _motor;
         private Collider[] _native;
         private Rigidbody[] _rigidbodies;
         private CapsuleCollider _hit;
@@ -315,7 +315,7 @@ namespace CodexColiseumEnemies
         private Character _target;
         private float _nextTarget,_health;
 
-        internal void Initialize(EnemySpec spec)
+        internal void Initialize(IxronixEnemySpec spec)
         {
             _spec=spec;_body=spec.Body;
             CharacterAI ai=_body.GetComponent<CharacterAI>();
@@ -353,7 +353,7 @@ namespace CodexColiseumEnemies
             // The body's private hitbox array is replaced, so this capsule is the only hitbox the
             // game consults.
             hitboxes.SetValue(_body,new[]{h});
-            CodexFendaHostil.SummonCombat.IgnoreOwnColliders(_body,_hit);
+            CodexFendaHostil.IxronixSummonCombat.IgnoreOwnColliders(_body,_hit);
             int lockLayer=LayerMask.NameToLayer("LockingPoints");
             if(lockLayer<0)throw new Exception("No lock layer");
             GameObject lockTarget=new GameObject("NativeAim");
@@ -366,7 +366,7 @@ namespace CodexColiseumEnemies
             _lock.radius=.18f;_lock.isTrigger=true;
             LockingPoint point=lockTarget.AddComponent<LockingPoint>();
             point.OwnerChar=_body;
-            _emitter=CodexFendaHostil.SummonCombat.EnsureEmitter(_body);
+            _emitter=CodexFendaHostil.IxronixSummonCombat.EnsureEmitter(_body);
             // The actor's CharacterController uses the same size as the hit capsule, so the
             // movement and hit volumes line up.
             gameObject.layer=_body.gameObject.layer;
@@ -381,8 +381,8 @@ namespace CodexColiseumEnemies
                 GetComponentsInChildren<SkinnedMeshRenderer>(true);
             foreach(SkinnedMeshRenderer renderer in renderers)
                 renderer.updateWhenOffscreen=false;
-            _motor=gameObject.AddComponent<EnemyMotor>();
-            _motor.Initialize(spec,new EnemyVisual(gameObject),controller);
+            _motor=gameObject.AddComponent<IxronixEnemyMotor>();
+            _motor.Initialize(spec,new IxronixEnemyVisual(gameObject),controller);
             _motor.Target=Target;
             _motor.Strike=Strike;
             _health=_body.Stats.CurrentHealth;
@@ -396,13 +396,13 @@ namespace CodexColiseumEnemies
         private Vector3? Target()
         {
             if(Time.time>=_nextTarget
-                || (_target!=null && !CodexFendaHostil.SummonCombat.CanTarget(
+                || (_target!=null && !CodexFendaHostil.IxronixSummonCombat.CanTarget(
                     _target,transform.position,12f)))
             {
-                _target=CodexFendaHostil.SummonCombat.NearestOpponent(transform.position,18f);
+                _target=CodexFendaHostil.IxronixSummonCombat.NearestOpponent(transform.position,18f);
                 _nextTarget=Time.time+.25f;
             }
-            return _target==null||!Plugin.AllowsDamage(_target.transform.position)?
+            return _target==null||!IxronixPlugin.AllowsDamage(_target.transform.position)?
                 null:(Vector3?)_target.transform.position;
         }
 
@@ -430,7 +430,7 @@ namespace CodexColiseumEnemies
             HashSet<Character> struck=new HashSet<Character>();
             foreach(Character target in _targets)
             {
-                if(!CodexFendaHostil.SummonCombat.CanDamage(_body,target,transform.position)||!struck.Add(target))continue;
+                if(!CodexFendaHostil.IxronixSummonCombat.CanDamage(_body,target,transform.position)||!struck.Add(target))continue;
                 Vector3 toTarget=target.transform.position-transform.position;
                 if(Mathf.Abs(toTarget.y)>2.5f)continue;
                 toTarget.y=0f;
@@ -469,14 +469,14 @@ namespace CodexColiseumEnemies
         {if(_body!=null)_body.OnDeath-=Dead;}
     }
 
-    internal sealed class EnemyVisual
+    internal sealed class IxronixEnemyVisual
     {
         private readonly Transform _root;
         private readonly Animation _single;
         private Animation _active;
         private string _mode;
 
-        internal EnemyVisual(GameObject root)
+        internal IxronixEnemyVisual(GameObject root)
         {
             _root=root.transform;
             // A model without Mode_ children uses one shared Animation for every clip. Otherwise
@@ -535,13 +535,13 @@ namespace CodexColiseumEnemies
             bool scripted=target!=null&&Receivers.Contains(target)
                 && !(target.CharacterControl is CharacterAI);
             if(!NativeCombatPolicy.SkipNativeMonitor(
-                _ai==null,SceneManager.GetActiveScene().name==Plugin.Region,scripted))
+                _ai==null,SceneManager.GetActiveScene().name==IxronixPlugin.Region,scripted))
                 return true;
             // The message is logged once per pair, and for at most 8 distinct pairs, so the log
             // does not fill up.
             string key=__instance.UID+"/"+target.UID;
             if(Reported.Count<8&&Reported.Add(key))
-                Plugin.Report("Skipped missing native AI monitor for "+target.name+"; engagement and native hit/lock receivers retained.");
+                IxronixPlugin.Report("Skipped missing native AI monitor for "+target.name+"; engagement and native hit/lock receivers retained.");
             return false;
         }
     }

@@ -3,8 +3,8 @@ using System.Collections.Generic;
 using UnityEngine;
 using CodexFendaHostil;
 namespace CodexColiseumEnemies {
-    internal sealed class EnemyMotor : MonoBehaviour {
-        private EnemySpec _spec; private EnemyVisual _animation; private CharacterController _controller; internal bool Dead { get; private set; }
+    internal sealed class IxronixEnemyMotor : MonoBehaviour {
+        private IxronixEnemySpec _spec; private IxronixEnemyVisual _animation; private CharacterController _controller; internal bool Dead { get; private set; }
         private readonly IxronixCombatSchedule _schedule = new IxronixCombatSchedule();
         private NativeIceExplosion _explosion; private Vector3 _home, _aim; private float _vertical, _until, _contact; private bool _struck;
         private string _phase = "Idle"; private string _clip; private IxronixAction _magic;
@@ -14,7 +14,7 @@ namespace CodexColiseumEnemies {
         private readonly HashSet<Character> _splashHit = new HashSet<Character>();
         internal Func<Vector3?> Target; internal Action<int> Strike;
 
-        internal void Initialize(EnemySpec spec, EnemyVisual animation, CharacterController controller) {
+        internal void Initialize(IxronixEnemySpec spec, IxronixEnemyVisual animation, CharacterController controller) {
             _spec = spec; _animation = animation; _controller = controller; _home = transform.position;
             // Fails early so a missing clip surfaces at spawn instead of mid-fight when Play or
             // Length is asked for it.
@@ -116,7 +116,7 @@ namespace CodexColiseumEnemies {
             var target = transform.position + direction * 1.3f; var local = target - _home; local.y = 0f;
             // 225 is 15 squared: a step may never leave the 15-metre radius around home or enter a
             // no-damage zone.
-            if (local.sqrMagnitude > 225f || !Plugin.AllowsDamage(target)) return false;
+            if (local.sqrMagnitude > 225f || !IxronixPlugin.AllowsDamage(target)) return false;
             var mask = Global.GeneralEnvironmentMask;
             var bottom = transform.position + Vector3.up * (_spec.Radius + .05f); var top = transform.position + Vector3.up * (_spec.Height - _spec.Radius);
             // Clear path needs no capsule hit over 1.3 metres and ground within 1.4 below the
@@ -142,18 +142,18 @@ namespace CodexColiseumEnemies {
             if (character == null || Dead || !_schedule.CanCompleteHeal(character.Alive, character.Stats.CurrentHealth, _spec.Health)) return;
             character.Stats.SetHealth(_spec.Health);
             _schedule.Healed(); _healFx.Emit(24);
-            Plugin.Report("AUTOCURA completa: " + character.Stats.CurrentHealth + "HP; proxima apos60s de combate.");
+            IxronixPlugin.Report("AUTOCURA completa: " + character.Stats.CurrentHealth + "HP; proxima apos60s de combate.");
         }
         private void OnDestroy() { StopEffects(); if (_healMaterial != null) Destroy(_healMaterial); if (_healTexture != null) Destroy(_healTexture); }
         private bool CanSee(Vector3 point) { return !Physics.Linecast(transform.position + Vector3.up * _spec.Height * .5f, point + Vector3.up, Global.GeneralEnvironmentMask, QueryTriggerInteraction.Ignore); }
         private bool IsVictim(Collider col) {
             var target = col.GetComponentInParent<Hitbox>(); Character character = target == null ? null : target.OwnerChar;
-            return _spec.Body != null && SummonCombat.CanDamage(_spec.Body, character, transform.position);
+            return _spec.Body != null && IxronixSummonCombat.CanDamage(_spec.Body, character, transform.position);
         }
         private void Shoot(IxronixAction action) {
             // The aim stored with the 0.95 lift is lowered back to test the ground point against
             // the damage zone.
-            if (Dead || _spec.Body == null || !_spec.Body.Alive || !Plugin.AllowsDamage(_aim - Vector3.up * .95f)) return;
+            if (Dead || _spec.Body == null || !_spec.Body.Alive || !IxronixPlugin.AllowsDamage(_aim - Vector3.up * .95f)) return;
             _bolts.RemoveAll(b => b == null); var count = action == IxronixAction.IceFan ? 3 : 1;
             // At most six live bolts; a fan that would exceed this is dropped whole rather than
             // partly fired.
@@ -180,7 +180,7 @@ namespace CodexColiseumEnemies {
                 };
                 bolt.Initialize(shotDirection);
             }
-            Plugin.Report(action == IxronixAction.IceBomb
+            IxronixPlugin.Report(action == IxronixAction.IceBomb
                 ? "ORBE EXPLOSIVO:" + IxronixBossRules.BlastDamage + "Frost/"
                   + IxronixBossRules.BlastImpact + "impacto/" + IxronixBossRules.BlastRadius + "m,efeito nativo."
                 : count == 1
@@ -194,7 +194,7 @@ namespace CodexColiseumEnemies {
             CharacterManager.Instance.FindCharactersInRange(point, IxronixBossRules.BlastRadius, ref _splashTargets);
             // _splashHit stops a character returned twice from being hit twice.
             foreach (var victim in _splashTargets)
-                if (SummonCombat.CanDamage(_spec.Body, victim, transform.position) && _splashHit.Add(victim)) {
+                if (IxronixSummonCombat.CanDamage(_spec.Body, victim, transform.position) && _splashHit.Add(victim)) {
                     var delta = victim.CenterPosition - point; if (delta.magnitude > IxronixBossRules.BlastRadius
                         || Physics.Linecast(point, victim.CenterPosition, Global.GeneralEnvironmentMask, QueryTriggerInteraction.Ignore)) continue;
                     var direction = delta.sqrMagnitude > .001f ? delta.normalized : transform.forward;

@@ -33,7 +33,7 @@ namespace CodexColiseumEnemies {
             // Both the death event and the Update poll call Died; the gate lets only the first
             // begin a drop.
             if (body != null) body.OnDeath = (UnityEngine.Events.UnityAction)Delegate.Combine(body.OnDeath, new UnityEngine.Events.UnityAction(Died));
-            Plugin.Report("DROP ARMADO:1xPeacemaker Elixir4300270,100% por morte real,efeito nativo intacto.");
+            IxronixPlugin.Report("DROP ARMADO:1xPeacemaker Elixir4300270,100% por morte real,efeito nativo intacto.");
         }
         private void Update() { if (Dead) Died(); }
         private void Died() {
@@ -58,13 +58,13 @@ namespace CodexColiseumEnemies {
                         // Lies the elixir on its side at the chosen point.
                         item.ChangeParent(null, position, Quaternion.Euler(0f, 0f, 90f));
                         item.ResetTargetMove(); item.SetForceSyncPos();
-                        Plugin.Report("DROP OK:1xPeacemaker Elixir4300270;UID=" + item.UID + ";pos=" + position);
-                    } catch (Exception ex) { Plugin.Report("DROP FALHOU:nao repetir geracao;" + ex); }
+                        IxronixPlugin.Report("DROP OK:1xPeacemaker Elixir4300270;UID=" + item.UID + ";pos=" + position);
+                    } catch (Exception ex) { IxronixPlugin.Report("DROP FALHOU:nao repetir geracao;" + ex); }
                     yield break;
                 }
                 yield return new WaitForSeconds(.25f);
             }
-            if (_gate.Pending) Plugin.Report("DROP CANCELADO:sem prefab/piso/servicos,ou cena/autoridade mudou.");
+            if (_gate.Pending) IxronixPlugin.Report("DROP CANCELADO:sem prefab/piso/servicos,ou cena/autoridade mudou.");
             _gate.Cancel();
         }
         private bool TryPoint(out Vector3 position) {

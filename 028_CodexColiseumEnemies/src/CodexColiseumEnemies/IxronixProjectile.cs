@@ -40,8 +40,8 @@ namespace CodexColiseumEnemies {
         internal bool Available { get { return _prefab != null; } }
         internal NativeIceExplosion() {
             try { _prefab = SideLoader.SL_ShootBlast.GetBlastPrefab(SideLoader.SL_ShootBlast.BlastPrefabs.BeetleFrostIceBlast); }
-            catch (Exception ex) { Plugin.Report("Native ice explosion unavailable: " + ex.Message); }
-            Plugin.Report(Available ? "Native BeetleFrostIceBlast ready (visual only)." : "Native ice blast missing; explosive shot disabled, no fake replacement.");
+            catch (Exception ex) { IxronixPlugin.Report("Native ice explosion unavailable: " + ex.Message); }
+            IxronixPlugin.Report(Available ? "Native BeetleFrostIceBlast ready (visual only)." : "Native ice blast missing; explosive shot disabled, no fake replacement.");
         }
         internal void Play(Vector3 point, Character owner) {
             if (!Available) return; _effects.RemoveAll(e => e == null);
@@ -55,7 +55,7 @@ namespace CodexColiseumEnemies {
                     if (!(behaviour is VFXSystem)) behaviour.enabled = false;
                 instance.SetActive(true); root.SetActive(true);
                 foreach (var vfx in instance.GetComponentsInChildren<VFXSystem>(true))
-                    try { vfx.Play(null, owner); } catch (Exception ex) { Plugin.Report("Native ice VFX: " + ex.Message); }
+                    try { vfx.Play(null, owner); } catch (Exception ex) { IxronixPlugin.Report("Native ice VFX: " + ex.Message); }
                 foreach (var particle in instance.GetComponentsInChildren<ParticleSystem>(true)) {
                     var main = particle.main; main.loop = false; particle.Play(true);
                 }
@@ -63,7 +63,7 @@ namespace CodexColiseumEnemies {
                 // earlier.
                 _effects.Add(root); UnityEngine.Object.Destroy(root, 2.5f);
             } catch (Exception ex) {
-                UnityEngine.Object.Destroy(root); Plugin.Report("Native ice explosion playback failed: " + ex.Message);
+                UnityEngine.Object.Destroy(root); IxronixPlugin.Report("Native ice explosion playback failed: " + ex.Message);
             }
         }
         internal void Clear() { foreach (var effect in _effects) if (effect != null) UnityEngine.Object.Destroy(effect); _effects.Clear(); }

@@ -4,16 +4,16 @@ using UnityEngine;
 
 namespace CodexFendaHostil
 {
-    internal static class Plugin
+    internal static class IxronixFendaPlugin
     {
         internal static bool AllowsDamage(Vector3 p) =>
-            CodexColiseumEnemies.Plugin.AllowsDamage(p);
+            CodexColiseumEnemies.IxronixPlugin.AllowsDamage(p);
     }
     /// <summary>
     /// Target selection and detection setup for hostile summoned creatures, which only pick
     /// players.
     /// </summary>
-    internal static class SummonCombat
+    internal static class IxronixSummonCombat
     {
         static readonly FieldInfo EmitterField = typeof(Character).GetField("m_detectabilityEmitter", BindingFlags.Instance | BindingFlags.NonPublic);
 
@@ -36,7 +36,7 @@ namespace CodexFendaHostil
         internal static bool CanDamage(Character attacker, Character candidate,
             Vector3 origin) =>
             candidate != attacker && CanTarget(candidate, origin, 8f) &&
-            Plugin.AllowsDamage(candidate.transform.position);
+            IxronixFendaPlugin.AllowsDamage(candidate.transform.position);
 
         internal static Character NearestOpponent(Vector3 origin, float radius)
         {
@@ -45,7 +45,7 @@ namespace CodexFendaHostil
             Character best = null; float bestDistance = radius * radius;
             foreach (var candidate in CharacterManager.Instance.Characters.Values)
                 if (CanTarget(candidate, origin, 12f) &&
-                    Plugin.AllowsDamage(candidate.transform.position))
+                    IxronixFendaPlugin.AllowsDamage(candidate.transform.position))
                 {
                     float distance = (candidate.transform.position - origin).sqrMagnitude;
                     if (distance < bestDistance) { best = candidate; bestDistance = distance; }

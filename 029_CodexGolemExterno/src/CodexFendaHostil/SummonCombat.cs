@@ -3,7 +3,7 @@ using UnityEngine;
 
 namespace CodexFendaHostil
 {
-    internal static class Plugin
+    internal static class IceGolemFendaPlugin
     {
         /// <summary>
         /// Delegates to the boss arena's check, so summons only fight inside that arena.
@@ -14,7 +14,7 @@ namespace CodexFendaHostil
         }
     }
 
-    internal static class SummonCombat
+    internal static class IceGolemSummonCombat
     {
         internal static bool CanTarget(Character candidate, Vector3 origin, float maxHeight)
         {
@@ -31,7 +31,7 @@ namespace CodexFendaHostil
         {
             // Damage uses an 8-unit height limit and never hits the attacker itself.
             return candidate != attacker && CanTarget(candidate, origin, 8f) &&
-                Plugin.AllowsDamage(candidate.transform.position);
+                IceGolemFendaPlugin.AllowsDamage(candidate.transform.position);
         }
 
         internal static Character NearestOpponent(Vector3 origin, float radius)
@@ -43,7 +43,7 @@ namespace CodexFendaHostil
             {
                 // Target search allows 12 units of height difference, wider than the damage check.
                 if (!CanTarget(candidate, origin, 12f) ||
-                    !Plugin.AllowsDamage(candidate.transform.position)) continue;
+                    !IceGolemFendaPlugin.AllowsDamage(candidate.transform.position)) continue;
                 var distanceSqr = (candidate.transform.position - origin).sqrMagnitude;
                 if (distanceSqr >= radiusSqr) continue;
                 nearest = candidate;

@@ -127,7 +127,7 @@ namespace CodexGolemExterno
     internal sealed class Plugin{internal static readonly Plugin Instance=new Plugin();private static Character _target; private static float _nextTarget;internal static Character NearestPlayer(Vector3 point,float radius){return global::CodexIceGolemBoss.Plugin.NearestPlayer(point,radius);}internal static Character NearestOpponent(Vector3 point,float radius){
         // The target is looked up again every 0.25 s, or sooner when the cached one can no longer
         // be targeted from within 12 m of the point.
-        if(Time.time>=_nextTarget || _target!=null && !SummonCombat.CanTarget(_target,point,12f)){_target=SummonCombat.NearestOpponent(point,radius);_nextTarget=Time.time+.25f;}
+        if(Time.time>=_nextTarget || _target!=null && !IceGolemSummonCombat.CanTarget(_target,point,12f)){_target=IceGolemSummonCombat.NearestOpponent(point,radius);_nextTarget=Time.time+.25f;}
         // A cached target that has left the radius or stands where damage is not allowed gives
         // null, but stays cached.
         if(_target!=null && (!global::CodexIceGolemBoss.Plugin.AllowsDamage(_target.transform.position) || (_target.transform.position-point).sqrMagnitude>radius*radius))return null;
@@ -192,7 +192,7 @@ namespace CodexGolemExterno
             var receiverShape=receiverObject.AddComponent<CapsuleCollider>();receiverShape.radius=.73f;receiverShape.height=2.65f;receiverShape.center=Vector3.up*1.325f;receiverShape.isTrigger=false;
             var receiverBody=receiverObject.AddComponent<Rigidbody>();receiverBody.isKinematic=true;receiverBody.useGravity=false;
             _receiver=receiverObject.AddComponent<Hitbox>();_receiver.OwnerChar=body;_receiver.Melee=true;_receiver.Ranged=true;
-            SummonCombat.IgnoreOwnColliders(body,receiverShape);
+            IceGolemSummonCombat.IgnoreOwnColliders(body,receiverShape);
             var boxField=typeof(Character).GetField("m_hitboxes",BindingFlags.Instance|BindingFlags.NonPublic);
             if(boxField==null)throw new MissingFieldException("Character.m_hitboxes");
             // Replaces the character's own hitboxes with the single added receiver, so native hit
@@ -205,7 +205,7 @@ namespace CodexGolemExterno
             var lockingObject=new GameObject("GolemExterno_MiraNativa");lockingObject.transform.SetParent(body.transform,false);lockingObject.transform.localPosition=Vector3.up*1.45f;lockingObject.layer=lockingLayer;
             _lockingCollider=lockingObject.AddComponent<SphereCollider>();_lockingCollider.radius=.18f;_lockingCollider.isTrigger=true;
             var locking=lockingObject.AddComponent<LockingPoint>();locking.OwnerChar=body;locking.HideFlare=false;
-            _emitterCollider=SummonCombat.EnsureEmitter(body);
+            _emitterCollider=IceGolemSummonCombat.EnsureEmitter(body);
             gameObject.layer=body.gameObject.layer;
             var controller=gameObject.AddComponent<CharacterController>();controller.radius=.68f;controller.height=2.65f;controller.center=Vector3.up*1.325f;controller.skinWidth=.025f;controller.stepOffset=.30f;controller.slopeLimit=45f;controller.minMoveDistance=0f;
             _motor=gameObject.AddComponent<StoneMotor>();
@@ -257,7 +257,7 @@ namespace CodexGolemExterno
             _targets.Clear();_hit.Clear();CharacterManager.Instance.FindCharactersInRange(transform.position,range+2f,ref _targets);
             foreach(var target in _targets)
             {
-                if(!SummonCombat.CanDamage(_body,target,transform.position)||!_hit.Add(target))continue;
+                if(!IceGolemSummonCombat.CanDamage(_body,target,transform.position)||!_hit.Add(target))continue;
                 if(!StoneCombat.CanHit(transform.position,transform.forward,target.transform.position,target.CenterPosition,blow,Global.GeneralEnvironmentMask))continue;
                 var push=target.transform.position-transform.position;push.y=0;
                 Vector3 dir=push.sqrMagnitude>.001f?push.normalized:transform.forward;

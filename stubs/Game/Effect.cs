@@ -1,0 +1,163 @@
+// Stand-in for the game's Effect family: components under an item, skill, status or blast that act on a character when run.
+using System.Runtime.CompilerServices;
+using UnityEngine;
+
+public class Effect : MonoBehaviour
+{
+    public Character SourceCharacter;
+    public Character OwnerCharacter;
+    public Character AffectedCharacter;
+
+    // The synchronizer that owns this effect: the nearest one above it.
+    public EffectSynchronizer ParentSynchronizer { get { return GetComponentInParent<EffectSynchronizer>(); } }
+
+    // The category comes from the name of the holder transform (as the game groups effects under named children).
+    public virtual EffectSynchronizer.EffectCategories Category
+    {
+        get
+        {
+            string holder = transform.parent != null && GetComponent<EffectSynchronizer>() == null ? gameObject.name : "";
+            if (holder.StartsWith("Activation")) return EffectSynchronizer.EffectCategories.Activation;
+            if (holder.StartsWith("Hit")) return EffectSynchronizer.EffectCategories.Hit;
+            if (holder.StartsWith("Block")) return EffectSynchronizer.EffectCategories.Block;
+            if (holder.StartsWith("Reference")) return EffectSynchronizer.EffectCategories.Reference;
+            return EffectSynchronizer.EffectCategories.Normal;
+        }
+    }
+
+    public void Activate(Character _affectedCharacter) { Activate(_affectedCharacter, Vector3.zero, Vector3.forward); }
+    public void Activate(Character _affectedCharacter, Vector3 _pos, Vector3 _dir)
+    {
+        AffectedCharacter = _affectedCharacter;
+        // The source is whoever owns the item or skill, or started the status; else the affected character.
+        Item item = ParentSynchronizer as Item;
+        StatusEffect status = GetComponentInParent<StatusEffect>();
+        Character source = item != null ? item.OwnerCharacter : status != null ? status.SourceCharacter : null;
+        if (source != null) SourceCharacter = source;
+        else if (SourceCharacter == null) SourceCharacter = _affectedCharacter;
+        ActivateLocally(_affectedCharacter, new object[] { _pos, _dir });
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    protected virtual void ActivateLocally(Character _affectedCharacter, object[] _infos) { }
+}
+
+// Heals (or hurts, when negative) the affected character.
+public class AffectHealth : Effect
+{
+    public float AffectQuantity;
+    public float AffectQuantityOnAI = -1f;
+    public bool IsModifier;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    protected override void ActivateLocally(Character _affectedCharacter, object[] _infos)
+    {
+        if (_affectedCharacter == null || _affectedCharacter.Stats == null) return;
+        float amount = IsModifier ? _affectedCharacter.Stats.MaxHealth * AffectQuantity / 100f : AffectQuantity;
+        _affectedCharacter.Stats.AffectHealth(amount);
+    }
+}
+
+// Changes the affected character's mana.
+public class AffectMana : Effect
+{
+    public enum AffectTypes { Instant, Ongoing, Restaure }
+    public AffectTypes AffectType = AffectTypes.Instant;
+    public float AffectQuantity;
+    public bool IsModifier;
+
+    protected override void ActivateLocally(Character _affectedCharacter, object[] _infos)
+    {
+        if (_affectedCharacter == null || _affectedCharacter.Stats == null) return;
+        CharacterStats stats = _affectedCharacter.Stats;
+        stats.AffectMana(IsModifier ? stats.MaxMana * AffectQuantity / 100f : AffectQuantity);
+    }
+}
+
+// Changes the affected character's stamina.
+public class AffectStamina : Effect
+{
+    public float AffectQuantity;
+
+    protected override void ActivateLocally(Character _affectedCharacter, object[] _infos)
+    {
+        if (_affectedCharacter == null || _affectedCharacter.Stats == null) return;
+        _affectedCharacter.Stats.AffectStamina(AffectQuantity);
+    }
+}
+
+// Names a stat by tag and how much a status changes it while active (values kept for the status holder to read).
+public class AffectStat : Effect
+{
+    public string AffectedStat = "";
+    public float Value;
+    public bool IsModifier;
+    public float Duration = -1f;
+}
+
+// Adds a status effect to the affected character through its StatusEffectManager.
+public class AddStatusEffect : Effect
+{
+    public StatusEffect Status;
+    public int BaseChancesToContract = 100;
+
+    protected override void ActivateLocally(Character _affectedCharacter, object[] _infos)
+    {
+        if (_affectedCharacter == null || Status == null || _affectedCharacter.StatusEffectMngr == null) return;
+        if (BaseChancesToContract < 100 && Random.Range(0, 100) >= BaseChancesToContract) return;
+        _affectedCharacter.StatusEffectMngr.AddStatusEffect(Status, SourceCharacter);
+    }
+}
+
+// Removes a status effect, named by identifier, from the affected character.
+public class RemoveStatusEffect : Effect
+{
+    public string StatusName = "";
+
+    protected override void ActivateLocally(Character _affectedCharacter, object[] _infos)
+    {
+        if (_affectedCharacter == null || string.IsNullOrEmpty(StatusName) || _affectedCharacter.StatusEffectMngr == null) return;
+        _affectedCharacter.StatusEffectMngr.RemoveStatusWithIdentifierName(StatusName);
+    }
+}
+
+// Deals a damage list to the affected character.
+public class PunctualDamage : Effect
+{
+    public DamageList Damages;
+    public float Knockback;
+    public bool HitInventory;
+    public bool IgnoreHalfResistances;
+
+    protected override void ActivateLocally(Character _affectedCharacter, object[] _infos)
+    {
+        if (_affectedCharacter == null || Damages == null) return;
+        Vector3 dir = _infos != null && _infos.Length > 1 && _infos[1] is Vector3 d ? d : Vector3.forward;
+        Vector3 pos = _infos != null && _infos.Length > 0 && _infos[0] is Vector3 p ? p : _affectedCharacter.transform.position;
+        _affectedCharacter.ReceiveHit(this, Damages.Clone(), dir, pos, 0f, 0f, SourceCharacter, Knockback, HitInventory);
+    }
+}
+
+// Puts an imbue preset on the affected character's current weapon for a time.
+public class ImbueWeapon : Effect
+{
+    public ImbueEffectPreset ImbuedEffect;
+    public float SetLifespan = 60f;
+
+    protected override void ActivateLocally(Character _affectedCharacter, object[] _infos)
+    {
+        Weapon weapon = _affectedCharacter != null ? _affectedCharacter.CurrentWeapon : null;
+        if (weapon != null && ImbuedEffect != null) weapon.AddImbueEffect(ImbuedEffect, SetLifespan);
+    }
+}
+
+// Plays a VFX system on the affected character.
+public class PlayVFX : Effect
+{
+    public VFXSystem VFX;
+
+    protected override void ActivateLocally(Character _affectedCharacter, object[] _infos)
+    {
+        if (VFX != null) VFX.Play(SourceCharacter, _affectedCharacter);
+    }
+}
