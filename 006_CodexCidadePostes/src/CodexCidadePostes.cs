@@ -71,7 +71,7 @@ namespace CodexCidadePostes
                             if (district.Lights[index] == null) TryPost(district,index);
                         }
                     }
-                    catch (Exception ex) { Cleanup(); Logger.LogError("[CidadePostes] Erro isolado,cenario preservado: " + ex); return; }
+                    catch (Exception ex) { Cleanup(); district.NextAttempt = now + 10f; Logger.LogError("[CidadePostes] Erro isolado,cenario preservado: " + ex); return; }
                 }
                 if (district.Root != null && district.Root.activeSelf != visible) district.Root.SetActive(visible);
             }

@@ -30,7 +30,7 @@ public sealed class Plugin : BepInEx.BaseUnityPlugin {
 	/// Each role's template is built only once; SaveType None with an empty spawn scene means the
 	/// plugin spawns them itself.
 	/// </summary>
-	private void Prepare() { for (int role = 0; role < templates.Length; role++) if (templates[role] == null) { ResidentPlan item = TownPlan.Residents[role]; SideLoader.SL_Character template = new SideLoader.SL_Character { UID = item.Uid, Name = item.Name, SaveType = SideLoader.CharSaveType.None, SceneToSpawn = "", StartingPose = Character.SpellCastType.NONE, Scale = Vector3.one, StartSheathed = true, DestroyOnDeath = false, Faction = Character.Factions.NONE, Health = 500f, HealthRegen = 0f, Weapon_ID = -1, Shield_ID = -1, Helmet_ID = -1, Chest_ID = item.Chest, Boots_ID = item.Boots, Backpack_ID = -1, CharacterVisualsData = new SideLoader.SL_Character.VisualData { Gender = item.Female ? Character.Gender.Female : Character.Gender.Male, SkinIndex = role == 3 ? 2 : role == 2 ? 1 : 1 + role, HeadVariationIndex = role == 3 ? 4 : role == 2 ? 2 : 2 + role, HairStyleIndex = item.Female ? 8 : 3, HairColorIndex = role == 2 || role == 3 ? 6 : 6 + role }, LootableOnDeath = false, DropWeapons = false, DropPouchContents = false, AutoTeleportWhenFar = false }; template.ApplyTemplate(); templates[role] = template; } }
+	private void Prepare() { for (int role = 0; role < templates.Length; role++) if (templates[role] == null) { ResidentPlan item = TownPlan.Residents[role]; SideLoader.SL_Character template = new SideLoader.SL_Character { UID = item.Uid, Name = item.Name, SaveType = SideLoader.CharSaveType.None, SceneToSpawn = "", StartingPose = Character.SpellCastType.NONE, Scale = Vector3.one, StartSheathed = true, DestroyOnDeath = false, Faction = Character.Factions.NONE, Health = 500f, HealthRegen = 0f, Weapon_ID = -1, Shield_ID = -1, Helmet_ID = -1, Chest_ID = item.Chest, Boots_ID = item.Boots, Backpack_ID = -1, CharacterVisualsData = new SideLoader.SL_Character.VisualData { Gender = item.Female ? Character.Gender.Female : Character.Gender.Male, SkinIndex = role == 3 ? 2 : role == 2 ? 1 : 1 + role, HeadVariationIndex = role == 3 ? 4 : role == 2 ? 2 : 2 + role, HairStyleIndex = item.Female ? 8 : 3, HairColorIndex = role == 2 || role == 3 ? 6 : 6 + role }, LootableOnDeath = false, DropWeapons = false, DropPouchContents = false, AutoTeleportWhenFar = false }; template.ApplyTemplate(); templates[role] = template; } finds.Prepare(); }
 	/// <summary>
 	/// Additive loads keep the residents; any other load clears them.
 	/// </summary>
@@ -40,6 +40,7 @@ public sealed class Plugin : BepInEx.BaseUnityPlugin {
 		float now = Time.unscaledTime; if (now < nextScan) return; nextScan = now + .4f; players.Clear();
 		if (CharacterManager.Instance != null) CharacterManager.Instance.FindCharactersInRange(new Vector3(1783f, 255f, 1796.7f), 650f, ref players);
 		if (Landmarks != null) Landmarks.Show(DistanceSquared(new Vector3(1783f, 255f, 1796.7f)) < 230f * 230f);
+		if (Gameplay) finds.Tick();
 		// Only the master client spawns, and only during gameplay with a player within 140 units
 		// of the town centre.
 		if (!Gameplay || PhotonNetwork.isNonMasterClientInRoom || DistanceSquared(new Vector3(1783f, 255f, 1796.7f)) > 140f * 140f) return;

@@ -4,6 +4,15 @@ using UnityEngine;
 
 namespace CodexSteamBoss
 {
+    /// <summary>
+    /// Destroys its GameObject once Seconds have passed, so a one-shot effect cleans itself up.
+    /// </summary>
+    internal sealed class EffectLifetime : MonoBehaviour
+    {
+        internal float Seconds;
+        private void Start() { Destroy(gameObject, Seconds); }
+    }
+
     internal sealed class BossFx : IDisposable
     {
         private readonly Transform _owner;

@@ -23,6 +23,29 @@ namespace CodexSteamBoss
         private bool _paused;
         private float _walkRate;
 
+        /// <summary>
+        /// The actor holds one child per form (LightAssault, Robot, Cyborg), each with its legacy
+        /// Animation, its skin renderers and two muzzles, Muzzle0 and Muzzle1; form 0 starts alone.
+        /// </summary>
+        internal PhaseVisual(Transform actor)
+        {
+            string[] forms = { "LightAssault", "Robot", "Cyborg" };
+            _roots = new GameObject[3]; _animations = new Animation[3]; _skins = new Renderer[3][]; _muzzles = new Transform[3, 2];
+            _block = new MaterialPropertyBlock();
+            for (int i = 0; i < 3; i++)
+            {
+                Transform form = actor.Find(forms[i]);
+                if (form == null) throw new InvalidOperationException("Regent form missing:" + forms[i]);
+                _roots[i] = form.gameObject;
+                _animations[i] = form.GetComponentInChildren<Animation>(true);
+                _skins[i] = form.GetComponentsInChildren<Renderer>(true);
+                foreach (Transform node in form.GetComponentsInChildren<Transform>(true))
+                    if (node.name == "Muzzle0") _muzzles[i, 0] = node; else if (node.name == "Muzzle1") _muzzles[i, 1] = node;
+                if (_animations[i] == null || _muzzles[i, 0] == null || _muzzles[i, 1] == null) throw new InvalidOperationException("Regent form incomplete:" + forms[i]);
+            }
+            Switch(0);
+        }
+
         internal void Switch(int phase)
         {
             _phase = phase;

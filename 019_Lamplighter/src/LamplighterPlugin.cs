@@ -48,7 +48,7 @@ namespace Lamplighter
             _trainer = new TrainerService(Logger);
             Skills = new SkillService(lanterns, _world, statuses, _effects, _beacons, _shadows, Logger);
             _harmony = new HarmonyLib.Harmony("com.lamplighter.outward");
-            _harmony.PatchAll(typeof(LamplighterPlugin).Assembly);
+            foreach (System.Type type in AccessTools.GetTypesFromAssembly(typeof(LamplighterPlugin).Assembly)) if (type.Namespace == typeof(LamplighterPlugin).Namespace || (type.Namespace ?? "").StartsWith(typeof(LamplighterPlugin).Namespace + ".")) _harmony.CreateClassProcessor(type).Patch();
             // Subscribing covers packs that load later, and the direct call covers packs that
             // already loaded; Load may therefore run twice, which TryLoad tolerates because it
             // skips work already done.

@@ -266,7 +266,7 @@ public sealed class MorphController : MonoBehaviour
 
     private void EndCore(string reason)
     {
-        bool wasActive = clock.Active;
+        bool wasActive = clock.Active || flight != null || attributes != null;
         clock.End();
         wolfDash.End();
         pendingDashStep = 0f;

@@ -36,7 +36,7 @@ namespace CodexMetamorfo
             Log = Logger;
             folder = Path.GetDirectoryName(Info.Location);
             harmony = new Harmony(Guid);
-            harmony.PatchAll(typeof(Plugin).Assembly);
+            foreach (Type type in AccessTools.GetTypesFromAssembly(typeof(Plugin).Assembly)) if (type.Namespace == typeof(Plugin).Namespace && type.IsDefined(typeof(HarmonyPatch), false)) harmony.CreateClassProcessor(type).Patch();
             SL_Item.AddOnInstanceStartListener(TrollId, Prepare);
             SL_Item.AddOnInstanceStartListener(GiantId, Prepare);
             SL_Item.AddOnInstanceStartListener(WolfId, Prepare);

@@ -50,9 +50,9 @@ internal sealed class ThoughtAppearance : IDisposable
                     protectedHeadRenderer, i, protectedHairRenderer);
                 if (kind == null) continue;
                 palette.Apply(copy, i, kind.Value);
-                // KindFor returns only WhiteSkin or a hair kind here, so every slot that is not
+                // KindFor returns only Skin or a hair kind here, so every slot that is not
                 // skin is counted as hair.
-                if (kind.Value == ThoughtSurface.WhiteSkin) whiteSkin++; else blueHair++;
+                if (kind.Value == ThoughtSurface.Skin) whiteSkin++; else blueHair++;
             }
         }
         Plugin.Log?.LogMessage("[PensamentoVivo] COLORS;whiteSkinSlots=" + whiteSkin +

@@ -49,8 +49,16 @@ public class LanternConeBlast : Blast
     public ParticleSystem FXDecay;
     public ParticleSystem FXCopper;
 
+    // The cone plays the flame of the lantern its source holds (frost, electric, soul, else fire), then hits.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public override void BaseShoot() { base.BaseShoot(); }
+    public override void BaseShoot()
+    {
+        Equipment lantern = SourceCharacter != null ? SourceCharacter.LeftHandEquipment : null;
+        int id = lantern != null ? lantern.ItemID : 0;
+        ParticleSystem flame = id == 5100070 ? FXIce : id == 5100090 ? FXLightning : id == 5100080 ? FXEthereal : FXFire;
+        if (flame != null) flame.Play(true);
+        base.BaseShoot();
+    }
 }
 
 // Stand-in for the game's ShootBlast effect: spawns a copy of its base blast at the target (or the source) and fires it.

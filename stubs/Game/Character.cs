@@ -72,6 +72,13 @@ public class Character : MonoBehaviour
     public CharacterUI CharacterUI { get { return IsLocalPlayer ? CharacterUI.ForPlayer : null; } }
     public Hitbox[] Hitboxes { get { return m_hitboxes; } }
     public DetectabilityEmitter DetectabilityEmitter { get { return m_detectabilityEmitter; } }
+    public CharacterVisualData VisualData = new CharacterVisualData();
+    public CharacterCamera CharacterCamera { get { return IsLocalPlayer ? GetComponent<CharacterCamera>() : null; } }
+    public bool IsCasting { get { return CurrentSpellCast != SpellCastType.NONE; } }
+    public bool InLocomotion { get { return !IsCasting && !IsInKnockback; } }
+    public bool NextIsLocomotion { get { return InLocomotion; } }
+    public bool IsInKnockback { get; private set; }
+    public bool NextIsInKnockback { get { return IsInKnockback; } }
     public bool IsDead { get { return m_dead || (Stats != null && Stats.CurrentHealth <= 0f); } }
     public bool Alive { get { return !IsDead; } }
     public bool Falling { get { return m_falling; } }
@@ -86,6 +93,8 @@ public class Character : MonoBehaviour
         if (GetComponent<CharacterInventory>() == null) gameObject.AddComponent<CharacterInventory>();
         if (GetComponent<TargetingSystem>() == null) gameObject.AddComponent<TargetingSystem>();
         if (CastReceiver == null) CastReceiver = gameObject;
+        // Like the game's character prefab: the hitboxes are the Hitbox parts under the character.
+        if (m_hitboxes.Length == 0) m_hitboxes = GetComponentsInChildren<Hitbox>(true);
         Initialized = true;
     }
     private void OnEnable() { if (CharacterManager.Instance != null && !UID.IsNull) CharacterManager.Instance.Characters[UID] = this; }
@@ -107,14 +116,15 @@ public class Character : MonoBehaviour
         if (_resetTargeting && TargetingSystem != null) TargetingSystem.InitTargetableFaction();
     }
 
-    // The damage chain: a hit is mitigated by the stats' resistances, then its total goes to ReceiveDamage.
+    // The damage chain: a hit is mitigated by the stats' resistances, then its total goes through OnReceiveHit and VitalityHit to ReceiveDamage.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public DamageList ReceiveHit(UnityEngine.Object _damageSource, DamageList _damage, Vector3 _hitDir, Vector3 _hitPoint, float _angle, float _angleDir, Character _dealerChar, float _knockBack = 0f, bool _hitInventory = true)
     {
         if (_damage == null || IsDead || Invincible || QuestInvicibility) return new DamageList();
         DamageList taken = _damage.Clone();
         if (Stats != null) Stats.GetMitigatedDamage(null, ref taken, true);
-        ReceiveDamage(taken.TotalDamage, _hitDir, true);
+        // The hit lands as the character's own hit reaction, which reaches health through the dealer's vitality hit, as the game's chain does.
+        OnReceiveHit(_damageSource as Weapon, taken.TotalDamage, _hitDir, _hitPoint, _angle, _angleDir, _dealerChar, _knockBack);
         return taken;
     }
 
@@ -128,7 +138,7 @@ public class Character : MonoBehaviour
     private void OnReceiveHit(Weapon _weapon, float _damage, Vector3 _hitDir, Vector3 _hitPoint, float _angle, float _angleDir, Character _dealerChar, float _knockBack)
     {
         if (IsDead || Invincible || QuestInvicibility) return;
-        ReceiveDamage(_damage, _hitDir, true);
+        VitalityHit(_dealerChar, _damage, _hitDir);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -142,6 +152,12 @@ public class Character : MonoBehaviour
     public void VitalityHit(Character _dealerChar, float _damage, Vector3 _hitVec)
     {
         if (IsDead || Invincible || QuestInvicibility) return;
+        // A hit engages the dealer with the one it hit, once; the game then watches that one's AI for hostility.
+        if (_dealerChar != null && _dealerChar != this && !_dealerChar.EngagedCharacters.Contains(this))
+        {
+            _dealerChar.EngagedCharacters.Add(this);
+            _dealerChar.StartCheckingAiHostility(CharacterControl as CharacterAI);
+        }
         ReceiveDamage(_damage, _hitVec, true);
     }
 
@@ -178,16 +194,18 @@ public class Character : MonoBehaviour
 
     public float GetCooldownModifierOnSkillActivation(float _cooldown) { return 1f; }
 
-    public bool CastSpell(SpellCastType _type, GameObject _source, SpellCastModifier _modifier, int _sheatheRequired, float _mobileCastMoveMult)
+    public bool CastSpell(SpellCastType _type, GameObject _source, SpellCastModifier _modifier, int _sheatheRequired, float _mobileCastMoveMult = 1f)
     {
         if (IsDead || CurrentSpellCast != SpellCastType.NONE) return false;
         ForceCastSpell(_type, _source, _modifier, _sheatheRequired, _mobileCastMoveMult);
         return true;
     }
-    public void ForceCastSpell(SpellCastType _type, GameObject _source, SpellCastModifier _modifier, int _sheatheRequired, float _mobileCastMoveMult)
+    public void ForceCastSpell(SpellCastType _type, GameObject _source, SpellCastModifier _modifier, int _sheatheRequired, float _mobileCastMoveMult = 1f)
     {
         CurrentSpellCast = _type;
         CurrentCastModifier = _modifier;
+        // What is cast (a skill's object) receives the cast's events until it ends.
+        if (_source != null) CastReceiver = _source;
         if (Animator != null) Animator.SetInteger("SpellType", (int)_type);
     }
 
@@ -201,7 +219,7 @@ public class Character : MonoBehaviour
         if (_cancelSpell) ResetCastType();
     }
 
-    public void ResetCastType() { CurrentSpellCast = SpellCastType.NONE; CurrentCastModifier = SpellCastModifier.Neutral; }
+    public void ResetCastType() { CurrentSpellCast = SpellCastType.NONE; CurrentCastModifier = SpellCastModifier.Neutral; CastReceiver = gameObject; }
     public void ForceBackToLocomotion() { ResetCastType(); }
 
     public void SetAnimMove(float _x, float _z)

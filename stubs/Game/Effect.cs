@@ -29,10 +29,11 @@ public class Effect : MonoBehaviour
     public void Activate(Character _affectedCharacter, Vector3 _pos, Vector3 _dir)
     {
         AffectedCharacter = _affectedCharacter;
-        // The source is whoever owns the item or skill, or started the status; else the affected character.
+        // The source is whoever owns the item or skill, started the status or shot the blast; else the affected character.
         Item item = ParentSynchronizer as Item;
         StatusEffect status = GetComponentInParent<StatusEffect>();
-        Character source = item != null ? item.OwnerCharacter : status != null ? status.SourceCharacter : null;
+        Blast blast = ParentSynchronizer as Blast;
+        Character source = item != null ? item.OwnerCharacter : status != null ? status.SourceCharacter : blast != null ? blast.SourceCharacter : null;
         if (source != null) SourceCharacter = source;
         else if (SourceCharacter == null) SourceCharacter = _affectedCharacter;
         ActivateLocally(_affectedCharacter, new object[] { _pos, _dir });
@@ -109,6 +110,19 @@ public class AddStatusEffect : Effect
     }
 }
 
+// Adds build-up toward a status on the affected character; the status starts once the build-up is full.
+public class AddStatusEffectBuildUp : Effect
+{
+    public StatusEffect Status;
+    public float BuildUpValue;
+
+    protected override void ActivateLocally(Character _affectedCharacter, object[] _infos)
+    {
+        if (_affectedCharacter == null || Status == null || _affectedCharacter.StatusEffectMngr == null) return;
+        _affectedCharacter.StatusEffectMngr.AddStatusEffectBuildUp(Status, BuildUpValue, SourceCharacter);
+    }
+}
+
 // Removes a status effect, named by identifier, from the affected character.
 public class RemoveStatusEffect : Effect
 {
@@ -134,7 +148,9 @@ public class PunctualDamage : Effect
         if (_affectedCharacter == null || Damages == null) return;
         Vector3 dir = _infos != null && _infos.Length > 1 && _infos[1] is Vector3 d ? d : Vector3.forward;
         Vector3 pos = _infos != null && _infos.Length > 0 && _infos[0] is Vector3 p ? p : _affectedCharacter.transform.position;
-        _affectedCharacter.ReceiveHit(this, Damages.Clone(), dir, pos, 0f, 0f, SourceCharacter, Knockback, HitInventory);
+        // A blast's hit comes from the blast.
+        UnityEngine.Object source = ParentSynchronizer is Blast blast ? blast : (UnityEngine.Object)this;
+        _affectedCharacter.ReceiveHit(source, Damages.Clone(), dir, pos, 0f, 0f, SourceCharacter, Knockback, HitInventory);
     }
 }
 

@@ -32,6 +32,17 @@ public class Merchant : MonoBehaviour
 
     public void SetHolderUID(UID _uid) { m_holderUID = _uid; }
 
+    // The shop window: it opens on the pouch for one customer (the host prints what it offers).
+    public static event System.Action<Merchant, Character> MenuShown;
+    public Character Customer { get; private set; }
+
+    public void ShowMerchantMenu(Character _character)
+    {
+        if (_character == null) return;
+        Customer = _character;
+        MenuShown?.Invoke(this, _character);
+    }
+
     private void Start()
     {
         if (!refreshed) RefreshInventory();

@@ -78,6 +78,12 @@ internal static class NativeContent
         { 8100090, new Entry("Flamethrower", Kind.Skill, 0, 0f) },
         { 8100130, new Entry("Mana Push", Kind.Skill, 0, 0f) },
         { 8200310, new Entry("Weapon Technique", Kind.AttackSkill, 0, 0f) },
+        // Custom weapons the loot and finds name (9000011 and 9000006 carry the names the finds give them).
+        { 9000006, new Entry("Geluzia", Kind.Weapon, 300, 5f) },
+        { 9000007, new Entry("Custom Weapon 9000007", Kind.Weapon, 300, 5f) },
+        { 9000008, new Entry("Custom Weapon 9000008", Kind.Weapon, 300, 5f) },
+        { 9000011, new Entry("wodd", Kind.Weapon, 300, 5f) },
+        { 9000012, new Entry("Custom Weapon 9000012", Kind.Weapon, 300, 5f) },
     };
 
     // Old ids and the id of their newer (legacy) version.
@@ -129,7 +135,29 @@ internal static class NativeContent
     {
         GameObject trainer = null, merchant = null;
         Resources.Register("editor/templates/TrainerTemplate", () => trainer != null ? trainer : (trainer = BuildDialogueTemplate("TrainerTemplate", false)));
+        GameObject ghost = null;
+        Resources.Register("Summons/Ghost", () => ghost != null ? ghost : (ghost = BuildSummon("Ghost")));
         Resources.Register("editor/templates/MerchantTemplate", () => merchant != null ? merchant : (merchant = BuildDialogueTemplate("MerchantTemplate", true)));
+    }
+
+    // Native visual prefabs that the plug-ins find by name among loaded objects: fire VFX systems and the frost beetle's ice blast.
+    private static bool visualsBuilt;
+    internal static void BuildNamedVisuals()
+    {
+        if (visualsBuilt) return;
+        visualsBuilt = true;
+        foreach (string name in new[] { "FireLinger", "Flamethrower_FXFire", "VFXBoonFire", "BurningBlast" })
+        {
+            GameObject go = NewPrefab(name);
+            go.AddComponent<VFXSystem>();
+            Child(go, "Particles").gameObject.AddComponent<ParticleSystem>();
+        }
+        GameObject ice = NewPrefab("BeetleFrostIceBlast");
+        var blast = ice.AddComponent<Blast>();
+        blast.Radius = 3f;
+        Transform fx = Child(ice, "ExplosionFX");
+        fx.gameObject.AddComponent<VFXSystem>();
+        fx.gameObject.AddComponent<ParticleSystem>();
     }
 
     internal static int LegacyUpgrade(int id) { return Legacy.TryGetValue(id, out int newer) ? newer : id; }
@@ -202,6 +230,7 @@ internal static class NativeContent
                 eq.IKType = Equipment.IKMode.OneHanded;
                 eq.MaxDurability = id == 5100080 ? 0f : 100f;
                 eq.CurrentDurability = eq.MaxDurability;
+                if (id == 5100110) eq.ActiveEnchantmentIDs.Add(19); // the copper lantern's copper enchantment
                 Transform visual = Child(go, "LanternVisual");
                 var lv = visual.gameObject.AddComponent<ItemLanternVisual>();
                 lv.Item = eq;
@@ -220,6 +249,7 @@ internal static class NativeContent
                 skill.ActivateEffectAnimType = entry.Kind == Kind.AttackSkill ? Character.SpellCastType.SwordAttack : Character.SpellCastType.Animation_Standing;
                 skill.StartVFX = Child(go, "StartVFX").gameObject.AddComponent<VFXSystem>();
                 if (id == 8100130) AddManaPushBlast(skill);
+                if (id == 8100090) AddLanternConeBlast(skill);
                 item = skill;
                 break;
             }
@@ -274,6 +304,26 @@ internal static class NativeContent
         }
     }
 
+    // The lantern skill's cone: a ShootBlast effect whose base blast is a lantern cone blast (one flame particle per element) with a fire hit.
+    private static void AddLanternConeBlast(Skill skill)
+    {
+        Transform effects = Child(skill.gameObject, "Effects");
+        var shoot = effects.gameObject.AddComponent<ShootBlast>();
+        GameObject blastGo = NewPrefab("LanternConeBlast");
+        var blast = blastGo.AddComponent<LanternConeBlast>();
+        blast.Radius = 4f;
+        blast.FXFire = Child(blastGo, "FXFire").gameObject.AddComponent<ParticleSystem>();
+        blast.FXLightning = Child(blastGo, "FXLightning").gameObject.AddComponent<ParticleSystem>();
+        blast.FXEthereal = Child(blastGo, "FXEthereal").gameObject.AddComponent<ParticleSystem>();
+        blast.FXIce = Child(blastGo, "FXIce").gameObject.AddComponent<ParticleSystem>();
+        blast.FXDecay = Child(blastGo, "FXDecay").gameObject.AddComponent<ParticleSystem>();
+        blast.FXCopper = Child(blastGo, "FXCopper").gameObject.AddComponent<ParticleSystem>();
+        var damage = Child(blastGo, "Effects").gameObject.AddComponent<PunctualDamage>();
+        damage.Damages = new DamageList(DamageType.Types.Fire, 10f);
+        damage.Knockback = 10f;
+        shoot.BaseBlast = blast;
+    }
+
     // The push skill's blast: a ShootBlast effect whose base blast holds the explosion particle and a push of damage.
     private static void AddManaPushBlast(Skill skill)
     {
@@ -317,6 +367,26 @@ internal static class NativeContent
         return preset;
     }
 
+    // A summoned ghost as its prefab holds it: an AI character with a hitbox, a combat state and a flee state.
+    private static GameObject BuildSummon(string name)
+    {
+        GameObject go = NewPrefab(name);
+        go.layer = LayerMask.NameToLayer("Characters");
+        Transform part = Child(go, "Hitbox");
+        part.gameObject.layer = LayerMask.NameToLayer("Hitbox");
+        var shape = part.gameObject.AddComponent<CapsuleCollider>();
+        shape.radius = 0.45f; shape.height = 1.8f; shape.center = Vector3.up * 0.9f; shape.isTrigger = true;
+        var hitbox = part.gameObject.AddComponent<Hitbox>();
+        Character c = go.AddComponent<Character>();
+        c.Name = name;
+        c.IsAI = true;
+        hitbox.OwnerChar = c;
+        go.AddComponent<CharacterAI>();
+        Child(go, "Combat").gameObject.AddComponent<AISCombat>().StateID = 1;
+        Child(go, "Flee").gameObject.AddComponent<AISCombatFlee>().StateID = 2;
+        return go;
+    }
+
     // A trainer's or merchant's dialogue object: a dialogue tree controller whose tree has one actor, the actor, and for a
     // merchant the merchant with its pouch.
     private static GameObject BuildDialogueTemplate(string name, bool withMerchant)
@@ -333,6 +403,12 @@ internal static class NativeContent
         {
             var merchant = Child(go, "Merchant").gameObject.AddComponent<Merchant>();
             _ = merchant.MerchantPouch;
+            // The merchant's own talk: a greeting, then the shop opens.
+            var greeting = tree.AddNode<StatementNodeExt>();
+            greeting.statement = new Statement("Welcome, traveler. Have a look at my wares.");
+            greeting.ContinueOnStatementFinished = true;
+            tree.primeNode = greeting;
+            tree.ConnectNodes(greeting, tree.AddNode<MerchantShopNode>());
         }
         return go;
     }

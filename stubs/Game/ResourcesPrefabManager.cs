@@ -27,7 +27,11 @@ public class ResourcesPrefabManager : MonoBehaviour
     private readonly Dictionary<string, StatusEffect> STATUSEFFECT_PREFABS = new Dictionary<string, StatusEffect>();
     private readonly Dictionary<int, EffectPreset> EFFECTPRESET_PREFABS = new Dictionary<int, EffectPreset>();
 
-    private void Awake() { if (instance == null || instance == this) instance = this; }
+    private void Awake()
+    {
+        if (instance == null || instance == this) instance = this;
+        NativeContent.BuildNamedVisuals();
+    }
 
     public Item GetItemPrefab(int _itemID)
     {

@@ -19,6 +19,8 @@ public class Skill : Item
     public VFXSystem StartVFX;
     public Sprite SkillTreeIcon;
     public ItemAdded[] AddedItems = new ItemAdded[0];
+    // The weapon types one of which the caster must hold; none: any or no weapon.
+    public Weapon.WeaponType[] RequiredWeaponTypes = new Weapon.WeaponType[0];
 
     [SerializeField] private float m_remainingCooldownTime;
     [SerializeField] private float m_lastUpdateCooldownTime = -999f;
@@ -56,6 +58,8 @@ public class Skill : Item
     public virtual bool HasAllRequirements(bool _tryingToActivate)
     {
         if (OwnerCharacter == null || m_inProgress || casting || InCooldown()) return false;
+        if (RequiredWeaponTypes != null && RequiredWeaponTypes.Length > 0 &&
+            (OwnerCharacter.CurrentWeapon == null || System.Array.IndexOf(RequiredWeaponTypes, OwnerCharacter.CurrentWeapon.Type) < 0)) return false;
         CharacterStats stats = OwnerCharacter.Stats;
         if (stats == null) return true;
         return stats.CurrentHealth > HealthCost && stats.CurrentMana >= ManaCost && stats.CurrentStamina >= StaminaCost;

@@ -24,28 +24,28 @@ namespace Host
             BepInEx.Logging.Logger.Listeners.Add(this);
             Application.logMessageReceived += (message, stack, type) => Print("[Unity" + (type == LogType.Log ? "" : " " + type) + "] " + message);
             SceneManager.sceneContentLoading += FillScene;
+            AudioSource.Played += (clip, at, volume) => Print("[Sound] " + clip + " at " + at + " volume=" + volume.ToString("F2"));
 
             var managers = new GameObject("GameManagers");
             UnityEngine.Object.DontDestroyOnLoad(managers);
             managers.AddComponent<CharacterManager>();
             managers.AddComponent<TOD_Sky>();
+            _ = ResourcesPrefabManager.Instance; // the game's prefab table wakes before any plug-in
 
             var ground = new GameObject("Ground");
             UnityEngine.Object.DontDestroyOnLoad(ground);
             ground.AddComponent<BoxCollider>().size = new Vector3(2000f, 1f, 2000f);
             ground.transform.position = new Vector3(0f, -0.5f, 0f);
 
-            var player = new GameObject("Player");
-            UnityEngine.Object.DontDestroyOnLoad(player);
-            Player = player.AddComponent<Character>();
-            Player.Name = "Player";
-            Player.IsLocalPlayer = true;
+            Player = CreatePlayer();
 
             string codex = Path.Combine(AppContext.BaseDirectory, "Codex.dll");
             Chainloader.Start(new[] { typeof(SideLoader.SL).Assembly, Assembly.LoadFrom(codex) });
             Engine.Frame(FrameTime);
             SideLoader.SL.LoadPacks();
             Run("scene " + scene);
+            // The player's own save loads with the scene: the mod library applies its per-character save files.
+            SideLoader.SaveData.PlayerSaveExtension.LoadAll(Player, true);
         }
 
         // What the game puts in every scene it loads.

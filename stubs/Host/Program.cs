@@ -18,6 +18,7 @@ namespace Host
             TextReader input = args.Length > 1 ? new StreamReader(args[1]) : Console.In;
             string line;
             while ((line = input.ReadLine()) != null) host.Run(line);
+            host.Quit();
             return 0;
         }
     }

@@ -79,7 +79,7 @@ namespace SideLoader
     [XmlInclude(typeof(SL_AffectStat)), XmlInclude(typeof(SL_AffectHealth)), XmlInclude(typeof(SL_AffectMana)),
      XmlInclude(typeof(SL_AffectStamina)), XmlInclude(typeof(SL_PunctualDamage)), XmlInclude(typeof(SL_ImbueWeapon)),
      XmlInclude(typeof(SL_AddStatusEffect)), XmlInclude(typeof(SL_AddStatusEffectBuildUp)), XmlInclude(typeof(SL_PlayVFX)),
-     XmlInclude(typeof(SL_ShootBlast))]
+     XmlInclude(typeof(SL_ShootBlast)), XmlInclude(typeof(SL_SummonAI))]
     public abstract class SL_Effect
     {
         public bool? Delay;
@@ -207,26 +207,26 @@ namespace SideLoader
 
         protected override void ApplyToComponent(Effect effect)
         {
-            At.TrySet(effect, "Damages", ToGame(Damage));
-            if (Damages_AI != null && Damages_AI.Count > 0) At.TrySet(effect, "DamagesAI", ToGame(Damages_AI));
+            if (effect is PunctualDamage hit) hit.Damages = ToGame(Damage);
         }
 
         protected override void SerializeComponent(Effect effect)
         {
-            Damage = FromGame(At.GetField(effect, "Damages") as DamageType[]);
+            if (effect is PunctualDamage hit) Damage = FromGame(hit.Damages);
         }
 
-        internal static DamageType[] ToGame(List<SL_Damage> list)
+        internal static DamageList ToGame(List<SL_Damage> list)
         {
-            return (list ?? new List<SL_Damage>()).Select(d => (DamageType)Activator.CreateInstance(typeof(DamageType), d.Type, d.Damage)).ToArray();
+            var damages = new DamageList();
+            foreach (SL_Damage d in list ?? new List<SL_Damage>()) damages.Add(new DamageType(d.Type, d.Damage));
+            return damages;
         }
 
-        internal static List<SL_Damage> FromGame(DamageType[] damages)
+        internal static List<SL_Damage> FromGame(DamageList damages)
         {
             var list = new List<SL_Damage>();
             if (damages != null)
-                foreach (DamageType d in damages)
-                    list.Add(new SL_Damage { Type = SL_Skill.Read<DamageType.Types>(d, "Type"), Damage = SL_Skill.Read<float>(d, "Damage") });
+                foreach (DamageType d in damages.List) list.Add(new SL_Damage { Type = d.Type, Damage = d.Damage });
             return list;
         }
     }
@@ -238,16 +238,16 @@ namespace SideLoader
 
         protected override void ApplyToComponent(Effect effect)
         {
-            UnityEngine.Object preset = GameTables.GetEffectPreset(ImbueEffect_Preset_ID);
-            if (preset != null) { try { At.TrySet(effect, "ImbuedEffect", preset); } catch (ArgumentException) { } }
-            At.TrySet(effect, "SetLifespan", Lifespan);
+            if (!(effect is ImbueWeapon imbue)) return;
+            imbue.ImbuedEffect = GameTables.GetEffectPreset(ImbueEffect_Preset_ID) as ImbueEffectPreset;
+            imbue.SetLifespan = Lifespan;
         }
 
         protected override void SerializeComponent(Effect effect)
         {
-            object preset = At.GetField(effect, "ImbuedEffect");
-            if (preset != null) ImbueEffect_Preset_ID = SL_Skill.Read<int>(preset, "PresetID");
-            if (At.HasMember(effect, "SetLifespan")) Lifespan = SL_Skill.Read<float>(effect, "SetLifespan");
+            if (!(effect is ImbueWeapon imbue)) return;
+            ImbueEffect_Preset_ID = imbue.ImbuedEffect != null ? imbue.ImbuedEffect.PresetID : -1;
+            Lifespan = imbue.SetLifespan;
         }
     }
 
@@ -258,8 +258,7 @@ namespace SideLoader
 
         protected override void ApplyToComponent(Effect effect)
         {
-            StatusEffect status = GameTables.GetStatusEffectPrefab(StatusEffect);
-            if (status != null) { try { At.TrySet(effect, "Status", status); } catch (ArgumentException) { } }
+            if (effect is AddStatusEffect add) add.Status = GameTables.GetStatusEffectPrefab(StatusEffect);
         }
     }
 
@@ -288,6 +287,19 @@ namespace SideLoader
             if (prefab == VFXPrefabs.None || prefab == VFXPrefabs.Empty) return null;
             string name = prefab.ToString();
             return Resources.FindObjectsOfTypeAll<GameObject>().FirstOrDefault(g => g != null && g.name == name);
+        }
+    }
+
+    // Summons a character: Prefab is the Resources path of the game's prefab of the summoned character.
+    public class SL_SummonAI : SL_Effect
+    {
+        public string Prefab;
+
+        protected override void ApplyToComponent(Effect effect)
+        {
+            GameObject prefab = string.IsNullOrEmpty(Prefab) ? null : Resources.Load<GameObject>(Prefab);
+            if (prefab == null) SL.LogWarning("SL_SummonAI: the game has no prefab " + Prefab);
+            else At.TrySet(effect, "SummonedPrefab", prefab.transform);
         }
     }
 

@@ -89,6 +89,22 @@ namespace SideLoader
             info.Template = this;
             info.TemplateUID = UID;
             info.ExtraData = extraRpcData;
+            // The game's character prefab carries its model on a child: the visuals, the animator and the skinned body.
+            var model = new GameObject("Visuals");
+            model.transform.SetParent(go.transform, false);
+            model.AddComponent<CharacterVisuals>();
+            character.Animator = model.AddComponent<Animator>();
+            model.AddComponent<SkinnedMeshRenderer>();
+            // ...and its hitbox: a capsule on the Hitbox layer that weapons and blasts hit.
+            var part = new GameObject("Hitbox");
+            part.layer = LayerMask.NameToLayer("Hitbox");
+            part.transform.SetParent(go.transform, false);
+            var shape = part.AddComponent<CapsuleCollider>();
+            shape.radius = 0.45f; shape.height = 1.8f; shape.center = Vector3.up * 0.9f;
+            part.AddComponent<Hitbox>().OwnerChar = character;
+            // ...and, as every character of the game, a CharacterController on the Characters layer (out of the environment masks).
+            go.layer = LayerMask.NameToLayer("Characters");
+            go.AddComponent<CharacterController>();
             go.SetActive(true);
 
             CharacterStats stats = character.Stats;
@@ -104,6 +120,12 @@ namespace SideLoader
                 if (Barrier.HasValue) At.TrySet(stats, "Barrier", Barrier.Value);
                 if (ImpactResist.HasValue) At.TrySet(stats, "ImpactResistance", ImpactResist.Value);
                 if (Damage_Resists != null) At.TrySet(stats, "DamageResistances", Damage_Resists.Clone());
+            }
+            if (CharacterVisualsData != null)
+            {
+                // The game's own visual data of the character (gender, skin, head, hair) takes the template's values.
+                object look = At.GetField(character, "VisualData");
+                if (look != null) { SL_Effect.CopyFields(CharacterVisualsData, look); At.TrySet(character, "VisualData", look); }
             }
             info.EquipmentIDs = new[] { Weapon_ID, Shield_ID, Helmet_ID, Chest_ID, Boots_ID, Backpack_ID };
             foreach (int id in info.EquipmentIDs) Equip(character, id);

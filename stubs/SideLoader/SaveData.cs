@@ -9,8 +9,8 @@ namespace SideLoader.SaveData
 {
     public abstract class PlayerSaveExtension
     {
-        // Where extension files live: SAVEDATA/<character UID>/<extension type>.xml beside the plug-ins.
-        public static string SaveFolder { get; set; } = Path.Combine(Paths.GameRootPath, "SideLoader", "_SAVEDATA");
+        // Where extension files live: _SAVEDATA/<character UID>/<extension type>.xml in the game's folder (outside the packs folder).
+        public static string SaveFolder { get; set; } = Path.Combine(Paths.GameRootPath, "_SAVEDATA");
 
         public abstract void Save(Character character, bool isWorldHost);
         public abstract void ApplyLoadedSave(Character character, bool isWorldHost);
@@ -32,11 +32,38 @@ namespace SideLoader.SaveData
             foreach (Type type in AppDomain.CurrentDomain.GetAssemblies().SelectMany(SafeTypes)
                 .Where(t => typeof(PlayerSaveExtension).IsAssignableFrom(t) && !t.IsAbstract && t.GetConstructor(Type.EmptyTypes) != null))
             {
-                var extension = (PlayerSaveExtension)Activator.CreateInstance(type);
-                extension.Save(character, isWorldHost);
+                try
+                {
+                    var extension = (PlayerSaveExtension)Activator.CreateInstance(type);
+                    extension.Save(character, isWorldHost);
+                    string path = GetSaveFilePath(type, character.UID.ToString());
+                    Directory.CreateDirectory(Path.GetDirectoryName(path));
+                    // Written beside, then moved over the old file, so a reader never sees half a save.
+                    string temp = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
+                    using (var stream = File.Create(temp)) new XmlSerializer(type).Serialize(stream, extension);
+                    File.Move(temp, path, true);
+                }
+                catch (Exception e) { SL.LogWarning("SaveData: cannot save " + type.FullName + " for " + character.UID + ": " + (e.InnerException ?? e).Message); }
+            }
+        }
+
+        // The character's save loaded: each extension type with a file is read and applied; a file that cannot be read or
+        // applied is reported and skipped, the others still load.
+        public static void LoadAll(Character character, bool isWorldHost)
+        {
+            if (character == null) return;
+            foreach (Type type in AppDomain.CurrentDomain.GetAssemblies().SelectMany(SafeTypes)
+                .Where(t => typeof(PlayerSaveExtension).IsAssignableFrom(t) && !t.IsAbstract && t.GetConstructor(Type.EmptyTypes) != null))
+            {
                 string path = GetSaveFilePath(type, character.UID.ToString());
-                Directory.CreateDirectory(Path.GetDirectoryName(path));
-                using (var stream = File.Create(path)) new XmlSerializer(type).Serialize(stream, extension);
+                if (!File.Exists(path)) continue;
+                try
+                {
+                    PlayerSaveExtension extension;
+                    using (var stream = File.OpenRead(path)) extension = (PlayerSaveExtension)new XmlSerializer(type).Deserialize(stream);
+                    extension.ApplyLoadedSave(character, isWorldHost);
+                }
+                catch (Exception e) { SL.LogWarning("SaveData: cannot load " + type.FullName + " for " + character.UID + ": " + (e.InnerException ?? e).Message); }
             }
         }
 

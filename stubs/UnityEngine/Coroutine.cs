@@ -75,6 +75,7 @@ namespace UnityEngine
                 bool more;
                 try { more = top.MoveNext(); }
                 catch (Exception ex) { Debug.LogException(ex); Stop(); break; }
+                if (Done) break; // the routine stopped itself (StopAllCoroutines) while running
                 if (!more) { stack.Pop(); continue; }
                 object y = top.Current;
                 if (y is WaitForSeconds w) { resumeAt = Time.time + w.seconds; return; }

@@ -71,9 +71,11 @@ namespace UnityEngine
         public Component AddComponent(Type componentType)
         {
             if (componentType == typeof(Transform)) return transformRef;
+            // Like Unity: the components it requires come first, when the object lacks them.
+            foreach (RequireComponent r in componentType.GetCustomAttributes(typeof(RequireComponent), true))
+                if (r.m_Type0 != null && GetComponent(r.m_Type0) == null) AddComponent(r.m_Type0);
             var c = (Component)Activator.CreateInstance(componentType, true);
             c.Attach(this);
-            foreach (RequireComponent r in componentType.GetCustomAttributes(typeof(RequireComponent), true)) { }
             if (c is Behaviour b) b.SyncActivation(activeInHierarchy && !IsAsset);
             return c;
         }

@@ -101,7 +101,7 @@ namespace UnityEngine
     public class SerializeField : Attribute { }
     public class HideInInspector : Attribute { }
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
-    public class RequireComponent : Attribute { public RequireComponent(Type type) { } }
+    public class RequireComponent : Attribute { public Type m_Type0; public RequireComponent(Type type) { m_Type0 = type; } }
     public class DisallowMultipleComponent : Attribute { }
     public class ExecuteInEditMode : Attribute { }
     public class DefaultExecutionOrder : Attribute { public DefaultExecutionOrder(int order) { } }

@@ -14,7 +14,7 @@ namespace UnityEngine
         public static implicit operator int(LayerMask m) { return m.mask; }
         public static implicit operator LayerMask(int v) { return new LayerMask { mask = v }; }
         // Unity's built-in layers, then the user layers the game's project defines (8 and up).
-        private static readonly string[] names = { "Default", "TransparentFX", "Ignore Raycast", "", "Water", "UI", "", "", "Hitbox", "LockingPoints" };
+        private static readonly string[] names = { "Default", "TransparentFX", "Ignore Raycast", "", "Water", "UI", "", "", "Hitbox", "LockingPoints", "DetectabilityEmitters", "Characters" };
         public static int NameToLayer(string name) { return Array.IndexOf(names, name); }
         public static string LayerToName(int layer) { return layer >= 0 && layer < names.Length ? names[layer] : ""; }
         public static int GetMask(params string[] layerNames) { int m = 0; foreach (string n in layerNames) { int l = NameToLayer(n); if (l >= 0) m |= 1 << l; } return m; }
@@ -167,7 +167,8 @@ namespace UnityEngine
                 float r = s.radius * Mathf.Max(s.transform.lossyScale.x, Mathf.Max(s.transform.lossyScale.y, s.transform.lossyScale.z));
                 Vector3 oc = ray.origin - center;
                 float b = Vector3.Dot(oc, ray.direction), cc = oc.sqrMagnitude - r * r, disc = b * b - cc;
-                if (disc < 0f) return false;
+                // Like Unity: a ray that starts inside a collider does not detect it.
+                if (disc < 0f || cc < -1e-4f) return false;
                 float t = -b - Mathf.Sqrt(disc);
                 if (t < 0f) t = cc <= 0f ? 0f : -b + Mathf.Sqrt(disc);
                 if (t < 0f || t > max) return false;
@@ -179,16 +180,19 @@ namespace UnityEngine
             Transform tr = c.transform;
             var localRay = new Ray(tr.InverseTransformPoint(ray.origin), tr.InverseTransformDirection(ray.direction));
             Bounds box = c.LocalBox;
+            Vector3 o = localRay.origin - box.center;
+            if (Math.Abs(o.x) < box.extents.x - 1e-4f && Math.Abs(o.y) < box.extents.y - 1e-4f && Math.Abs(o.z) < box.extents.z - 1e-4f) return false;
             if (!box.IntersectRay(localRay, out float localDist)) return false;
             Vector3 world = tr.TransformPoint(localRay.GetPoint(localDist));
             float dist = Vector3.Distance(ray.origin, world);
             if (dist > max) return false;
             Vector3 lp = localRay.GetPoint(localDist) - box.center, n = Vector3.zero;
-            float best = -1f;
+            float best = -1f; int axis = 0;
             for (int i = 0; i < 3; i++)
             {
                 float e = box.extents[i] == 0f ? 0f : Math.Abs(lp[i]) / box.extents[i];
-                if (e > best) { best = e; n = Vector3.zero; n[i] = Math.Sign(lp[i]); }
+                // On an edge (a tie) the face is the one the ray enters through, not one it runs along.
+                if (e > best + 1e-5f || (e > best - 1e-5f && Math.Abs(localRay.direction[i]) > Math.Abs(localRay.direction[axis]))) { best = e; axis = i; n = Vector3.zero; n[i] = Math.Sign(lp[i]); }
             }
             hit = new RaycastHit { point = world, normal = tr.TransformDirection(n).normalized, distance = dist, collider = c };
             return true;
@@ -317,7 +321,15 @@ namespace UnityEngine
         {
             return SphereCastAll(ray.origin, radius, ray.direction, maxDistance, layerMask);
         }
-        private static readonly HashSet<(int, int)> ignoredLayers = new HashSet<(int, int)>();
+        // The game project's collision matrix: hitbox parts never push bodies (on the Default and Characters layers).
+        private static readonly HashSet<(int, int)> ignoredLayers = new HashSet<(int, int)> { (0, 8), (8, 11) };
+        // The layers that bodies on this layer collide with.
+        internal static int CollisionMask(int layer)
+        {
+            int mask = 0;
+            for (int l = 0; l < 32; l++) if (!GetIgnoreLayerCollision(layer, l)) mask |= 1 << l;
+            return mask & DefaultRaycastLayers;
+        }
         public static void IgnoreCollision(Collider a, Collider b, bool ignore = true) { }
         public static void IgnoreLayerCollision(int a, int b, bool ignore = true)
         {

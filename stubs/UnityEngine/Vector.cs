@@ -123,6 +123,7 @@ namespace UnityEngine
         public void Set(float nx, float ny) { x = nx; y = ny; }
         public static float Dot(Vector2 a, Vector2 b) { return a.x * b.x + a.y * b.y; }
         public static float Distance(Vector2 a, Vector2 b) { return (a - b).magnitude; }
+        public static Vector2 ClampMagnitude(Vector2 v, float maxLength) { float m = v.magnitude; return m > maxLength && m > 0f ? new Vector2(v.x / m * maxLength, v.y / m * maxLength) : v; }
         public static Vector2 Lerp(Vector2 a, Vector2 b, float t) { t = Mathf.Clamp01(t); return new Vector2(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t); }
         public static Vector2 Scale(Vector2 a, Vector2 b) { return new Vector2(a.x * b.x, a.y * b.y); }
         public static Vector2 MoveTowards(Vector2 c, Vector2 t, float max) { Vector2 d = t - c; float m = d.magnitude; return m <= max || m == 0f ? t : c + d / m * max; }

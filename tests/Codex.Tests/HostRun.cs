@@ -13,9 +13,11 @@ namespace Codex.Tests
 
         private HostRun(string[] lines) { Lines = lines; }
 
-        public static HostRun Start(string scene, params string[] commands)
+        public static HostRun Start(string scene, params string[] commands) { return StartIn(AppContext.BaseDirectory, scene, commands); }
+
+        // The host of the build output in that folder.
+        public static HostRun StartIn(string dir, string scene, params string[] commands)
         {
-            string dir = AppContext.BaseDirectory;
             string file = Path.Combine(Path.GetTempPath(), "codex-" + Guid.NewGuid().ToString("N") + ".txt");
             File.WriteAllLines(file, commands);
             try

@@ -27,7 +27,7 @@ namespace CodexGeloCinzas
             Log = Logger;
             var folder = Path.GetDirectoryName(Info.Location);
             iceIcon = FieldVisual.Icon(false, folder); ashIcon = FieldVisual.Icon(true, folder);
-            patches = new Harmony(Guid); patches.PatchAll(typeof(Plugin).Assembly);
+            patches = new Harmony(Guid); foreach (Type type in AccessTools.GetTypesFromAssembly(typeof(Plugin).Assembly)) if (type.Namespace == typeof(Plugin).Namespace && type.IsDefined(typeof(HarmonyPatch), false)) patches.CreateClassProcessor(type).Patch();
             SL_Item.AddOnInstanceStartListener(IceId, Prepare); SL_Item.AddOnInstanceStartListener(AshId, Prepare);
             SL.OnPacksLoaded += Build;
             if (SL.PacksLoaded) Build();
@@ -226,7 +226,7 @@ namespace CodexGeloCinzas
     /// </summary>
     internal static class BundleHashes
     {
-        internal const string Ice = "0351458F6940441994061B723D2E0B37F5D63B7FDEDAFCDCE7691533381F78C3";
-        internal const string Ash = "A20BCBC255B3CF6EE0A25ADAE0E3A8466D85EE6FBADB8D68F3C9DB9498EC7032";
+        internal const string Ice = "3F32AF7475CDD5C924C92E642EAC03F11B9C5890005513F1321BDDAA6399595A";
+        internal const string Ash = "17E5C0782A7C7CAF067FD6B3F6A09064E563F4C6BF2CB28D414341F281B963AC";
     }
 }

@@ -14,7 +14,7 @@ namespace CodexInvestidaCarmesim
     {
         internal const string Prefix = "InvestidaCarmesimHumanoid_";
         internal const float Duration = 1.5666667f; // 47/30s official Sword_Dash
-        internal const string Hash = "CB589C261DCB44405155FDFC9E10B3BADF461FDB2528CA189D566F27FC000ABD";
+        internal const string Hash = "C58872FBA5FB90B5E6C07B2B3E1DD4FC94A0E2B1EDC20A083290995140BC72A5";
         internal static readonly List<AnimationOverride> Overrides = new List<AnimationOverride>();
         static readonly List<AnimationClip> copies = new List<AnimationClip>();
         static AssetBundle bundle;

@@ -87,7 +87,7 @@ namespace CodexInvestidaCarmesim {
             Log = Logger;
             icon = CodexSkillIcons.InvestidaSkillIcon.Load(System.IO.Path.GetDirectoryName(Info.Location), () => InvestidaCarmVisual.CreateIcon(), w => Log.LogWarning(w));
             patches = new Harmony(Guid);
-            patches.PatchAll(typeof(Plugin).Assembly);
+            foreach (Type type in AccessTools.GetTypesFromAssembly(typeof(Plugin).Assembly)) if (type.Namespace == typeof(Plugin).Namespace && type.IsDefined(typeof(HarmonyPatch), false)) patches.CreateClassProcessor(type).Patch();
             DashVisual.Paused = () => NetworkLevelLoader.Instance?.IsGameplayPaused == true;
             SL_Item.AddOnInstanceStartListener(SkillId, Prepare);
             SL.OnPacksLoaded += Build;

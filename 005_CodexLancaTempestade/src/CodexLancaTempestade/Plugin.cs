@@ -36,7 +36,7 @@ namespace CodexLancaTempestade
                 SpearVisual.CreateIcon,
                 Logger.LogWarning);
             patches = new Harmony(Guid);
-            patches.PatchAll(typeof(Plugin).Assembly);
+            foreach (Type type in AccessTools.GetTypesFromAssembly(typeof(Plugin).Assembly)) if (type.Namespace == typeof(Plugin).Namespace && type.IsDefined(typeof(HarmonyPatch), false)) patches.CreateClassProcessor(type).Patch();
             SpearVisual.Paused = () => NetworkLevelLoader.Instance?.IsGameplayPaused ?? false;
 
             // Registered before packs load so every instance of the skill, including ones created

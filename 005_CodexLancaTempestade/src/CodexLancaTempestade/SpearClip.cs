@@ -14,7 +14,7 @@ namespace CodexLancaTempestade
         internal const string Prefix = "LancaTempestadeHumanoid_";
         internal const float Duration = 1.3333334f;
         internal const string Hash =
-            "652F63DCF872A14B50EFFA24965E2F2763EB35CF4FC77938DDD6842F6EFA7AF5";
+            "B87804C44B057CDB8A4272C68BFA3B45437A619C052D70C41B0BEEE23CDD0D31";
         internal static readonly List<AnimationOverride> Overrides = new List<AnimationOverride>();
         static readonly List<AnimationClip> copies = new List<AnimationClip>();
         static AssetBundle bundle;

@@ -17,7 +17,7 @@ namespace CodexComboRubro
     {
         internal const string Prefix = "ComboRubroHumanoid_";
         internal const float Duration = 4.3333335f;
-        internal const string Hash = "CB7E019E8C8B371CBC3D26FAD171D46D45E83DC445C916122F9B4A3CC2EA0CEC";
+        internal const string Hash = "D66993D848512EBC2B10BB6EA52AE2C60F12994E54D0D2E2F223EE25F6C7B31B";
         private static AssetBundle bundle;
         internal static readonly List<AnimationOverride> Overrides = new List<AnimationOverride>();
         private static readonly List<AnimationClip> copies = new List<AnimationClip>();

@@ -39,7 +39,7 @@ namespace CodexComboRubro
             // Icon is loaded next to the plugin assembly, with a generated icon used as the
             // fallback.
             icon = CodexSkillIcons.SkillIcon.Load(System.IO.Path.GetDirectoryName(Info.Location), CodexCorteCarmesim.CarmVisual.CreateIcon, Log.LogWarning);
-            patches = new Harmony(Guid); patches.PatchAll(typeof(Plugin).Assembly);
+            patches = new Harmony(Guid); foreach (Type type in AccessTools.GetTypesFromAssembly(typeof(Plugin).Assembly)) if (type.Namespace == typeof(Plugin).Namespace && type.IsDefined(typeof(HarmonyPatch), false)) patches.CreateClassProcessor(type).Patch();
             // Visual effects ask through this delegate whether gameplay is paused, so they freeze
             // along with the game.
             RubroVisual.Paused = () => NetworkLevelLoader.Instance?.IsGameplayPaused ?? false;

@@ -23,7 +23,7 @@ namespace CodexSaltoTempestade
         {
             Log=Logger;
             icon=SkillIcon.Load(Path.GetDirectoryName(Info.Location),TempestVisual.CreateIcon,Log.LogWarning);
-            patches=new Harmony(Guid); patches.PatchAll(typeof(Plugin).Assembly);
+            patches=new Harmony(Guid); foreach(Type type in AccessTools.GetTypesFromAssembly(typeof(Plugin).Assembly))if(type.Namespace==typeof(Plugin).Namespace&&type.IsDefined(typeof(HarmonyPatch),false))patches.CreateClassProcessor(type).Patch();
             TempestVisual.Paused=delegate{return NetworkLevelLoader.Instance?.IsGameplayPaused==true;};
             SL_Item.AddOnInstanceStartListener(SkillId,Prepare); SL.OnPacksLoaded+=Build; if(SL.PacksLoaded)Build(); StartCoroutine(Learn());
             Log.LogMessage("[SaltoTempestade] 1.0.5;treinador;cooldown40s;NinjaJump/+2m/buff/combat unchanged");

@@ -1,5 +1,5 @@
 using SideLoader;using SideLoader.Animation;using System;using System.Collections.Generic;using System.IO;using System.Linq;using System.Security.Cryptography;using UnityEngine;
-namespace CodexSaltoTempestade{internal static class TempestClip{internal const string Prefix="SaltoTempestadeHumanoid_"; internal const float Duration=2.3666668f; internal const string Hash="0855047F26086BEF10859AB997D0DCD58A7C5433BA8801BE4B3382B6AAE00F53"; static AssetBundle bundle; internal static readonly List<AnimationOverride> Overrides=new List<AnimationOverride>(); static readonly List<UnityEngine.AnimationClip> copies=new List<UnityEngine.AnimationClip>();
+namespace CodexSaltoTempestade{internal static class TempestClip{internal const string Prefix="SaltoTempestadeHumanoid_"; internal const float Duration=2.3666668f; internal const string Hash="8E1506B1E46F847BAF4ABDD84539EB4E7FA0CF21975D5B57EC821FFC1DD45D67"; static AssetBundle bundle; internal static readonly List<AnimationOverride> Overrides=new List<AnimationOverride>(); static readonly List<UnityEngine.AnimationClip> copies=new List<UnityEngine.AnimationClip>();
 /// <summary>
 /// Ready means all three double-jump overrides were built; Build adds them together, and any
 /// failure disposes the partial list.

@@ -12,7 +12,7 @@ namespace CodexMarcaCarrasco
     /// <summary>External Humanoid replacement of the three native spellcast poses; official clip and Avatar remain unchanged.</summary>
     internal static class MarkClip
     {
-        internal const string Prefix = "MarcaCarrascoHumanoid_", Hash = "63120F66BAAB646552097C29DCF02D64F9F231514CD0591B029BB8A8CC669A14";
+        internal const string Prefix = "MarcaCarrascoHumanoid_", Hash = "D5155DADF5E6459AA4D5A0D773D0608C5C7B4BAB040B225AA169D2786FA6FE65";
         internal const float Duration = 1.3f;
         internal static readonly List<AnimationOverride> Overrides = new List<AnimationOverride>();
         private static readonly List<AnimationClip> copies = new List<AnimationClip>();

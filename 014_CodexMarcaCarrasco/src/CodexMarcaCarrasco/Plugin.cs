@@ -31,7 +31,7 @@ namespace CodexMarcaCarrasco
             Log = Logger;
             icon = MarkVisual.Icon();
             patches = new Harmony(Guid);
-            patches.PatchAll(typeof(Plugin).Assembly);
+            foreach (Type type in AccessTools.GetTypesFromAssembly(typeof(Plugin).Assembly)) if (type.Namespace == typeof(Plugin).Namespace && type.IsDefined(typeof(HarmonyPatch), false)) patches.CreateClassProcessor(type).Patch();
             SL_Item.AddOnInstanceStartListener(SkillId, Prepare);
             SL.OnPacksLoaded += Build;
             if (SL.PacksLoaded) Build();

@@ -28,6 +28,8 @@ internal sealed class ForestEnemy : MonoBehaviour
     private SphereCollider _locking;
     private Collider _emitterCollider;
     private float _health, _report, _damageLogAt, _damageSinceLog, _nextVisibility;
+    // The route and health of the plug-in that spawns the colossus; the Vale's by default.
+    internal Func<Vector3, float, Character> NearestPlayer = Plugin.NearestPlayer; internal Action<string> Message = Plugin.Instance.Message; internal float Health = ForestCombat.Health;
 
     internal void Initialize(Character body)
     {
@@ -80,10 +82,10 @@ internal sealed class ForestEnemy : MonoBehaviour
         _motor.Target = () => { var target = Plugin.NearestOpponent(transform.position, 40f); return target == null ? default(Vector3?) : target.transform.position; };
         _motor.Paused = Paused;
         _motor.Slam = Slam; _motor.Strike = Strike; _motor.Shoot = Shoot; _motor.Warning = _slam.Warn; _motor.Heal = Heal; _motor.RageChanged = _slam.SetRage;
-        _motor.Trace = s => Plugin.Instance.Message(s);
+        _motor.Trace = s => Message(s);
         _health = body.Stats.CurrentHealth;
         body.OnDeath += Dead;
-        Plugin.Instance.Message("ATIVO:modelo/rig CDmir externos;600HP,combo22/26/36,mira nativa camada" + lockingLayer + ",IA e locomocao proprias.");
+        Message("ATIVO:modelo/rig CDmir externos;600HP,combo22/26/36,mira nativa camada" + lockingLayer + ",IA e locomocao proprias.");
     }
 
     internal static void ConfigureController(CharacterController cc)
@@ -102,12 +104,12 @@ internal sealed class ForestEnemy : MonoBehaviour
         float current = _body.Stats.CurrentHealth;
         // Damage is found by comparing health each frame; logs are batched into two-second
         // windows.
-        if (current < _health && !_motor.Dead) { float delta = _health - current; _motor.Hurt(delta); _damageSinceLog += delta; if (Time.time >= _damageLogAt) { Plugin.Instance.Message("Dano recebido:" + _damageSinceLog + ";cambaleios=" + _motor.Staggers); _damageSinceLog = 0f; _damageLogAt = Time.time + 2f; } }
+        if (current < _health && !_motor.Dead) { float delta = _health - current; _motor.Hurt(delta); _damageSinceLog += delta; if (Time.time >= _damageLogAt) { Message("Dano recebido:" + _damageSinceLog + ";cambaleios=" + _motor.Staggers); _damageSinceLog = 0f; _damageLogAt = Time.time + 2f; } }
         // _health is always refreshed, so healing never counts as damage on the next frame.
         _health = current; _motor.SetHealth(current);
         if (Time.time >= _nextVisibility)
         {
-            bool near = Plugin.NearestPlayer(transform.position, 150f) != null;
+            bool near = NearestPlayer(transform.position, 150f) != null;
             foreach (var renderer in _visual) if (renderer != null && renderer.enabled != near) renderer.enabled = near;
             _slam.SetVisible(near);
             // The motor keeps running while far away if it is not Idle, so an attack or chase in
@@ -116,7 +118,7 @@ internal sealed class ForestEnemy : MonoBehaviour
             _nextVisibility = Time.time + 0.25f;
         }
         _rocks.RemoveAll(r => r == null);
-        if (Time.time >= _report) { Plugin.Instance.Message("Estado=" + _motor.Phase + ";pos=" + transform.position + ";andou=" + _motor.DistanceWalked.ToString("F1") + "m;vida=" + current); _report = Time.time + 15f; }
+        if (Time.time >= _report) { Message("Estado=" + _motor.Phase + ";pos=" + transform.position + ";andou=" + _motor.DistanceWalked.ToString("F1") + "m;vida=" + current); _report = Time.time + 15f; }
     }
 
     private void Slam()
@@ -130,7 +132,7 @@ internal sealed class ForestEnemy : MonoBehaviour
             Vector3 direction = target.transform.position - transform.position; direction.y = 0f;
             // Exact 36 physical, fixed impact 70, only when actually aligned and not blocked.
             target.ReceiveHit(null, new DamageList(DamageType.Types.Physical, 36f), direction.normalized, target.CenterPosition, 45f, 1f, _body, 70f, true);
-            Plugin.Instance.Message("ABALO acertou " + target.Name + ":36fisico/70impacto,uma vez.");
+            Message("ABALO acertou " + target.Name + ":36fisico/70impacto,uma vez.");
         }
     }
 
@@ -142,7 +144,7 @@ internal sealed class ForestEnemy : MonoBehaviour
         {
             Vector3 direction = target.transform.position - transform.position; direction.y = 0f;
             bool blocked = CodexCombat.PhysicalContactHit.Apply(this, _body, target, ForestCombat.StrikeDamage(step), direction.normalized, ForestCombat.StrikeImpact(step), true);
-            Plugin.Instance.Message("COMBO golpe" + step + (blocked ? " BLOQUEADO por " : " acertou ") + target.Name + ":" + ForestCombat.StrikeDamage(step) + "fisico/" + ForestCombat.StrikeImpact(step) + "impacto,uma vez.");
+            Message("COMBO golpe" + step + (blocked ? " BLOQUEADO por " : " acertou ") + target.Name + ":" + ForestCombat.StrikeDamage(step) + "fisico/" + ForestCombat.StrikeImpact(step) + "impacto,uma vez.");
         }
     }
 
@@ -151,9 +153,9 @@ internal sealed class ForestEnemy : MonoBehaviour
         // At most two rocks may be in flight; destroyed rocks are dropped from the list in Update.
         if (_body == null || !_body.Alive || _motor.Dead || _rocks.Count >= 2) return;
         var rock = new GameObject("Colosso_Pedrada").AddComponent<ForestRock>(); rock.transform.position = _hand.position + transform.forward * 0.4f; _rocks.Add(rock);
-        rock.Victim = IsVictim; rock.Hit = RockHit; rock.Paused = Paused; rock.Visible = () => Plugin.NearestPlayer(rock.transform.position, 150f) != null;
+        rock.Victim = IsVictim; rock.Hit = RockHit; rock.Paused = Paused; rock.Visible = () => NearestPlayer(rock.transform.position, 150f) != null;
         rock.Initialize(aim, Global.GeneralEnvironmentMask, 1 << LayerMask.NameToLayer("Hitbox"));
-        Plugin.Instance.Message("ROCHA lancada:28fisico/32impacto,arco balistico8m/s,22m.");
+        Message("ROCHA lancada:28fisico/32impacto,arco balistico8m/s,22m.");
     }
     private bool IsVictim(Collider col)
     {
@@ -166,16 +168,16 @@ internal sealed class ForestEnemy : MonoBehaviour
         // IsVictim has already proved the hitbox and its owner exist.
         Character target = col.GetComponentInParent<Hitbox>().OwnerChar;
         target.ReceiveHit(null, new DamageList(DamageType.Types.Physical, 28f), (target.CenterPosition - transform.position).normalized, point, 45f, 1f, _body, 32f, true);
-        Plugin.Instance.Message("ROCHA acertou " + target.Name + ":28fisico/32impacto,uma vez.");
+        Message("ROCHA acertou " + target.Name + ":28fisico/32impacto,uma vez.");
     }
 
     private void Heal(float amount)
     {
-        // Healing stops at 1400 current health; the new value comes from
-        // ForestCombat.HealedHealth.
-        if (_body == null || !_body.Alive || _motor.Dead || _body.Stats.CurrentHealth >= 1400f) return;
-        _body.Stats.SetHealth(ForestCombat.HealedHealth(_body.Stats.CurrentHealth, amount));
-        _slam.Regenerate(); Plugin.Instance.Message("REGENERACAO:2vida,fora do combate e parado;vida=" + _body.Stats.CurrentHealth);
+        // Healing stops at the colossus's Health (1400 in the Vale); the new value comes from
+        // ForestCombat.HealedHealth, capped there too.
+        if (_body == null || !_body.Alive || _motor.Dead || _body.Stats.CurrentHealth >= Health) return;
+        _body.Stats.SetHealth(Mathf.Min(ForestCombat.HealedHealth(_body.Stats.CurrentHealth, amount), Health));
+        _slam.Regenerate(); Message("REGENERACAO:2vida,fora do combate e parado;vida=" + _body.Stats.CurrentHealth);
     }
     private void Dead()
     {

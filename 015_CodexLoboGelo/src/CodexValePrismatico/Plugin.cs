@@ -202,7 +202,8 @@ namespace CodexValePrismatico
                 slot.Body.Invincible = false; slot.Body.QuestInvicibility = false; slot.Body.QuestNonTargetable = false; // bloqueavel
                 slot.Body.Stats.SetHealth(slot.Lot.Health); // estatistica aprovada obrigatoria
                 slot.Actor = UnityEngine.Object.Instantiate(Prefab(slot.Lot.Kind), surface + Vector3.up * 0.04f, rotation); slot.Actor.name = "ValePrisma_" + slot.Lot.Id; _environment.Paint(slot.Actor, slot.Lot.Kind);
-                if (slot.Lot.Kind == Kind.Stone) slot.Actor.AddComponent<CodexGolemExterno.StoneEnemy>().Initialize(slot.Body);
+                // The golem runs on the Vale's route: its players, opponents, damage zone and log.
+                if (slot.Lot.Kind == Kind.Stone) { CodexGolemExterno.StoneEnemy golem = slot.Actor.AddComponent<CodexGolemExterno.StoneEnemy>(); golem.NearestPlayer = (p, r) => NearestPlayer(p, r, r <= 40f); golem.NearestOpponent = CodexFendaHostil.SummonCombat.NearestOpponent; golem.CanDamage = CodexFendaHostil.SummonCombat.CanDamage; golem.Message = s => Report("Quartzo", s); golem.Initialize(slot.Body); }
                 else if (slot.Lot.Kind == Kind.Ember) slot.Actor.AddComponent<CodexLobosElementais.WolfEnemy>().Initialize(slot.Body);
                 else if (slot.Lot.Kind == Kind.Tide) slot.Actor.AddComponent<CodexLoboGelo.WolfEnemy>().Initialize(slot.Body);
                 else slot.Actor.AddComponent<CodexColossoFloresta.ForestEnemy>().Initialize(slot.Body);

@@ -226,7 +226,10 @@ namespace CodexFendaHostil
                 switch (slot.Lot.Kind)
                 {
                     case MonsterKind.Stone:
-                        slot.Actor.AddComponent<CodexGolemExterno.StoneEnemy>().Initialize(slot.Body);
+                        // The golem runs on this plug-in's route: its players, opponents, safe zones and log.
+                        CodexGolemExterno.StoneEnemy golem = slot.Actor.AddComponent<CodexGolemExterno.StoneEnemy>(); string id = slot.Lot.Id;
+                        golem.NearestPlayer = (p, r) => NearestPlayer(p, r, r <= 40f); golem.NearestOpponent = SummonCombat.NearestOpponent; golem.CanDamage = SummonCombat.CanDamage; golem.Message = s => Report(id, s);
+                        golem.Initialize(slot.Body);
                         break;
                     case MonsterKind.Fire:
                         slot.Actor.AddComponent<CodexLobosElementais.WolfEnemy>().Initialize(slot.Body);
@@ -235,7 +238,10 @@ namespace CodexFendaHostil
                         slot.Actor.AddComponent<CodexLoboGelo.WolfEnemy>().Initialize(slot.Body);
                         break;
                     case MonsterKind.Forest:
-                        slot.Actor.AddComponent<CodexColossoFloresta.ForestEnemy>().Initialize(slot.Body);
+                        // The colossus reaches players and reports through this plug-in, with this lot's health.
+                        CodexColossoFloresta.ForestEnemy colossus = slot.Actor.AddComponent<CodexColossoFloresta.ForestEnemy>();
+                        colossus.NearestPlayer = (p, r) => NearestPlayer(p, r, r <= 40f); colossus.Message = s => Report("Floresta", s); colossus.Health = slot.Lot.Health;
+                        colossus.Initialize(slot.Body);
                         break;
                 }
                 slot.Loot = slot.Actor.AddComponent<DeathLoot>();

@@ -12,20 +12,25 @@ using CodexCombat;
 namespace CodexColiseumEnemies
 {
     /// <summary>
-    /// Static tuning for one enemy, plus the runtime state that Clear resets.
+    /// Static tuning for one enemy, plus the runtime state that Clear resets. The defaults are the
+    /// mine ghoul's, which MineGhoulPlugin builds with new EnemySpec(); the coliseum sets each value.
     /// </summary>
     internal sealed class EnemySpec
     {
-        internal string Key;
-        internal string Name;
-        internal Vector3 Point;
-        internal float Height;
-        internal float Radius;
-        internal float Health;
-        internal float Reach;
-        internal float Speed;
-        internal float[] Damage;
-        internal float[] Impact;
+        internal string Key="Ghoul";
+        internal string Name="Ghoul da Galeria";
+        internal string Scene=MineGhoulPlugin.Region,UID="codex.character.mine.ghoul";
+        // Point is a spawn anchor; the actual spawn uses the floor found below it.
+        internal Vector3 Point=new Vector3(17f,0f,237f);
+        internal float Height=1.95f;
+        internal float Radius=.45f;
+        internal float Health=260f;
+        internal float Reach=2.1f;
+        internal float Speed=2.8f;
+        internal float[] Damage={18f,24f};
+        internal float[] Impact={20f,26f};
+        // The damage zone the enemy targets and strikes in: the coliseum's, unless its plug-in sets its own.
+        internal Func<Vector3,bool> AllowsDamage=Plugin.AllowsDamage;
         internal SL_Character Template;
         internal Character Body;
         internal Character AppliedBody;

@@ -24,7 +24,7 @@ namespace CodexColiseumEnemies
         private CapsuleCollider _hit;
         private SphereCollider _lock;
         private Collider _emitter;
-        private readonly List<Character> _targets=new List<Character>();
+        private List<Character> _targets=new List<Character>();
         private Character _target;
         private float _nextTarget;
         private float _health;
@@ -113,12 +113,12 @@ namespace CodexColiseumEnemies
             // targeted within 12 units; the search radius is 18.
             if(Time.time>=_nextTarget||_target!=null&&!TrollOrcSummonCombat.CanTarget(_target,transform.position,12f))
             {
-                _target=TrollOrcSummonCombat.NearestOpponent(transform.position,18f);
+                _target=TrollOrcSummonCombat.NearestOpponent(transform.position,18f,_spec.AllowsDamage);
                 _nextTarget=Time.time+.25f;
             }
-            // A target outside the arena gives null, so the enemy never chases anyone out of the
-            // arena.
-            return _target!=null&&Plugin.AllowsDamage(_target.transform.position)?(Vector3?)_target.transform.position:null;
+            // A target outside the damage zone gives null, so the enemy never chases anyone out of
+            // it.
+            return _target!=null&&_spec.AllowsDamage(_target.transform.position)?(Vector3?)_target.transform.position:null;
         }
 
         private void Update()
@@ -146,7 +146,7 @@ namespace CodexColiseumEnemies
             {
                 // The set stops one swing hitting the same character twice when the range search
                 // returns it more than once.
-                if(!TrollOrcSummonCombat.CanDamage(_body,target,transform.position)||!seen.Add(target))continue;
+                if(!TrollOrcSummonCombat.CanDamage(_body,target,transform.position,_spec.AllowsDamage)||!seen.Add(target))continue;
                 Vector3 delta=target.transform.position-transform.position;
                 // Targets more than 2.5 units above or below are skipped; height is then ignored
                 // for the reach and the 65 degree cone.

@@ -4,11 +4,6 @@ using UnityEngine;
 
 namespace CodexFendaHostil
 {
-    internal static class TrollOrcFendaPlugin
-    {
-        internal static bool AllowsDamage(Vector3 point) { return CodexColiseumEnemies.Plugin.AllowsDamage(point); }
-    }
-
     internal static class TrollOrcSummonCombat
     {
         internal static bool CanTarget(Character candidate, Vector3 origin, float maxHeight)
@@ -19,10 +14,10 @@ namespace CodexFendaHostil
             // Only the local player or characters in the Player faction are valid targets.
             return candidate.IsLocalPlayer || candidate.Faction == Character.Factions.Player;
         }
-        internal static bool CanDamage(Character attacker, Character candidate, Vector3 origin)
-        { return candidate != attacker && CanTarget(candidate, origin, 8f) && TrollOrcFendaPlugin.AllowsDamage(candidate.transform.position); }
+        internal static bool CanDamage(Character attacker, Character candidate, Vector3 origin, Func<Vector3, bool> allowsDamage)
+        { return candidate != attacker && CanTarget(candidate, origin, 8f) && allowsDamage(candidate.transform.position); }
 
-        internal static Character NearestOpponent(Vector3 origin, float radius)
+        internal static Character NearestOpponent(Vector3 origin, float radius, Func<Vector3, bool> allowsDamage)
         {
             if (CharacterManager.Instance == null) return null;
             Character best = null; float bestSqr = radius * radius;
@@ -30,7 +25,7 @@ namespace CodexFendaHostil
             {
                 // A 12-unit height band plus the damage-zone check. Candidates at or beyond the
                 // radius never win, so the result may be null.
-                if (!CanTarget(candidate, origin, 12f) || !TrollOrcFendaPlugin.AllowsDamage(candidate.transform.position)) continue;
+                if (!CanTarget(candidate, origin, 12f) || !allowsDamage(candidate.transform.position)) continue;
                 float sqr = (candidate.transform.position - origin).sqrMagnitude;
                 if (sqr >= bestSqr) continue;
                 best = candidate; bestSqr = sqr;

@@ -6,22 +6,6 @@ using UnityEngine;
 using UnityEngine.SceneManagement;
 
 namespace CodexColiseumEnemies {
-    sealed class MineGhoulEnemySpec {
-        internal string Key = "Ghoul";
-        internal string Name = "Ghoul da Galeria";
-        /// <summary>
-        /// Point is a spawn anchor; the actual spawn uses the floor found below it.
-        /// </summary>
-        internal string Scene = MineGhoulPlugin.Region, UID = "codex.character.mine.ghoul";
-        internal Vector3 Point = new Vector3(17f, 0f, 237f);
-        internal float Height = 1.95f, Radius = 0.45f, Health = 260f,
-            Reach = 2.1f, Speed = 2.8f;
-        internal float[] Damage = { 18f, 24f }, Impact = { 20f, 26f };
-        internal SL_Character Template; internal Character Body, AppliedBody;
-        internal GameObject Actor; internal bool Spawned;
-        internal CodexSharedLoot.SurpriseDeathLoot Loot;
-    }
-
     [BepInPlugin("codex.outward.mine.ghoul", "Codex - Ghouls da Mina e dos Iglus", "0.2.1")]
     [BepInDependency("com.sinai.SideLoader", BepInDependency.DependencyFlags.HardDependency)]
     public sealed class MineGhoulPlugin : BaseUnityPlugin {
@@ -30,12 +14,12 @@ namespace CodexColiseumEnemies {
         /// <summary>
         /// The first entry uses every default: the mine ghoul in Region.
         /// </summary>
-        readonly MineGhoulEnemySpec[] _enemies = {
-            new MineGhoulEnemySpec(),
-            new MineGhoulEnemySpec { Key = "IglooNorth", Name = "Ghoul da Neve",
+        readonly EnemySpec[] _enemies = {
+            new EnemySpec(),
+            new EnemySpec { Key = "IglooNorth", Name = "Ghoul da Neve",
                 Scene = FrostRegion, UID = "codex.character.frost.ghoul.north",
                 Point = new Vector3(133f, .45f, 115f) },
-            new MineGhoulEnemySpec { Key = "IglooEast", Name = "Ghoul dos Iglus",
+            new EnemySpec { Key = "IglooEast", Name = "Ghoul dos Iglus",
                 Scene = FrostRegion, UID = "codex.character.frost.ghoul.east",
                 Point = new Vector3(178f, .45f, 65f) } };
         internal static MineGhoulPlugin Instance; AssetBundle _bundle;
@@ -55,7 +39,7 @@ namespace CodexColiseumEnemies {
         void Prepare() {
             // Templates are built only once, so repeated pack-load events do not register
             // duplicates.
-            foreach (MineGhoulEnemySpec spec in _enemies) if (spec.Template == null) {
+            foreach (EnemySpec spec in _enemies) if (spec.Template == null) {
                 spec.Template = new SL_Character {
                     UID = spec.UID, Name = spec.Name,
                     SaveType = CharSaveType.Temporary, SceneToSpawn = "",
@@ -83,7 +67,7 @@ namespace CodexColiseumEnemies {
                 !NetworkLevelLoader.Instance.IsOverallLoadingDone ||
                 NetworkLevelLoader.Instance.IsGameplayPaused) return;
             _next = Time.realtimeSinceStartup + 1f;
-            foreach (MineGhoulEnemySpec spec in _enemies) {
+            foreach (EnemySpec spec in _enemies) {
                 if (spec.Scene != scene || spec.Template == null || spec.Spawned ||
                     NearestPlayer(spec.Point, 55f) == null) continue;
                 try {
@@ -103,7 +87,7 @@ namespace CodexColiseumEnemies {
                 break;
             }
         }
-        System.Collections.IEnumerator Spawn(MineGhoulEnemySpec spec, Vector3 point, int token) {
+        System.Collections.IEnumerator Spawn(EnemySpec spec, Vector3 point, int token) {
             _creating = true; spec.AppliedBody = null;
             try { spec.Body = spec.Template.Spawn(point); spec.Body.gameObject.AddComponent<MineGhoulInvisibleReceiver>(); }
             catch (Exception e) { Logger.LogError(e); }
@@ -127,14 +111,14 @@ namespace CodexColiseumEnemies {
                 if (prefab == null) throw new System.IO.IOException("Ghoul prefab missing");
                 spec.Actor = (GameObject)Instantiate(prefab, point, Quaternion.Euler(0f, 180f, 0f));
                 spec.Actor.name = "Codex_MineGhoul_" + spec.Key;
-                NativeEnemy brain = spec.Actor.AddComponent<NativeEnemy>(); brain.Initialize(spec);
+                NativeEnemy brain = spec.Actor.AddComponent<NativeEnemy>(); spec.AllowsDamage = AllowsDamage; brain.Initialize(spec);
                 spec.Loot = spec.Actor.AddComponent<CodexSharedLoot.SurpriseDeathLoot>();
                 spec.Loot.Initialize(spec.Body, spec.Scene, Report); spec.Spawned = true;
                 Report(spec.Name + " pronto em " + point);
             } catch (Exception e) { Logger.LogError(e); Clear(spec); _next = Time.realtimeSinceStartup + 10f; }
             _creating = false;
         }
-        static bool Ready(MineGhoulEnemySpec s) {
+        static bool Ready(EnemySpec s) {
             return s.Body != null && s.Body == s.AppliedBody && s.Body.Initialized &&
                 s.Body.IsLateInitDone && s.Body.gameObject.activeInHierarchy &&
                 s.Body.Visuals != null && s.Body.Stats != null && s.Body.Animator != null &&
@@ -173,7 +157,7 @@ namespace CodexColiseumEnemies {
         /// </summary>
         void SceneLoaded(Scene scene, LoadSceneMode mode) { if (mode == LoadSceneMode.Single) Cleanup(); }
         void SceneUnloaded(Scene scene) { if (OwnsScene(scene.name)) Cleanup(); }
-        void Clear(MineGhoulEnemySpec s) {
+        void Clear(EnemySpec s) {
             if (s.Loot != null) s.Loot.Cancel();
             if (s.Actor != null) Destroy(s.Actor);
             // The body is removed through the network RPC so every client drops it as well.
@@ -183,13 +167,13 @@ namespace CodexColiseumEnemies {
         void Cleanup() {
             // Raising the generation before stopping coroutines invalidates any token still held.
             _generation++; StopAllCoroutines();
-            foreach (MineGhoulEnemySpec spec in _enemies) Clear(spec);
+            foreach (EnemySpec spec in _enemies) Clear(spec);
             _creating = false; _next = 0f;
         }
         void OnDestroy() {
             SL.OnPacksLoaded -= Prepare;
             SceneManager.sceneLoaded -= SceneLoaded; SceneManager.sceneUnloaded -= SceneUnloaded;
-            Cleanup(); foreach (MineGhoulEnemySpec spec in _enemies) if (spec.Template != null) spec.Template.Unregister();
+            Cleanup(); foreach (EnemySpec spec in _enemies) if (spec.Template != null) spec.Template.Unregister();
             if (_bundle != null) _bundle.Unload(true); if (Instance == this) Instance = null;
         }
     }

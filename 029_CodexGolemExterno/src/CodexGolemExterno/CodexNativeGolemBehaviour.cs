@@ -175,6 +175,8 @@ namespace CodexGolemExterno
         private float _health,_nextReport,_nextVisibility;
         private Renderer[] _renderers;
         private Collider[] _nativeColliders; private Rigidbody[] _nativeRigidbodies;
+        // The route of the plug-in that spawns the golem (players, opponents, damage zone, log); this folder's by default.
+        internal Func<Vector3,float,Character> NearestPlayer=Plugin.NearestPlayer,NearestOpponent=Plugin.NearestOpponent; internal Func<Character,Character,Vector3,bool> CanDamage=IceGolemSummonCombat.CanDamage; internal Action<string> Message=Plugin.Instance.Message;
         internal void Initialize(Character body)
         {
             _body=body;
@@ -210,9 +212,9 @@ namespace CodexGolemExterno
             var controller=gameObject.AddComponent<CharacterController>();controller.radius=.68f;controller.height=2.65f;controller.center=Vector3.up*1.325f;controller.skinWidth=.025f;controller.stepOffset=.30f;controller.slopeLimit=45f;controller.minMoveDistance=0f;
             _motor=gameObject.AddComponent<StoneMotor>();
             _motor.Initialize(GetComponentInChildren<Animation>(true),controller,Global.GeneralEnvironmentMask);
-            _motor.Target=()=>{var opponent=Plugin.NearestOpponent(transform.position,StoneMotor.DetectRange);return opponent==null?null:(Vector3?)opponent.transform.position;};
+            _motor.Target=()=>{var opponent=NearestOpponent(transform.position,StoneMotor.DetectRange);return opponent==null?null:(Vector3?)opponent.transform.position;};
             _motor.Paused=()=>NetworkLevelLoader.Instance==null||!NetworkLevelLoader.Instance.IsOverallLoadingDone||NetworkLevelLoader.Instance.IsGameplayPaused;
-            _motor.Strike=Strike;_motor.Trace=message=>Plugin.Instance.Message(message);
+            _motor.Strike=Strike;_motor.Trace=message=>Message(message);
             _renderers=GetComponentsInChildren<Renderer>(true);
             foreach(var renderer in _renderers){renderer.shadowCastingMode=UnityEngine.Rendering.ShadowCastingMode.Off;renderer.receiveShadows=true;}
             _shockwave=gameObject.AddComponent<StoneShockwave>();_shockwave.Initialize(Global.GeneralEnvironmentMask);
@@ -221,8 +223,8 @@ namespace CodexGolemExterno
             // Delegate.Combine keeps any existing death handlers; OnDestroy removes this one with
             // an equal delegate.
             body.OnDeath=(UnityEngine.Events.UnityAction)Delegate.Combine(body.OnDeath,new UnityEngine.Events.UnityAction(Dead));
-            Plugin.Instance.Message("MODELO EXTERNO ativo: rig morvane,10 clips; IA propria; corpo nativo invisivel somente para dano. Camada locomocao="+LayerMask.LayerToName(gameObject.layer));
-            Plugin.Instance.Message("MIRA NATIVA criada: LockingPoint/OwnerChar,camada="+lockingLayer+",mask="+Global.LockingPointsMask+"; deteccao/perseguicao40m,dano16 mantido.");
+            Message("MODELO EXTERNO ativo: rig morvane,10 clips; IA propria; corpo nativo invisivel somente para dano. Camada locomocao="+LayerMask.LayerToName(gameObject.layer));
+            Message("MIRA NATIVA criada: LockingPoint/OwnerChar,camada="+lockingLayer+",mask="+Global.LockingPointsMask+"; deteccao/perseguicao40m,dano16 mantido.");
         }
         private List<Character> _targets=new List<Character>(); private readonly HashSet<Character> _hit=new HashSet<Character>();
         private void Update()
@@ -232,10 +234,10 @@ namespace CodexGolemExterno
             float health=_body.Stats.CurrentHealth;
             // Damage is spotted by comparing health between frames; no reaction plays once the
             // golem is dead.
-            if(health<_health&&!_motor.Dead){_motor.Hurt();Plugin.Instance.Message("Dano recebido: "+(_health-health)+"; vida="+health);}
+            if(health<_health&&!_motor.Dead){_motor.Hurt();Message("Dano recebido: "+(_health-health)+"; vida="+health);}
             _health=health;
             if(Time.time>=_nextVisibility){
-                bool detected=Plugin.NearestPlayer(transform.position,150f)!=null;
+                bool detected=NearestPlayer(transform.position,150f)!=null;
                 foreach(var renderer in _renderers)if(renderer!=null&&renderer.enabled!=detected)renderer.enabled=detected;
                 _shockwave.SetVisible(detected);
                 // The motor keeps running while a player is within 150 m, or while it is in any
@@ -244,7 +246,7 @@ namespace CodexGolemExterno
                 if(_motor.enabled!=active)_motor.enabled=active;
                 _nextVisibility=Time.time+.25f;
             }
-            if(Time.time>=_nextReport){Plugin.Instance.Message("Estado="+_motor.Phase+"; pos="+transform.position+"; andou="+_motor.DistanceWalked.ToString("F1")+"m; vida="+health);_nextReport=Time.time+15f;}
+            if(Time.time>=_nextReport){Message("Estado="+_motor.Phase+"; pos="+transform.position+"; andou="+_motor.DistanceWalked.ToString("F1")+"m; vida="+health);_nextReport=Time.time+15f;}
         }
         private void Strike(StoneBlow blow)
         {
@@ -257,13 +259,13 @@ namespace CodexGolemExterno
             _targets.Clear();_hit.Clear();CharacterManager.Instance.FindCharactersInRange(transform.position,range+2f,ref _targets);
             foreach(var target in _targets)
             {
-                if(!IceGolemSummonCombat.CanDamage(_body,target,transform.position)||!_hit.Add(target))continue;
+                if(!CanDamage(_body,target,transform.position)||!_hit.Add(target))continue;
                 if(!StoneCombat.CanHit(transform.position,transform.forward,target.transform.position,target.CenterPosition,blow,Global.GeneralEnvironmentMask))continue;
                 var push=target.transform.position-transform.position;push.y=0;
                 Vector3 dir=push.sqrMagnitude>.001f?push.normalized:transform.forward;
                 // Only the punches pass true for the last argument; the slam passes false.
                 bool blocked=PhysicalContactHit.Apply(this,_body,target,damage,dir,impact,!slam);
-                Plugin.Instance.Message(blow+(blocked?" BLOQUEADO por ":" acertou ")+target.Name+":"+damage+" fisico/"+impact+" impacto,uma vez neste golpe.");
+                Message(blow+(blocked?" BLOQUEADO por ":" acertou ")+target.Name+":"+damage+" fisico/"+impact+" impacto,uma vez neste golpe.");
             }
         }
         private void Dead(){if(_motor!=null)_motor.Kill();if(_shockwave!=null)_shockwave.Hide();}

@@ -7,7 +7,7 @@ internal static class UivoClip
 {
 internal const string Prefix="UivoLoucuraHumanoid_";
 internal const float Duration=3.7f;
-internal const string Hash="1251209BB912D73E0FB17D6BE7CFAD382026FE58BA0FFEFEC5BBF0D53E23E1DA";
+internal const string Hash="D187C1FD7A01D588881CCB11A0696229A72B7D05C805E4A108A6DF7398ADB4EA";
 static AssetBundle bundle;
 internal static readonly List<AnimationOverride> Overrides=new List<AnimationOverride>();
 static readonly List<AnimationClip> copies=new List<AnimationClip>();

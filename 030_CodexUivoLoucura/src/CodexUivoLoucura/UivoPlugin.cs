@@ -28,7 +28,7 @@ namespace CodexUivoLoucura
         {
             Log = Logger;
             icon = SkillIcon.Load(Path.GetDirectoryName(Info.Location), UivoVisual.CreateIcon, Log.LogWarning);
-            patches = new Harmony(Guid); patches.PatchAll(typeof(Plugin).Assembly);
+            patches = new Harmony(Guid); foreach (Type type in AccessTools.GetTypesFromAssembly(typeof(Plugin).Assembly)) if (type.Namespace == typeof(Plugin).Namespace && type.IsDefined(typeof(HarmonyPatch), false)) patches.CreateClassProcessor(type).Patch();
             UivoVisual.Paused = () => NetworkLevelLoader.Instance?.IsGameplayPaused ?? false;
             SL_Item.AddOnInstanceStartListener(SkillId, Prepare);
             SL.OnPacksLoaded += Build;

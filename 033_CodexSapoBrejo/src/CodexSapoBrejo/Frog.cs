@@ -21,7 +21,7 @@ internal static class FrogAssetReader
     internal static FrogAsset Read(Stream stream)
     {
         // Caps deserialization at one million objects.
-        var serializer=new DataContractJsonSerializer(typeof(FrogAsset),null,1000000,false,null,false);
+        var serializer=new DataContractJsonSerializer(typeof(FrogAsset),new DataContractJsonSerializerSettings{MaxItemsInObjectGraph=1000000});
         var data=(FrogAsset)serializer.ReadObject(stream);Validate(data);return data;
     }
     private static bool Finite(float value){return!float.IsNaN(value)&&!float.IsInfinity(value);}

@@ -81,6 +81,14 @@ namespace UnityEngine
             states.Add(new AnimatorStateStandIn { name = stateName, clip = clip, layer = layer, loop = loop || (clip != null && clip.isLooping), tag = tag ?? "" });
             layers = Math.Max(layers, layer + 1);
         }
+        // Stand-in hook: a transition from any state: setting the int parameter to the value cross-fades (fixed time) into the state.
+        public void AddTransition(string parameterName, int value, string stateName, float duration = 0.1f)
+        {
+            AddParameter(parameterName, AnimatorControllerParameterType.Int);
+            transitions.Add((Animator.StringToHash(parameterName), value, stateName, duration));
+        }
+        internal readonly List<(int parameter, int value, string state, float duration)> transitions = new List<(int, int, string, float)>();
+        internal virtual IList<(int parameter, int value, string state, float duration)> Transitions { get { return transitions; } }
         // Stand-in hook: declares a parameter of the controller.
         public void AddParameter(string parameterName, AnimatorControllerParameterType type)
         {
@@ -113,6 +121,7 @@ namespace UnityEngine
         internal override IList<AnimatorStateStandIn> States { get { return baseController != null ? baseController.States : (IList<AnimatorStateStandIn>)new AnimatorStateStandIn[0]; } }
         internal override IList<AnimatorControllerParameter> Parameters { get { return baseController != null ? baseController.Parameters : (IList<AnimatorControllerParameter>)new AnimatorControllerParameter[0]; } }
         internal override int LayerCount { get { return baseController != null ? baseController.LayerCount : 1; } }
+        internal override IList<(int parameter, int value, string state, float duration)> Transitions { get { return baseController != null ? baseController.Transitions : (IList<(int, int, string, float)>)new (int, int, string, float)[0]; } }
         internal override AnimationClip Resolve(AnimationClip original)
         {
             if (original == null) return null;
@@ -192,6 +201,13 @@ namespace UnityEngine
                     Playing p = old[i].current;
                     AnimatorStateStandIn same = p == null ? null : FindState(p.state.name, i);
                     if (same != null) layerStates[i].current = new Playing { state = same, time = p.time };
+                    // So does a state the layer is blending into.
+                    Playing n = old[i].next;
+                    AnimatorStateStandIn into = n == null ? null : FindState(n.state.name, i);
+                    if (into == null) continue;
+                    layerStates[i].next = new Playing { state = into, time = n.time };
+                    layerStates[i].fadeElapsed = old[i].fadeElapsed;
+                    layerStates[i].fadeDuration = old[i].fadeDuration;
                 }
             }
         }
@@ -254,8 +270,15 @@ namespace UnityEngine
         public void SetBool(int id, bool value) { Remember(id, AnimatorControllerParameterType.Bool); bools[id] = value; }
         public bool GetBool(string name) { return GetBool(StringToHash(name)); }
         public bool GetBool(int id) { return bools.TryGetValue(id, out bool v) && v; }
-        public void SetInteger(string name, int value) { Remember(name, AnimatorControllerParameterType.Int); ints[StringToHash(name)] = value; }
-        public void SetInteger(int id, int value) { Remember(id, AnimatorControllerParameterType.Int); ints[id] = value; }
+        public void SetInteger(string name, int value) { Remember(name, AnimatorControllerParameterType.Int); ints[StringToHash(name)] = value; Transition(StringToHash(name), value); }
+        public void SetInteger(int id, int value) { Remember(id, AnimatorControllerParameterType.Int); ints[id] = value; Transition(id, value); }
+        // The controller's transitions on that parameter and value start.
+        private void Transition(int id, int value)
+        {
+            if (controller == null) return;
+            foreach (var t in controller.Transitions.ToArray())
+                if (t.parameter == id && t.value == value) CrossFadeInFixedTime(t.state, t.duration);
+        }
         public int GetInteger(string name) { return GetInteger(StringToHash(name)); }
         public int GetInteger(int id) { return ints.TryGetValue(id, out int v) ? v : 0; }
         public void SetTrigger(string name) { Remember(name, AnimatorControllerParameterType.Trigger); bools[StringToHash(name)] = true; }

@@ -134,6 +134,9 @@ namespace UnityEngine
         public Color GetColor(string name) { return values.TryGetValue(name, out object v) && v is Color c ? c : Color.clear; }
         public Texture GetTexture(string name) { return values.TryGetValue(name, out object v) ? v as Texture : null; }
 
+        // The values set, as name=value pairs (what a frame debugger would show).
+        public override string ToString() { return string.Join(" ", values.Select(p => p.Key + "=" + (p.Value is float f ? f.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture) : p.Value))); }
+
         internal void CopyFrom(MaterialPropertyBlock other)
         {
             values.Clear();
