@@ -1,3 +1,4 @@
+using System.IO;
 using System.Linq;
 using Xunit;
 
@@ -57,6 +58,24 @@ namespace Codex.Tests
             HostRun run = HostRun.Start(Arena, Floor, Near, "wait 4", "hit Colosso da Fornalha 800", "hit Colosso da Fornalha 700");
             Assert.Contains("health=700.0/1500.0", run.After("hit Colosso da Fornalha 800").First(l => l.StartsWith("hit ")));
             Assert.Single(run.Lines, l => l.Contains("[Fornalha] DERROTADO uid="));
+        }
+
+        [Fact]
+        public void DetailedDiagnosticsTellStatesBlowsAndRage()
+        {
+            string output = AlteredHost.Start("config/codex.outward.chefe.fornalha.cfg",
+                f => { Directory.CreateDirectory(Path.GetDirectoryName(f)); File.WriteAllText(f, "[Diagnostico]\nDetalhado = True\n"); },
+                Arena, Floor, Near, "wait 4", "player -17 255 1871", "wait 2", "hit Colosso da Fornalha 800");
+            Assert.Contains("[Fornalha] ESTADO=", output);
+            Assert.Contains("[Fornalha] PREPARO:", output);
+            Assert.Contains("[Fornalha] FURIA=True;vida=700", output);
+        }
+
+        [Fact]
+        public void TheBossIsHiddenWithNoPlayerNear()
+        {
+            HostRun run = HostRun.Start(Arena, Floor, Near, "wait 4", "show Codex_Chefe_Fornalha_BeetleGolem", "player -17 255 2100", "wait 1", "show Codex_Chefe_Fornalha_BeetleGolem");
+            Assert.Equal(new[] { "enabled=True", "enabled=False" }, run.Lines.Where(l => l.StartsWith("  MeshRenderer ")).Select(l => l.Substring(15)));
         }
 
         [Fact]

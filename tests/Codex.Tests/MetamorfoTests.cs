@@ -14,7 +14,7 @@ namespace Codex.Tests
         // Troll: a bandit 2 m ahead takes the first strike; another mod's skill is refused; a scene change ends the form.
         private static readonly Lazy<HostRun> Troll = new Lazy<HostRun>(() => HostRun.Start("CierzoTutorial",
             "wait 2", "show Player", "learn 9107100", "learn 9106950", "spawn Bandit 0 0 2", "use 9107100", "wait 1", "show Player",
-            "key Mouse0", "wait 1", "show Bandit", "use 9106950", "scene CierzoNewTerrain", "show Player"));
+            "key Mouse0", "wait 1", "show Bandit", "key E", "wait 2", "use 9106950", "scene CierzoNewTerrain", "show Player"));
 
         // Giant, then the wolf (which ends the giant): a dash on open ground, then a bite on a bandit 2 m ahead.
         private static readonly Lazy<HostRun> GiantWolf = new Lazy<HostRun>(() => HostRun.Start("CierzoTutorial",
@@ -23,7 +23,7 @@ namespace Codex.Tests
 
         // The living thought: the body stays behind, a lance fells a bandit, the troll is refused, and time brings the player back.
         private static readonly Lazy<HostRun> Thought = new Lazy<HostRun>(() => HostRun.Start("CierzoTutorial",
-            "wait 2", "learn 9107140", "learn 9107100", "spawn Bandit 0 0 6", "use 9107140", "wait 2", "list", "show AureolaSolarDeElatt",
+            "wait 2", "learn 9107140", "learn 9107100", "spawn Bandit 0 0 6", "use 9107140", "show PensamentoVivo_Invocation", "wait 2", "list", "show AureolaSolarDeElatt",
             "player 0 0 2", "key Mouse0", "wait 1", "show Bandit", "use 9107100", "wait 31", "list"));
 
         // What the host printed after the n-th (0-based) echo of the command, up to the next command.
@@ -53,6 +53,7 @@ namespace Codex.Tests
             Assert.Contains(run.Lines, l => l.StartsWith(Log + "[Metamorfo] CONTACT Troll0;") && l.EndsWith(";baseDamage=150;impact=70;blocked=False"));
             Assert.StartsWith("Bandit", Answer(run, "show Bandit")[0]);
             Assert.Contains("health=0.0/100.0", Answer(run, "show Bandit")[0]);
+            Assert.Contains(Log + "[Metamorfo] ATTACK 1;original=Attack3;contact=50percent;damage=200", Answer(run, "key E"));
         }
 
         [Fact]
@@ -110,6 +111,7 @@ namespace Codex.Tests
         {
             Assert.Contains("could not use 9106950 Lanca da Tempestade", Troll.Value.Lines);
             Assert.Contains("could not use 9107100 Metamorfose: Troll", Thought.Value.Lines);
+            Assert.StartsWith("PensamentoVivo_Invocation at", Answer(Thought.Value, "show PensamentoVivo_Invocation")[0]);
         }
 
         [Fact]
