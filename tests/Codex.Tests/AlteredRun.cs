@@ -8,6 +8,15 @@ namespace Codex.Tests
     {
         public static HostRun Start(string relativePath, Func<byte[], byte[]> change, string scene, params string[] commands)
         {
+            return Start(relativePath, path =>
+            {
+                byte[] data = change(File.ReadAllBytes(path));
+                if (data == null) File.Delete(path); else File.WriteAllBytes(path, data);
+            }, scene, commands);
+        }
+
+        public static HostRun Start(string relativePath, Action<string> alter, string scene, params string[] commands)
+        {
             string dir = Path.Combine(Path.GetTempPath(), "codex-alt-" + Guid.NewGuid().ToString("N"));
             try
             {
@@ -17,9 +26,7 @@ namespace Codex.Tests
                     Directory.CreateDirectory(Path.GetDirectoryName(target));
                     File.Copy(file, target);
                 }
-                string path = Path.Combine(dir, relativePath);
-                byte[] data = change(File.ReadAllBytes(path));
-                if (data == null) File.Delete(path); else File.WriteAllBytes(path, data);
+                alter(Path.Combine(dir, relativePath));
                 return HostRun.StartIn(dir, scene, commands);
             }
             finally { Directory.Delete(dir, true); }
