@@ -72,6 +72,18 @@ namespace Codex.Tests
         }
 
         [Fact]
+        public void AComboEndsInAFireSlamAroundTheBoss()
+        {
+            // Potions keep the player standing through the combos until the slam comes round.
+            var fight = QuietArena.Concat(Enumerable.Repeat("learn 4300010", 6)).Concat(new[] { "player -17 255 1871" })
+                .Concat(Enumerable.Repeat(new[] { "wait 2.5", "use 4300010" }, 6).SelectMany(x => x)).ToArray();
+            string output = AlteredHost.Start("config/codex.outward.chefe.fornalha.cfg",
+                f => { Directory.CreateDirectory(Path.GetDirectoryName(f)); File.WriteAllText(f, "[Diagnostico]\nDetalhado = True\n"); }, Arena, fight);
+            Assert.Contains("[Fornalha] PREPARO:Slam;", output);
+            Assert.Contains("[Fornalha] ABALO:30fogo/50impacto,nao bloqueavel,Player", output);
+        }
+
+        [Fact]
         public void TheBossIsHiddenWithNoPlayerNear()
         {
             HostRun run = HostRun.Start(Arena, Floor, Near, "wait 4", "show Codex_Chefe_Fornalha_BeetleGolem", "player -17 255 2100", "wait 1", "show Codex_Chefe_Fornalha_BeetleGolem");
