@@ -133,11 +133,9 @@ internal static class NativeContent
 #pragma warning restore CA2255
     internal static void RegisterResources()
     {
-        GameObject trainer = null, merchant = null;
-        Resources.Register("editor/templates/TrainerTemplate", () => trainer != null ? trainer : (trainer = BuildDialogueTemplate("TrainerTemplate", false)));
-        GameObject ghost = null;
-        Resources.Register("Summons/Ghost", () => ghost != null ? ghost : (ghost = BuildSummon("Ghost")));
-        Resources.Register("editor/templates/MerchantTemplate", () => merchant != null ? merchant : (merchant = BuildDialogueTemplate("MerchantTemplate", true)));
+        Resources.Register("editor/templates/TrainerTemplate", () => BuildDialogueTemplate("TrainerTemplate", false));
+        Resources.Register("Summons/Ghost", () => BuildSummon("Ghost"));
+        Resources.Register("editor/templates/MerchantTemplate", () => BuildDialogueTemplate("MerchantTemplate", true));
     }
 
     // Native visual prefabs that the plug-ins find by name among loaded objects: fire VFX systems and the frost beetle's ice blast.
