@@ -100,7 +100,14 @@ public class Character : MonoBehaviour
     private void OnEnable() { if (CharacterManager.Instance != null && !UID.IsNull) CharacterManager.Instance.Characters[UID] = this; }
     private void OnDisable() { if (CharacterManager.Instance != null && !UID.IsNull && CharacterManager.Instance.Characters.TryGetValue(UID, out Character c) && c == this) CharacterManager.Instance.Characters.Remove(UID); }
     private void Start() { IsStartInitDone = true; }
-    private void LateUpdate() { IsLateInitDone = true; }
+    private void LateUpdate()
+    {
+        IsLateInitDone = true;
+        // A cast that no skill drives ends once its state has played (after the animator's step, as it blends back); a looping pose stays until cancelled.
+        if (!IsCasting || Animator == null || CastReceiver == null || CastReceiver.GetComponent<Skill>() != null) return;
+        AnimatorStateInfo state = Animator.GetCurrentAnimatorStateInfo(0);
+        if (!state.loop && state.normalizedTime >= 1f && (!Animator.IsInTransition(0) || Animator.GetNextAnimatorStateInfo(0).loop)) ResetCastType();
+    }
 
     public void Teleport(Vector3 _pos, Quaternion _rot)
     {

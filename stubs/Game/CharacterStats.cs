@@ -20,7 +20,7 @@ public class CharacterStats : MonoBehaviour
 
     private void Awake() { m_character = GetComponent<Character>(); }
 
-    private Stat GetStat(StatType _type)
+    internal Stat GetStat(StatType _type)
     {
         if (!m_stats.TryGetValue(_type, out Stat stat))
         {

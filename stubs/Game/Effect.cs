@@ -87,13 +87,31 @@ public class AffectStamina : Effect
     }
 }
 
-// Names a stat by tag and how much a status changes it while active (values kept for the status holder to read).
+// Adds one stack to the stat named by its tag (AllResistances is the all-damage resistance) while its status lasts;
+// a modifier's Value is in percent. StatusEffect.Stop takes the stack away.
 public class AffectStat : Effect
 {
     public string AffectedStat = "";
     public float Value;
     public bool IsModifier;
     public float Duration = -1f;
+
+    private Stat m_stacked;
+
+    protected override void ActivateLocally(Character _affectedCharacter, object[] _infos)
+    {
+        CharacterStats.StatType type = CharacterStats.StatType.DamageResistance;
+        if (m_stacked != null || _affectedCharacter == null || _affectedCharacter.Stats == null) return;
+        if (AffectedStat != "AllResistances" && !System.Enum.TryParse(AffectedStat, out type)) return;
+        m_stacked = _affectedCharacter.Stats.GetStat(type);
+        m_stacked.AddStack(new StatStack(GetInstanceID().ToString(), IsModifier ? Value / 100f : Value), IsModifier);
+    }
+
+    internal void RemoveStack()
+    {
+        if (m_stacked != null) m_stacked.RemoveStack(GetInstanceID().ToString(), IsModifier);
+        m_stacked = null;
+    }
 }
 
 // Adds a status effect to the affected character through its StatusEffectManager.

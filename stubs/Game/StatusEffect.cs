@@ -77,5 +77,9 @@ public class StatusEffect : MonoBehaviour
             effect.Activate(AffectedChar);
     }
 
-    internal void Stop() { IsActive = false; }
+    internal void Stop()
+    {
+        IsActive = false;
+        foreach (AffectStat stat in GetComponentsInChildren<AffectStat>(true)) stat.RemoveStack();
+    }
 }

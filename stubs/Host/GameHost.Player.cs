@@ -17,7 +17,7 @@ namespace Host
             ("Doublejump_Torwards", 0.9f, false), ("Doublejump_Falling", 0.6f, true), ("Doublejump_Down", 0.5f, false),
             ("HeavyAttackUnsheathed2", 1.3f, false), ("HeavyAttackInAir", 0.9f, false), ("HeavyAttackInAirFall", 0.6f, false),
             ("SpellCast", 1.2f, false), ("SpellCastArea", 1.2f, false), ("SpellCastRain", 1.4f, false), ("SpellCastSelf", 1.1f, false),
-            ("SpellCastSingle", 1.1f, false), ("SpellCastSummon", 1.4f, false),
+            ("SpellCastSingle", 1.1f, false), ("SpellCastSummon", 1.4f, false), ("GolemCharge", 0.9f, false), ("Sunder", 1.2f, false),
         };
 
         // The state each cast type plays: the controller's transitions on its SpellType parameter.
@@ -27,6 +27,7 @@ namespace Host
             (Character.SpellCastType.Animation_Standing, "Attack_RApp1H_Slot1_1"), (Character.SpellCastType.ItemUse, "Dash"),
             (Character.SpellCastType.Special_Domination, "SpellCastArea"), (Character.SpellCastType.Dodge, "Dodge"),
             (Character.SpellCastType.Agony, "AgonyStart"), (Character.SpellCastType.Unused51, "SpellCast"),
+            (Character.SpellCastType.GolemCharge, "GolemCharge"), (Character.SpellCastType.Sunder, "Sunder"),
         };
 
         // The humanoid rig in its rest pose: bone, parent bone, position relative to the feet (facing +z, right is +x).

@@ -16,10 +16,11 @@ namespace Codex.Tests
                     yield return FormattableString.Invariant($"object Campo_Oeste_Setor_{c}_{r} {1470.5 - 125 * c} 254.5 {1609.2 + 125 * r} 125 1 125");
         }
 
-        // The player passes the Fenda (whose plug-in loads the model bundles), walks the valley's south and north halves,
-        // stands by the first road post through a night and a day, meets a tide wolf, then leaves for another region.
+        // The player goes straight to the valley, away from the Fenda (whose plug-in would load the model bundles first),
+        // fells a quartz sentinel, walks the valley's north half, stands by the first road post through a night and a day,
+        // meets a tide wolf, then leaves for another region.
         private static readonly Lazy<HostRun> Valley = new Lazy<HostRun>(() => HostRun.Start("OCK_codexfendacitadel", Sectors().Concat(new[] {
-            "player 938 256 1728.7", "wait 3", "player -297 256 1706.7", "wait 24", "player -247 256 1886.7", "wait 16",
+            "player -297 256 1706.7", "wait 24", "hit Sentinela de Quartzo 360", "player -247 256 1886.7", "wait 16",
             "show Codex_Vale_Prismatico_Root", "player 1519 256 1850", "night", "wait 5", "show Luz_Estrada", "day", "wait 5", "show Luz_Estrada",
             "player -242 256 1944", "wait 6", "scene OCK_codexfrostoutskirts", "wait 1", "list" }).ToArray()));
 
@@ -74,10 +75,11 @@ namespace Codex.Tests
         }
 
         [Fact]
-        public void QuartzSentinelsRiseOnTheValesRoute()
+        public void QuartzSentinelsRiseOnTheValesRouteAndFall()
         {
             Assert.Contains(Valley.Value.Lines, l => l.EndsWith("[ValePrisma:quartzo_sul] PRONTO Sentinela de Quartzo;vida=360;pos=(-357.00, 255.00, 1661.70);TAB nativo;contato bloqueavel;sem drops."));
             Assert.Equal(3, Valley.Value.Lines.Count(l => l.Contains("PRONTO Sentinela de Quartzo;vida=360")));
+            Assert.Equal("hit Sentinela de Quartzo: 360 Physical dealt, 360 taken; health=0.0/360.0 (dead)", Answer(Valley.Value, "hit Sentinela de Quartzo 360").Last());
             Assert.Contains(Valley.Value.Lines, l => l.EndsWith("[ValePrisma:Quartzo] MIRA NATIVA criada: LockingPoint/OwnerChar,camada=9,mask=512; deteccao/perseguicao40m,dano16 mantido."));
         }
 

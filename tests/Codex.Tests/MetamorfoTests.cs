@@ -21,10 +21,12 @@ namespace Codex.Tests
             "wait 2", "learn 9107110", "learn 9107120", "use 9107110", "wait 1", "show Player", "show Codex_Metamorfo_Giant_Visual",
             "use 9107120", "wait 1", "show Player", "key E", "wait 1", "list", "spawn Bandit 0 0 6", "key Mouse0", "wait 1", "show Bandit"));
 
-        // The living thought: the body stays behind, a lance fells a bandit, the troll is refused, and time brings the player back.
+        // The living thought: the body stays behind, a wave fells one bandit and, once its cast has played, a lance another;
+        // the troll is refused, time brings the player back, and then the troll casts.
         private static readonly Lazy<HostRun> Thought = new Lazy<HostRun>(() => HostRun.Start("CierzoTutorial",
-            "wait 2", "learn 9107140", "learn 9107100", "spawn Bandit 0 0 6", "use 9107140", "show PensamentoVivo_Invocation", "wait 2", "list", "show AureolaSolarDeElatt",
-            "player 0 0 2", "key Mouse0", "wait 1", "show Bandit", "use 9107100", "wait 31", "list"));
+            "wait 2", "learn 9107140", "learn 9107100", "spawn Outro 2 0 3", "spawn Bandit 0 0 6", "use 9107140", "show PensamentoVivo_Invocation", "wait 2", "list",
+            "show AureolaSolarDeElatt", "key Mouse1", "wait 2", "show Outro", "show Bandit", "player 0 0 2", "key Mouse0", "wait 1", "show Bandit", "use 9107100",
+            "wait 31", "list", "use 9107100"));
 
         // What the host printed after the n-th (0-based) echo of the command, up to the next command.
         private static string[] Answer(HostRun run, string command, int n = 0)
@@ -97,13 +99,17 @@ namespace Codex.Tests
             Assert.Contains(run.Lines, l => l.StartsWith(Log + "[PensamentoVivo] BEGIN;30s;3marcas;raio40m;X100Ethereal/20impact;A120Ethereal/100impact;corpo="));
             Assert.Contains(Answer(run, "list"), l => l.StartsWith("character Corpo em concentracao") && l.Contains("at (0.00, 0.00, 0.00)"));
             Assert.Equal(3, Answer(run, "show AureolaSolarDeElatt").Count(l => l.StartsWith("  child MarcaDoPensamento_")));
-            Assert.Contains(Log + "[PensamentoVivo] ATTACK_QUEUED;index=0", run.Lines);
+            Assert.Equal(Log + "[PensamentoVivo] ATTACK_QUEUED;index=1", Answer(run, "key Mouse1")[0]);
+            Assert.Contains("health=0.0/100.0", Answer(run, "show Outro")[0]);
+            Assert.Contains("health=100.0/100.0", Answer(run, "show Bandit")[0]);
+            Assert.Equal(Log + "[PensamentoVivo] ATTACK_QUEUED;index=0", Answer(run, "key Mouse0")[0]);
             Assert.Contains(Log + "[PensamentoVivo] ATTACK_RELEASED;index=0", run.Lines);
-            Assert.Contains("health=0.0/100.0", Answer(run, "show Bandit")[0]);
+            Assert.Contains("health=0.0/100.0", Answer(run, "show Bandit", 1)[0]);
             string[] end = run.After("wait 31");
             Assert.Equal(Log + "[PensamentoVivo] RESTORED;tempo encerrado", end[0]);
             Assert.Equal("scene CierzoTutorial; player at (0.00, 0.00, 0.00)", end[2]);
             Assert.DoesNotContain(end, l => l.Contains("Corpo em concentracao"));
+            Assert.Contains("used 9107100 Metamorfose: Troll", end);
         }
 
         [Fact]

@@ -74,14 +74,16 @@ namespace Codex.Tests
             Assert.DoesNotContain(run.Lines, l => l.Contains("LANDING;"));
         }
 
-        [Fact] // 010-6
-        public void BuffFollowsTheLanding()
+        [Fact] // 010-6, 010-2: a step covers 0.13 m before the leap and 0.17 m (+30 %) under the buff
+        public void BuffFollowsTheLandingAndSpeedsThePlayer()
         {
-            HostRun run = Run(new string[0], "wait 1.5", "show Player", "wait 1", "show Player", "show Tempestade_ChargedAura");
-            Assert.DoesNotContain(run.After("wait 1.5").TakeWhile(l => l != "> wait 1"), l => l.Contains("CargaAzul"));
+            HostRun run = Run(new[] { "key W" }, "wait 1.5", "show Player", "wait 2", "show Player", "key W", "show Player", "show Tempestade_ChargedAura");
+            Assert.DoesNotContain(run.After("wait 1.5").TakeWhile(l => l != "> wait 2"), l => l.Contains("CargaAzul"));
             Assert.Contains(run.Lines, l => l.EndsWith("[SaltoTempestade] BUFF_APPLIED;30percentMovementSpeed;30s;refreshed not stacked"));
-            Assert.Contains(run.After("wait 1"), l => l.Contains("statuses: Codex.Tempestade.CargaAzul"));
-            Assert.Contains(run.Lines, l => l.StartsWith("Tempestade_ChargedAura at (0.00, 1.00, 0.00)"));
+            Assert.Contains(run.After("wait 2"), l => l.Contains("statuses: Codex.Tempestade.CargaAzul"));
+            Assert.StartsWith("Player uid=codex.local.player at (0.00, 0.00, 0.13)", run.After("wait 2").First(l => l.StartsWith("Player ")));
+            Assert.StartsWith("Player uid=codex.local.player at (0.00, 0.00, 0.31)", run.After("key W").First(l => l.StartsWith("Player ")));
+            Assert.Contains(run.Lines, l => l.StartsWith("Tempestade_ChargedAura at (0.00, 1.00, 0.31)"));
         }
 
         [Fact] // 010-7

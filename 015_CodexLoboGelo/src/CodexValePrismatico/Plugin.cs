@@ -166,7 +166,7 @@ namespace CodexValePrismatico
                 cached = bundle.LoadAsset<GameObject>(found); if (cached != null) { _prefabs[kind] = cached; return cached; }
             }
             string bundleFile = kind == Kind.Stone ? "externalstonegolem" : kind == Kind.Ember ? "externalelementalwolf" : kind == Kind.Tide ? "externalicewolf" : "externalforestcolossus";
-            string directory = Path.GetDirectoryName(Info.Location); string bundlePath = Path.Combine(Path.Combine(directory, "..", "Codex_Fenda_Hostil"), bundleFile);
+            string directory = Path.GetDirectoryName(Info.Location); string bundlePath = Path.Combine(directory, bundleFile);
             AssetBundle own = AssetBundle.LoadFromFile(bundlePath); if (own == null) throw new IOException("Modelo aprovado indisponivel:" + bundleFile);
             _ownedBundles.Add(own); cached = own.LoadAsset<GameObject>(asset); if (cached == null) throw new IOException("Prefab indisponivel:" + asset); _prefabs[kind] = cached; return cached;
         }
