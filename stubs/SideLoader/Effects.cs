@@ -160,7 +160,6 @@ namespace SideLoader
         protected override void ApplyToComponent(Effect effect)
         {
             At.TrySet(effect, "Value", AffectQuantity);
-            At.TrySet(effect, "IsModifier", IsModifier);
             if (Stat_Tag == null) return;
             foreach (string name in new[] { "Stat_Tag", "AffectedStat", "StatTag" })
                 if (At.TrySet(effect, name, Stat_Tag)) return;
