@@ -131,6 +131,7 @@ namespace CodexComboRubro
     {
         private Transform glow; private ParticleSystem sparks; private TrailRenderer trail; private float age; private bool paused;
         internal void Bind(Transform halo, ParticleSystem particles, TrailRenderer tail) { glow = halo; sparks = particles; trail = tail; }
+        private void OnDestroy() { if (trail != null) Destroy(trail.gameObject); }
         private void Update()
         {
             // A null Paused, as after Release, counts as not paused.
