@@ -68,7 +68,7 @@ public sealed class TempestEffect:MonoBehaviour{bool aura;float age;LineRenderer
   // slows.
   float p=Mathf.Clamp01(time/.7f),alpha=1-p;foreach(LineRenderer line in arcs){Color color=new Color(1,1,1,alpha);line.startColor=line.endColor=color;}
   // p=1 gives index 19, so the clamp holds it on the last of the 19 frames.
-  if(ring!=null){ring.transform.localScale=Vector3.one*Mathf.Lerp(.8f,6,Mathf.Sqrt(p));block.SetTexture("_MainTex",TempestVisual.Frames[Mathf.Clamp((int)(p*19),0,18)]);block.SetColor("_TintColor",new Color(.25f,.65f,1,alpha*.7f));ring.SetPropertyBlock(block);}}
+  if(ring!=null){ring.transform.localScale=Vector3.one*Mathf.Lerp(.8f,6,Mathf.Sqrt(p));if(TempestVisual.Frames!=null)block.SetTexture("_MainTex",TempestVisual.Frames[Mathf.Clamp((int)(p*19),0,18)]);block.SetColor("_TintColor",new Color(.25f,.65f,1,alpha*.7f));ring.SetPropertyBlock(block);}}
  /// <summary>
  /// Aura lives at most 4 s and the burst 0.7 s; paused frames don't age them.
  /// </summary>
