@@ -42,9 +42,9 @@ namespace CodexSalaPretoTeste
             for (int step = 0; step < 5; step++)
             {
                 float height = 0.24f * (step + 1);
-                // Steps start at z 10.6 and rise toward the platform's south edge at z 11. The
-                // fifth step reaches 1.2, the platform height.
-                float z = 10.6f + step * 0.8f;
+                // Steps rise southward-to-north and the last one sits at z 10.6, against the
+                // platform's south edge at z 11. The fifth step reaches 1.2, the platform height.
+                float z = 10.6f - (4 - step) * 0.8f;
                 CreateCube("Degrau_Final_" + step, RoomCenter + new Vector3(0f, height * 0.5f, z), new Vector3(10f, height, 0.85f), platform);
             }
             // The strip sits 0.015 above the 1.2 top surface so it does not z-fight with it.
