@@ -148,7 +148,7 @@ namespace CodexSalaPretoTeste
                 // The segment's long axis is local Y, and at angle θ the tangent of the circle
                 // points along Y rotated by θ; the rotation used here keeps each cube lying along
                 // the ring in the XY plane, so the ring stands vertical and faces Z.
-                segment.transform.rotation = Quaternion.Euler(0, 0, -angle);
+                segment.transform.rotation = Quaternion.Euler(0, 0, angle);
             }
         }
 
