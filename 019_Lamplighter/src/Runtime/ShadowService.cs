@@ -18,6 +18,7 @@ namespace Lamplighter.Runtime
         private readonly ManualLogSource _log;
 
         private readonly Dictionary<Character, float> _adoptionDeadlines = new Dictionary<Character, float>();
+        private readonly Dictionary<Character, Character> _summonsAtCast = new Dictionary<Character, Character>();
         private readonly Dictionary<Character, BoundShadow> _byOwner = new Dictionary<Character, BoundShadow>();
         private readonly Dictionary<Character, Character> _ownersByShadow = new Dictionary<Character, Character>();
         private readonly List<PendingRemains> _pendingRemains = new List<PendingRemains>();
@@ -34,6 +35,7 @@ namespace Lamplighter.Runtime
         {
             // A second cast before adoption pushes the 4-second window forward instead of adding
             // another entry.
+            if (owner != null && !_adoptionDeadlines.ContainsKey(owner)) _summonsAtCast[owner] = owner.CurrentSummon;
             if (owner != null) _adoptionDeadlines[owner] = Time.time + 4.0f;
         }
 
@@ -181,17 +183,21 @@ namespace Lamplighter.Runtime
             {
                 Character owner = owners[i];
                 float deadline = _adoptionDeadlines[owner];
-                // Whatever summon the owner holds when this check runs is adopted, so the first
-                // tick after casting decides which ghost is bound.
+                // Only a summon different from the one the owner held at cast time is adopted,
+                // so an earlier ghost or summon is never bound again.
+                Character previous;
+                _summonsAtCast.TryGetValue(owner, out previous);
                 Character summon = owner == null ? null : owner.CurrentSummon;
-                if (summon != null)
+                if (summon != null && !ReferenceEquals(summon, previous))
                 {
                     Adopt(owner, summon, now);
                     _adoptionDeadlines.Remove(owner);
+                    _summonsAtCast.Remove(owner);
                 }
                 else if (now >= deadline)
                 {
                     _adoptionDeadlines.Remove(owner);
+                    _summonsAtCast.Remove(owner);
                     _log.LogWarning("Cast Shadow completed, but no summon became available for binding.");
                 }
             }
