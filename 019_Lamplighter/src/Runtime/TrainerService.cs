@@ -90,6 +90,11 @@ namespace Lamplighter.Runtime
             if (_trainer == null && now >= _nextSearchAt)
             {
                 _nextSearchAt = now + 2f;
+                _anchored = false;
+                _animatorPrepared = false;
+                _appearanceApplied = false;
+                _hiddenDefaultRenderers.Clear();
+                _appearanceShell = null;
                 FindOrSpawn(characters, now);
             }
 
@@ -220,7 +225,7 @@ namespace Lamplighter.Runtime
             _trainer.Teleport(_anchorPosition, rotation);
             FreezePhysics(_trainer);
             // The shrine is built after the teleport and freeze. _appearanceApplied limits it to
-            // once per scene visit.
+            // once per trainer instance.
             CreateLanternShrine(_trainer);
             SetFallingAnimatorFlags(_trainer, false);
             _anchored = true;
