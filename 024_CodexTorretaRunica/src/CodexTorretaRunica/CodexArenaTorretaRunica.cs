@@ -370,7 +370,8 @@ namespace CodexTorretaRunica
             }
             // Extra settle time after initialisation, even when the deadline was reached.
             yield return new WaitForSeconds(2.0f);
-            if (generation != slot.Generation || slot.Body == null) yield break;
+            if (generation != slot.Generation) yield break;
+            if (slot.Body == null) { Cleanup(slot); slot.NextAttempt = Time.realtimeSinceStartup + 5f; yield break; }
             try
             {
                 // Throwing here routes to the catch, which cleans up and retries in 5 s.
