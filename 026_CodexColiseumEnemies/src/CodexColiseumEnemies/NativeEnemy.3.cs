@@ -24,7 +24,7 @@ namespace CodexColiseumEnemies
         private CapsuleCollider _hit;
         private SphereCollider _lock;
         private Collider _emitter;
-        private readonly List<Character> _targets=new List<Character>();
+        private List<Character> _targets=new List<Character>();
         private Character _target;
         private float _nextTarget;
         private float _health;
