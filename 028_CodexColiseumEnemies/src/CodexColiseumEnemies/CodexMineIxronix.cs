@@ -486,8 +486,9 @@ namespace CodexColiseumEnemies
 
         private Animation For(string name)
         {
-            return _single!=null?_single:
-                _root.Find("Mode_"+name).GetComponentInChildren<Animation>(true);
+            if(_single!=null)return _single;
+            Transform mode=_root.Find("Mode_"+name);
+            return mode==null?null:mode.GetComponentInChildren<Animation>(true);
         }
         internal bool Has(string name)
         {return For(name)!=null&&For(name)[name]!=null;}
