@@ -17,6 +17,10 @@ namespace CodexInvestidaCarmesim {
             trail = tail;
         }
 
+        private void OnDestroy() {
+            if (trail != null) Destroy(trail.gameObject);
+        }
+
         private void Update() {
             // A missing pause callback counts as not paused.
             bool freeze = DashVisual.Paused?.Invoke() == true;
