@@ -125,8 +125,8 @@ namespace CodexMecanismoDuplo
             template.QtyRemovedOnUse = 1;
             template.OverrideSellModifier = -1f;
             if (template.StatsHolder == null) template.StatsHolder = new SL_ItemStats();
-            template.StatsHolder.BaseValue = 30;
-            template.StatsHolder.RawWeight = 0.2f;
+            template.StatsHolder.BaseValue = Rules.Value;
+            template.StatsHolder.RawWeight = Rules.Weight;
             template.ItemVisuals = new SL_ItemVisual { ResourcesPrefabPath = Rules.CoilVisual };
             // Cleared so the varnish's special visuals are not carried over onto the coil model.
             template.SpecialItemVisuals = null;

@@ -333,8 +333,7 @@ namespace CodexMecanismoDuplo
     }
 
     /// <summary>
-    /// Ids and constants shared by the whole mod; Value and Weight repeat numbers that ItemTemplate
-    /// writes directly.
+    /// Ids and constants shared by the whole mod.
     /// </summary>
     internal static class Rules
     {
