@@ -86,14 +86,14 @@ namespace CodexGeloCinzas
 
         internal static void NativeFire(Transform root)
         {
-            var prefab = FindNativeVfx("FireLinger"); var published = false; var prefabName = "FireLinger";
+            var prefab = FindNativeVfx("FireLinger"); var upward = false; var prefabName = "FireLinger";
             if (prefab == null)
             {
                 Plugin.Log.LogWarning("[GeloCinzas] FIRE_VFX_MISSING:FireLinger;using native Flamethrower_FXFire");
                 prefab = SL_PlayVFX.GetVfxSystem(SL_PlayVFX.VFXPrefabs.Flamethrower_FXFire);
                 // Only the Flamethrower fallback is marked upward, which tilts it by -90 degrees
                 // about X.
-                published = prefab != null; prefabName = "Flamethrower_FXFire";
+                upward = prefab != null; prefabName = "Flamethrower_FXFire";
             }
             if (prefab == null)
             {
@@ -105,7 +105,7 @@ namespace CodexGeloCinzas
             // keeps its lights.
             var offsets = new[] { Vector3.zero, new Vector3(1.30f, 0f, 0.65f), new Vector3(-1.15f, 0f, -0.95f) };
             for (var index = 0; index < offsets.Length; index++)
-                SpawnNative(prefab, root, prefabName + "_" + index, offsets[index], index == 0 ? 1.05f : 0.78f, true, index == 0, 0f, published);
+                SpawnNative(prefab, root, prefabName + "_" + index, offsets[index], index == 0 ? 1.05f : 0.78f, true, index == 0, 0f, upward);
             var blast = FindNativeVfx("BurningBlast");
             if (blast != null) SpawnNative(blast, root, "BurningBlast_Opening", Vector3.zero, 0.75f, false, false, 1.7f, false);
             else Plugin.Log.LogWarning("[GeloCinzas] FIRE_VFX_MISSING:BurningBlast");
