@@ -48,22 +48,22 @@ namespace CodexLancaTempestade
                 // different length would break the timings measured against Duration.
                 if (clip.legacy || !clip.isHumanMotion || Math.Abs(clip.length - Duration) > 0.001f)
                     throw new InvalidDataException("Expected official external Humanoid OverhandThrow");
-                foreach (var owner in new[] {
+                foreach (var original in new[] {
                     PlayerAnimationClip.SpellCastArea,
                     PlayerAnimationClip.SpellCastSelf,
                     PlayerAnimationClip.SpellCastSingle })
                 {
-                    // Each stock clip gets its own copy so its name can carry the owner suffix and
-                    // its own copied events.
+                    // Each stock clip gets its own copy so its name can carry the original's suffix
+                    // and its own copied events.
                     var copy = UnityEngine.Object.Instantiate(clip);
                     copies.Add(copy);
-                    copy.name = Prefix + owner;
+                    copy.name = Prefix + original;
                     // Events baked into the bundle clip are dropped so the copy fires only the
                     // stock clip's events, copied next.
                     copy.events = new AnimationEvent[0];
-                    CustomAnimations.CopyAnimationEvents(CustomAnimations.GetOriginalClip(owner), copy);
+                    CustomAnimations.CopyAnimationEvents(CustomAnimations.GetOriginalClip(original), copy);
                     // Order here matches the index the lease passes back to SetForCharacter.
-                    Overrides.Add(new AnimationOverride(owner, copy, false));
+                    Overrides.Add(new AnimationOverride(original, copy, false));
                 }
             } catch { Dispose(); throw; }
         }
@@ -91,7 +91,7 @@ namespace CodexLancaTempestade
         Skill skill;
         CodexHumanoidExtras.OverrideLease lease;
         CodexHumanoidExtras.PlaybackTail tail;
-        GameObject aura;
+        GameObject heldSpear;
         GameObject castFx;
         SpearTimeline clock;
         bool nativeCast;
@@ -160,7 +160,7 @@ namespace CodexLancaTempestade
             // While paused nothing is sampled, so neither progress nor the tail timeout advances.
             if (loader.IsGameplayPaused) return;
             bool matched = false;
-            bool firstTail = tail.Observed;
+            bool observedBefore = tail.Observed;
             // The clip can play on any layer and in either side of a transition, so every source
             // is checked and the furthest progress kept.
             for (int i = 0; i < player.Animator.layerCount; i++) {
@@ -171,7 +171,7 @@ namespace CodexLancaTempestade
                         player.Animator.GetNextAnimatorStateInfo(i).normalizedTime);
             }
             tail.Sample(Time.deltaTime, matched);
-            if (!firstTail && tail.Observed)
+            if (!observedBefore && tail.Observed)
                 Plugin.Log.LogMessage("[LancaTempestade] EXTERNALACTIVE;Human=True;AvatarUNCHANGED");
             if (matched) try {
                 clock.Observe(normalized);
@@ -188,16 +188,16 @@ namespace CodexLancaTempestade
                     // cast is still live.
                     if (!Active || !OwnCast) return;
                     var anchor = player.Animator.GetBoneTransform(HumanBodyBones.RightHand);
-                    if (anchor != null) aura = SpearVisual.Held(anchor, player.transform.forward);
+                    if (anchor != null) heldSpear = SpearVisual.Held(anchor, player.transform.forward);
                     try { castFx = SpearCastFx.Attach(player.Animator, player.transform); }
                     catch (Exception error) { Plugin.Log.LogWarning("[LancaTempestade] CASTFX_FAILED:" + error.Message); }
                 }
-                if (aura != null)
-                    aura.transform.rotation = Quaternion.LookRotation(
+                if (heldSpear != null)
+                    heldSpear.transform.rotation = Quaternion.LookRotation(
                         player.transform.forward, Vector3.up);
                 // The spear is released only for a cast whose cost was paid.
                 if (clock.TryStrike() && nativeCast) {
-                    if (aura != null) { UnityEngine.Object.Destroy(aura); aura = null; }
+                    if (heldSpear != null) { UnityEngine.Object.Destroy(heldSpear); heldSpear = null; }
                     SpearAttack.Release(player);
                 }
             } catch (Exception error) { Fail("RELEASEFAILED:" + error); return; }
@@ -234,7 +234,7 @@ namespace CodexLancaTempestade
             if (clock != null) clock.Cancel();
             bool had = Active;
             skill = null; tail = null; clock = null; nativeCast = false;
-            if (aura != null) { UnityEngine.Object.Destroy(aura); aura = null; }
+            if (heldSpear != null) { UnityEngine.Object.Destroy(heldSpear); heldSpear = null; }
             if (castFx != null) { UnityEngine.Object.Destroy(castFx); castFx = null; }
             try {
                 if (lease != null) lease.Release();

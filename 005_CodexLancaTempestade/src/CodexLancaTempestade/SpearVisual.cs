@@ -55,7 +55,7 @@ namespace CodexLancaTempestade
             var filter=obj.AddComponent<MeshFilter>(); filter.sharedMesh=mesh;
             var render=obj.AddComponent<MeshRenderer>(); render.sharedMaterial=glow; render.shadowCastingMode=UnityEngine.Rendering.ShadowCastingMode.Off; render.receiveShadows=false;
             obj.AddComponent<SpearFx>().BindSpear();
-            if(trail){var rail=obj.AddComponent<TrailRenderer>();rail.sharedMaterial=glow;rail.time=.13f;rail.minVertexDistance=.12f;rail.startWidth=.08f;rail.endWidth=0;rail.startColor=new Color(.3f,.75f,1,.5f);rail.endColor=new Color(0,.1f,1,0);rail.shadowCastingMode=UnityEngine.Rendering.ShadowCastingMode.Off;}
+            if(trail){var trailRenderer=obj.AddComponent<TrailRenderer>();trailRenderer.sharedMaterial=glow;trailRenderer.time=.13f;trailRenderer.minVertexDistance=.12f;trailRenderer.startWidth=.08f;trailRenderer.endWidth=0;trailRenderer.startColor=new Color(.3f,.75f,1,.5f);trailRenderer.endColor=new Color(0,.1f,1,0);trailRenderer.shadowCastingMode=UnityEngine.Rendering.ShadowCastingMode.Off;}
         }
         internal static LineRenderer Line(Transform parent,string name,int count,float width)
         {
@@ -137,16 +137,16 @@ namespace CodexLancaTempestade
             if(particles==null)particles=GetComponent<ParticleSystem>();
             if(trail==null)trail=GetComponent<TrailRenderer>();
             // A missing Paused delegate counts as not paused.
-            bool now=SpearVisual.Paused?.Invoke()==true;
-            if(now!=paused)
+            bool pausedNow=SpearVisual.Paused?.Invoke()==true;
+            if(pausedNow!=paused)
             {
                 // Particles and trail are only toggled on a change of pause state, so they are not
                 // restarted every frame.
-                if(particles!=null){if(now)particles.Pause();else particles.Play();}
-                if(trail!=null)trail.emitting=!now;
-                paused=now;
+                if(particles!=null){if(pausedNow)particles.Pause();else particles.Play();}
+                if(trail!=null)trail.emitting=!pausedNow;
+                paused=pausedNow;
             }
-            if(now)return;
+            if(pausedNow)return;
             age+=Time.deltaTime;Sample(age);
             if(burst&&age>.7f)Destroy(gameObject);
         }
