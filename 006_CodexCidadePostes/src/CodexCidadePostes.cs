@@ -18,8 +18,8 @@ namespace CodexCidadePostes
     {
         private readonly District[] _districts = new District[] {
             new District("Central", false, 0f, 0f, StreetDesign.Locations),
-            new District("Fenda", true, -850f, -76f, StreetDesign.FendaLocations),
-            new District("ValeManso", true, -450f, 45f, StreetDesign.VillageLocations) };
+            new District("Fenda", true, StreetDesign.FendaX, StreetDesign.FendaZ, StreetDesign.FendaLocations),
+            new District("ValeManso", true, StreetDesign.VillageX, StreetDesign.VillageZ, StreetDesign.VillageLocations) };
         private GameObject _root;
         private StreetResources _resources;
         private ConfigEntry<bool> _always;
@@ -105,8 +105,8 @@ namespace CodexCidadePostes
                         // A light renders only when its district is active, the fade level is
                         // non-zero, and the local player is above 220 m and within 110 m. This
                         // limits the number of pixel lights drawn at once.
-                        bool add=districtVisible&&_level>.001f&&NearViewer(district,light.transform.position,StreetDesign.LightViewRange);
-                        if(light.enabled!=add) light.enabled=add;
+                        bool lit=districtVisible&&_level>.001f&&NearViewer(district,light.transform.position,StreetDesign.LightViewRange);
+                        if(light.enabled!=lit) light.enabled=lit;
                     }
             }
         }
@@ -123,7 +123,7 @@ namespace CodexCidadePostes
         private static bool NearViewer(District district,Vector3 point,float range)
         {
             foreach(Character player in district.Players)
-                if(player!=null&&player.IsLocalPlayer&&player.transform.position.y>220f&&(player.transform.position-point).sqrMagnitude<=range*range)return true;
+                if(player!=null&&player.IsLocalPlayer&&player.transform.position.y>StreetDesign.MinimumY&&(player.transform.position-point).sqrMagnitude<=range*range)return true;
             return false;
         }
         private static bool Floor(District district,Vector3 point,out RaycastHit hit)
@@ -136,7 +136,7 @@ namespace CodexCidadePostes
                 Collider collider=candidate.collider;
                 // Only enabled, non-trigger support colliders that face mostly upward (normal.y at
                 // least 0.8, under about 37 degrees of tilt) count. The highest of these wins.
-                if(collider==null||!collider.enabled||collider.isTrigger||!StreetDesign.IsSupport(collider.name,district.Fenda)||candidate.point.y<=220f||candidate.normal.y<.8f)continue;
+                if(collider==null||!collider.enabled||collider.isTrigger||!StreetDesign.IsSupport(collider.name,district.Fenda)||candidate.point.y<=StreetDesign.MinimumY||candidate.normal.y<.8f)continue;
                 if(!found||candidate.point.y>hit.point.y){hit=candidate;found=true;}
             }
             return found;
@@ -199,7 +199,7 @@ namespace CodexCidadePostes
             /// sized by the location rows.
             /// </summary>
             internal District(string name,bool fenda,float x,float z,float[,] locations)
-            {Name=name;Fenda=fenda;X=x;Z=z;Range=fenda?30f:46f;Intensity=fenda?2.8f:4.4f;Locations=locations;Lights=new Light[locations.GetLength(0)];Supports=new Collider[Lights.Length];}
+            {Name=name;Fenda=fenda;X=x;Z=z;Range=fenda?StreetDesign.LightRange:StreetDesign.CentralLightRange;Intensity=fenda?StreetDesign.Intensity:StreetDesign.CentralIntensity;Locations=locations;Lights=new Light[locations.GetLength(0)];Supports=new Collider[Lights.Length];}
         }
     }
 
@@ -218,7 +218,7 @@ namespace CodexCidadePostes
             return name!=null&&name.StartsWith("Campo_Oeste_Setor_",StringComparison.Ordinal);
         }
         internal static bool Visible(string scene,bool local,float x,float y,float z,float offsetX=0f,float offsetZ=0f)
-        {double dx=x-RoomX-offsetX,dz=z-RoomZ-offsetZ;return scene=="OCK_codexfendacitadel"&&local&&y>220f&&dx*dx+dz*dz<=52900;}
+        {double dx=x-RoomX-offsetX,dz=z-RoomZ-offsetZ;return scene=="OCK_codexfendacitadel"&&local&&y>MinimumY&&dx*dx+dz*dz<=ViewRange*ViewRange;}
         internal static float Fade(float current,bool night,float seconds)
         {
             if(float.IsNaN(seconds)||float.IsInfinity(seconds)||seconds<0)seconds=0;
