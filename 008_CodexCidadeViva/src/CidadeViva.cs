@@ -167,13 +167,13 @@ namespace CodexCidadeViva
                         // Vertex index of the quad's lower-left corner; rows hold 11 vertices (x
                         // 0..10), so the second face starts at plane 99 = 11 * 9. E.g. side 1, y
                         // 2, x 3 gives 99 + 22 + 3 = 124.
-                        int b = side * plane + y * 11 + x;
-                        int tr = b + 1, tl = b + 11, tt = tl + 1;
+                        int bl = side * plane + y * 11 + x;
+                        int br = bl + 1, tl = bl + 11, tr = tl + 1;
                         // The back face uses the opposite winding so its triangles face the other
                         // way; both faces stay visible without a double-sided shader.
                         data.Triangles.AddRange(side == 0
-                            ? new[] { b, tl, tr, tr, tl, tt }
-                            : new[] { b, tr, tl, tr, tt, tl });
+                            ? new[] { bl, tl, br, br, tl, tr }
+                            : new[] { bl, br, tl, br, tr, tl });
                     }
             // Outer ring of front-face vertex indices walked in order: bottom row, right column,
             // top row backwards, left column downwards. The corners appear once each, giving 11 +

@@ -11,8 +11,8 @@ namespace CodexCidadeViva
   internal const float RoomX=1783f, RoomZ=1796.7f, GroundY=255f, ViewRange=140f, WalkSpeed=1.15f, TalkRange=3.8f;
   internal static bool AwakeNear(float distanceSquared,bool gameplay,bool talking)
   {
-   // Uses a squared distance, so 140² matches ViewRange without a square root.
-   return gameplay && !talking && distanceSquared<=140f*140f;
+   // Uses a squared distance, so ViewRange is squared instead of taking a square root.
+   return gameplay && !talking && distanceSquared<=ViewRange*ViewRange;
   }
   internal static float WaitSeconds(int resident,int stop,bool night)
   {
