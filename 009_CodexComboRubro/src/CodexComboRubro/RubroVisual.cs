@@ -39,10 +39,10 @@ namespace CodexComboRubro
             sparkTexture = spark; pixels = new Color32[64 * 64];
             for (int y = 0; y < 64; y++) for (int x = 0; x < 64; x++)
             {
-                float index = new Vector2((x - 31.5f) / 31.5f, (y - 31.5f) / 31.5f).magnitude;
+                float distance = new Vector2((x - 31.5f) / 31.5f, (y - 31.5f) / 31.5f).magnitude;
                 // Radial falloff: alpha is 1 at the center and 0 at radius 31.5 pixels and beyond,
                 // squared for a soft edge.
-                pixels[y * 64 + x] = new Color(1f, 1f, 1f, Mathf.Pow(Mathf.Clamp01(1f - index), 2f));
+                pixels[y * 64 + x] = new Color(1f, 1f, 1f, Mathf.Pow(Mathf.Clamp01(1f - distance), 2f));
             }
             sparkTexture.SetPixels32(pixels); sparkTexture.Apply(false, true);
             bladeMaterial = Material(shader, bladeTexture, "Rubro_Lamina_Compartilhada");
