@@ -97,7 +97,7 @@ public sealed class TempestMotion:MonoBehaviour{
  /// The receiver is read before Cancel clears the skill; only a leap still owning the cast gets
  /// force-cancelled.
  /// </summary>
- void Fail(string reason){bool strike=OwnCast;Plugin.Log.LogError("[SaltoTempestade] FAILED:"+reason);Cancel("failure");if(strike&&player!=null&&player.Alive){player.ForceCancel(true,true);}}
+ void Fail(string reason){bool ownCast=OwnCast;Plugin.Log.LogError("[SaltoTempestade] FAILED:"+reason);Cancel("failure");if(ownCast&&player!=null&&player.Alive){player.ForceCancel(true,true);}}
  /// <summary>
  /// Order matters: the lift is undone and the clock stopped before state is cleared, so a late
  /// strike cannot fire.
