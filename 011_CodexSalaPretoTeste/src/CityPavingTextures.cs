@@ -19,29 +19,29 @@ namespace CodexSalaPretoTeste
         }
         internal void ColorAt(float x, float z, out float r, out float g, out float b)
         {
-            // publicArea is the blend weight from stone paving toward snow; center only lightens
+            // snowWeight is the blend weight from stone paving toward snow; worn only lightens
             // the stone tint a little.
-            float publicArea, center; SettlementSurfaceStyle.CentralWeights(x, z, out publicArea, out center);
+            float snowWeight, worn; SettlementSurfaceStyle.CentralWeights(x, z, out snowWeight, out worn);
             float grain = _stone.Grain(x, z, 4f, .85f); float wear = .92f + .13f * FendaTerrainProfile.Noise(x / 4.7f + 23f, z / 5.1f + 67f);
             // Bluish grey stone, slightly lighter toward the centre, then scaled by the stone
             // grain and a 0.92..1.05 wear noise.
-            r = (.39f + .09f * center) * grain * wear; g = (.43f + .08f * center) * grain * wear; b = (.45f + .07f * center) * grain * wear;
+            r = (.39f + .09f * worn) * grain * wear; g = (.43f + .08f * worn) * grain * wear; b = (.45f + .07f * worn) * grain * wear;
             float snow0, snow1, snow2; _snow.Sample(x, z, 6f, out snow0, out snow1, out snow2);
             // Snow is remapped into a bright band, about 0.72..0.96 for red, so it never falls to
             // dark grey.
             snow0 = .72f + .24f * snow0; snow1 = .74f + .24f * snow1; snow2 = .77f + .23f * snow2;
-            r = r * (1f - publicArea) + snow0 * publicArea; g = g * (1f - publicArea) + snow1 * publicArea; b = b * (1f - publicArea) + snow2 * publicArea;
+            r = r * (1f - snowWeight) + snow0 * snowWeight; g = g * (1f - snowWeight) + snow1 * snowWeight; b = b * (1f - snowWeight) + snow2 * snowWeight;
         }
         internal void NormalAt(float x, float z, out float nx, out float ny)
         {
-            float publicArea, center; SettlementSurfaceStyle.CentralWeights(x, z, out publicArea, out center);
+            float snowWeight, worn; SettlementSurfaceStyle.CentralWeights(x, z, out snowWeight, out worn);
             float a0, a1, a2, c0, c1, c2;
             _stoneNormal.Sample(x, z, 4f, out a0, out a1, out a2); _snowNormal.Sample(x, z, 6f, out c0, out c1, out c2);
             // Both normal maps are unpacked from 0..1 into -1..1 and blended by the same
-            // publicArea weight used for colour.
-            float dx = (a0 * 2f - 1f) * (1f - publicArea) + (c0 * 2f - 1f) * publicArea;
-            float dy = (a1 * 2f - 1f) * (1f - publicArea) + (c1 * 2f - 1f) * publicArea;
-            float dz = (a2 * 2f - 1f) * (1f - publicArea) + (c2 * 2f - 1f) * publicArea;
+            // snowWeight used for colour.
+            float dx = (a0 * 2f - 1f) * (1f - snowWeight) + (c0 * 2f - 1f) * snowWeight;
+            float dy = (a1 * 2f - 1f) * (1f - snowWeight) + (c1 * 2f - 1f) * snowWeight;
+            float dz = (a2 * 2f - 1f) * (1f - snowWeight) + (c2 * 2f - 1f) * snowWeight;
             float length = (float)Math.Sqrt(dx * dx + dy * dy + dz * dz);
             // Only x and y are kept, packed back to 0..1 with z left to be rebuilt; a near-zero
             // blend, where opposite normals cancel, falls back to flat 0.5.

@@ -57,17 +57,17 @@ for(int layer=0;layer<4;layer++)
 {
 float w=layer==0?grass:(layer==1?dirt:(layer==2?clay:stone));
 if(w<=0)continue;
-float nx1,nz1,ny1;
-_normals[layer].Sample(x,z,Periods[layer],out nx1,out nz1,out ny1);
-// Samples are unpacked from 0..1 to -1..1 before weighting; note the second and third outputs are
-// swapped into ty and tz.
-tx+=(nx1*2-1)*w;ty+=(nz1*2-1)*w;tz+=(ny1*2-1)*w;
+float nx1,ny1,nz1;
+_normals[layer].Sample(x,z,Periods[layer],out nx1,out ny1,out nz1);
+// Samples are unpacked from 0..1 to -1..1 before weighting; the three outputs go to tx, ty and tz in
+// order.
+tx+=(nx1*2-1)*w;ty+=(ny1*2-1)*w;tz+=(nz1*2-1)*w;
 }
 if(road>0)
 {
-float nx1,nz1,ny1;
-_normals[1].Sample(x,z,3.2f,out nx1,out nz1,out ny1);
-tx=tx*(1-road)+(nx1*2-1)*road;ty=ty*(1-road)+(nz1*2-1)*road;tz=tz*(1-road)+(ny1*2-1)*road;
+float nx1,ny1,nz1;
+_normals[1].Sample(x,z,3.2f,out nx1,out ny1,out nz1);
+tx=tx*(1-road)+(nx1*2-1)*road;ty=ty*(1-road)+(ny1*2-1)*road;tz=tz*(1-road)+(nz1*2-1)*road;
 }
 float length=(float)Math.Sqrt(tx*tx+ty*ty+tz*tz);
 // Near-zero sums would divide by almost nothing, so a flat normal of 0.5, 0.5 is written instead.

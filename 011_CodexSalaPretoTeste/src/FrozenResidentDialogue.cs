@@ -29,7 +29,7 @@ namespace CodexSalaPretoTeste
             var actor=instance.GetComponentInChildren<DialogueActor>(true);
             // Partially built instances are destroyed so a failed attach leaves no child behind.
             if(controller==null||actor==null){Object.Destroy(instance);return false;}
-            var source=(Graph)controller.graph;
+            var source=controller.graph;
             if(source==null){Object.Destroy(instance);return false;}
             string name=character.Name;
             actor.SetName(name);

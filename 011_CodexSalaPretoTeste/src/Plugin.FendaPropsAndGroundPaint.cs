@@ -268,7 +268,7 @@ namespace CodexSalaPretoTeste
             // The grid walks the west field columns with four rows each; only sectors accepted by
             // PaintsChunk are baked.
             for (int column = 0; column < WestFieldColumns; column++)
-            for (int row = 0; row < 4; row++)
+            for (int row = 0; row < WestFieldRows; row++)
             {
                 if (root==null || root!=_roomRoot) yield break;
                 if (!FendaGroundPaint.PaintsChunk(column,row)) continue;
@@ -331,7 +331,7 @@ namespace CodexSalaPretoTeste
                 root.GetComponent<PocketVisibility>()==null)
                 throw new InvalidOperationException("Ground safety/visibility not initialized");
             for(int column=0;column<WestFieldColumns;column++)
-            for(int row=0;row<4;row++){
+            for(int row=0;row<WestFieldRows;row++){
                 Transform sector=root.transform.Find("Campo_Oeste_Setor_"+column+"_"+row);
                 if(sector==null)throw new InvalidOperationException("Missing field sector");
                 MeshCollider collider=sector.GetComponent<MeshCollider>();

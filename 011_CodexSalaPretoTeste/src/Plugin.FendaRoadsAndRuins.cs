@@ -64,18 +64,17 @@ namespace CodexSalaPretoTeste
                     }
                 }
             }
-            var mesh = new Mesh { name = "Neve_Margens_Centro" };
-            var mesh_ = Own(mesh);
-            mesh_.SetVertices(vertices);
-            mesh_.SetUVs(0, uv);
-            mesh_.SetTriangles(triangles, 0);
-            mesh_.RecalculateNormals();
-            mesh_.RecalculateTangents();
-            mesh_.RecalculateBounds();
+            var mesh = Own(new Mesh { name = "Neve_Margens_Centro" });
+            mesh.SetVertices(vertices);
+            mesh.SetUVs(0, uv);
+            mesh.SetTriangles(triangles, 0);
+            mesh.RecalculateNormals();
+            mesh.RecalculateTangents();
+            mesh.RecalculateBounds();
             var snowPatches = new GameObject("Neve_Margens_Centro");
             snowPatches.transform.SetParent(_roomRoot.transform, false);
             snowPatches.transform.position = RoomCenter;
-            snowPatches.AddComponent<MeshFilter>().sharedMesh = mesh_;
+            snowPatches.AddComponent<MeshFilter>().sharedMesh = mesh;
             // Copy of the snow material, so the scale reset below does not change other users of
             // it. UVs are already world-size / 4, so the scale stays at one.
             var patchMaterial = Own(new Material(snow));
@@ -173,7 +172,7 @@ namespace CodexSalaPretoTeste
             log.RecalculateTangents();
             // Borrows the material of an existing child with this name, so that object has to be
             // created before this method runs.
-            var woodMaterial = ((MeshRenderer)_roomRoot.transform.Find("VilaFenda_Tronco_Caido_0").GetComponent<MeshRenderer>()).sharedMaterial;
+            var woodMaterial = _roomRoot.transform.Find("VilaFenda_Tronco_Caido_0").GetComponent<MeshRenderer>().sharedMaterial;
             var logMaterial = Own(new Material(woodMaterial));
             logMaterial.color = new Color(.70f,.64f,.53f); logMaterial.DisableKeyword("_EMISSION");
             if (logMaterial.HasProperty("_BumpMap")) { logMaterial.SetFloat("_BumpScale", .45f); logMaterial.EnableKeyword("_NORMALMAP"); }
@@ -349,15 +348,14 @@ namespace CodexSalaPretoTeste
                     }
                 }
             }
-            var mesh = new Mesh { name = "VilaFenda_Pavimento_Unico_Mesh" };
-            var mesh_ = Own(mesh);
-            mesh_.SetVertices(vertices); mesh_.SetUVs(0, uv); mesh_.subMeshCount = 2;
-            mesh_.SetTriangles(plain, 0); mesh_.SetTriangles(stone, 1);
-            mesh_.RecalculateNormals(); mesh_.RecalculateTangents(); mesh_.RecalculateBounds();
+            var mesh = Own(new Mesh { name = "VilaFenda_Pavimento_Unico_Mesh" });
+            mesh.SetVertices(vertices); mesh.SetUVs(0, uv); mesh.subMeshCount = 2;
+            mesh.SetTriangles(plain, 0); mesh.SetTriangles(stone, 1);
+            mesh.RecalculateNormals(); mesh.RecalculateTangents(); mesh.RecalculateBounds();
             var pavingObject = new GameObject("VilaFenda_Pavimento_Unico");
             pavingObject.transform.SetParent(_roomRoot.transform, true);
             pavingObject.transform.position = RoomCenter + FendaLocal;
-            pavingObject.AddComponent<MeshFilter>().sharedMesh = mesh_;
+            pavingObject.AddComponent<MeshFilter>().sharedMesh = mesh;
             var surface = pavingObject.AddComponent<MeshRenderer>();
             // Material order matches the submeshes: submesh 0 (plain) uses path, submesh 1 (stone)
             // uses plaza.
@@ -367,20 +365,19 @@ namespace CodexSalaPretoTeste
 
         private GameObject FendaMesh(string name, Vector3 origin, List<Vector3> vertices, List<Vector2> uv, List<int> faces, Material material, bool solid)
         {
-            var mesh = new Mesh { name = name + "_Mesh" };
-            var mesh_ = Own(mesh);
-            mesh_.SetVertices(vertices);
-            mesh_.SetUVs(0, uv);
-            mesh_.SetTriangles(faces, 0);
-            mesh_.RecalculateNormals();
-            mesh_.RecalculateTangents();
-            mesh_.RecalculateBounds();
+            var mesh = Own(new Mesh { name = name + "_Mesh" });
+            mesh.SetVertices(vertices);
+            mesh.SetUVs(0, uv);
+            mesh.SetTriangles(faces, 0);
+            mesh.RecalculateNormals();
+            mesh.RecalculateTangents();
+            mesh.RecalculateBounds();
             var mg = new GameObject(name); mg.transform.SetParent(_roomRoot.transform, true);
             mg.transform.position = origin;
-            mg.AddComponent<MeshFilter>().sharedMesh = mesh_;
+            mg.AddComponent<MeshFilter>().sharedMesh = mesh;
             mg.AddComponent<MeshRenderer>().sharedMaterial = material;
             // The collider shares the render mesh, so both always match.
-            if (solid) { mg.AddComponent<MeshCollider>().sharedMesh = mesh_; }
+            if (solid) { mg.AddComponent<MeshCollider>().sharedMesh = mesh; }
             return mg;
         }
 
@@ -432,8 +429,8 @@ namespace CodexSalaPretoTeste
                 var wobble = 1f + .055f * Mathf.Sin(angle * 3f) + .03f * Mathf.Cos(angle * 5f);
                 // This is the radial direction. Each segment is 1 m thick along it, and the 300/40
                 // = 7.5° steps form the arc.
-                var tangent = new Vector3(Mathf.Cos(angle), 0f, Mathf.Sin(angle));
-                var segmentCenter = new Vector3(-34f + tangent.x * 3.7f * wobble, 0f, 37f + tangent.z * 3.7f * wobble);
+                var radial = new Vector3(Mathf.Cos(angle), 0f, Mathf.Sin(angle));
+                var segmentCenter = new Vector3(-34f + radial.x * 3.7f * wobble, 0f, 37f + radial.z * 3.7f * wobble);
                 segmentCenter.y = FendaPoint(segmentCenter.x, segmentCenter.z).y - origin.y - .18f;
                 // A Gaussian notch centred at 65° with width 38° lowers the wall by up to 3.8 m.
                 var breach = 3.8f * Mathf.Exp(-Mathf.Pow((span - 65f) / 38f, 2f));
@@ -443,21 +440,21 @@ namespace CodexSalaPretoTeste
                 if (ring < 3 || ring > 37) { height -= 2f * (1f - Mathf.Min(ring, 40 - ring) / 3f); }
                 rings[ring] = new[]
                 {
-                    segmentCenter - tangent * 0.5f,
-                    segmentCenter + tangent * 0.5f,
-                    segmentCenter + tangent * 0.5f + Vector3.up * height,
-                    segmentCenter - tangent * 0.5f + Vector3.up * height
+                    segmentCenter - radial * 0.5f,
+                    segmentCenter + radial * 0.5f,
+                    segmentCenter + radial * 0.5f + Vector3.up * height,
+                    segmentCenter - radial * 0.5f + Vector3.up * height
                 };
             }
             var vertices = new List<Vector3>(); var uv = new List<Vector2>(); var triangles = new List<int>();
             for (var ring = 0; ring < 40; ring++)
             {
                 // The segment centroid is passed as the reference point for each face.
-                var outward = (rings[ring][0]+rings[ring][1]+rings[ring][2]+rings[ring][3]+rings[ring+1][0]+rings[ring+1][1]+rings[ring+1][2]+rings[ring+1][3]) / 8f;
+                var centroid = (rings[ring][0]+rings[ring][1]+rings[ring][2]+rings[ring][3]+rings[ring+1][0]+rings[ring+1][1]+rings[ring+1][2]+rings[ring+1][3]) / 8f;
                 for (var corner = 0; corner < 4; corner++)
                 {
                     var next = (corner + 1) % 4;
-                    AddSceneryFace(vertices, uv, triangles, new[] { rings[ring][corner], rings[ring + 1][corner], rings[ring + 1][next], rings[ring][next] }, outward);
+                    AddSceneryFace(vertices, uv, triangles, new[] { rings[ring][corner], rings[ring + 1][corner], rings[ring + 1][next], rings[ring][next] }, centroid);
                 }
             }
             // End caps close both open ends of the arc.

@@ -126,7 +126,7 @@ namespace CodexSalaPretoTeste
         /// </summary>
         private static int[] CanyonWallRange(int start)
         {
-            int end = start + 8;
+            int end = start + CanyonChunkSegments;
             if (start < CanyonGateStart && end > CanyonGateStart) end = CanyonGateStart;
             if (start >= CanyonGateStart && start < CanyonGateEnd) start = CanyonGateEnd;
             return new[] { start, end };
@@ -231,7 +231,7 @@ namespace CodexSalaPretoTeste
             CreateCanyonExitFloor(sections, snowMaterial);
             CreateCanyonOuterSnow(sections, snowMaterial);
             // 32 chunks keep mesh CPU and coarse ground raycasts frame-safe while preserving S-closure.
-            for (int startColumn = 0; startColumn < MeadowSegments; startColumn += 8)
+            for (int startColumn = 0; startColumn < MeadowSegments; startColumn += CanyonChunkSegments)
             {
                 int[] wallRange = CanyonWallRange(startColumn);
                 int first = wallRange[0], last = wallRange[1]; if (first >= last) continue;
@@ -252,10 +252,10 @@ namespace CodexSalaPretoTeste
                 // Caps close the open profile at each chunk end, so the sides along a clipped gate
                 // do not show as hollow.
                 AddCanyonCap(vertices, uv, triangles[1], sections[first], true); AddCanyonCap(vertices, uv, triangles[1], sections[last], false);
-                var mesh = Own(new Mesh()); mesh.name = "Canion_Gelo_Mesh_" + (first / 8); mesh.SetVertices(vertices); mesh.SetUVs(0, uv); mesh.subMeshCount = triangles.Length;
+                var mesh = Own(new Mesh()); mesh.name = "Canion_Gelo_Mesh_" + (first / CanyonChunkSegments); mesh.SetVertices(vertices); mesh.SetUVs(0, uv); mesh.subMeshCount = triangles.Length;
                 for (int i = 0; i < triangles.Length; i++) mesh.SetTriangles(triangles[i], i);
                 mesh.RecalculateNormals(); mesh.RecalculateTangents(); mesh.RecalculateBounds();
-                var quadrant = new GameObject("Canion_Gelo_Setor_" + (first / 8)); quadrant.transform.SetParent(_roomRoot.transform, false);
+                var quadrant = new GameObject("Canion_Gelo_Setor_" + (first / CanyonChunkSegments)); quadrant.transform.SetParent(_roomRoot.transform, false);
                 quadrant.transform.position = RoomCenter; quadrant.AddComponent<MeshFilter>().sharedMesh = mesh;
                 var renderer = quadrant.AddComponent<MeshRenderer>(); renderer.sharedMaterials = materials; renderer.shadowCastingMode = ShadowCastingMode.Off;
                 quadrant.AddComponent<MeshCollider>().sharedMesh = mesh;

@@ -209,7 +209,7 @@ namespace CodexSalaPretoTeste
             for (int chunkIndex = 0; chunkIndex < WestFieldColumns; chunkIndex++)
             {
                 // Four rows of chunks are built per column.
-                for (int chunkRow = 0; chunkRow < 4; chunkRow++)
+                for (int chunkRow = 0; chunkRow < WestFieldRows; chunkRow++)
                 {
                     Vector3[] world = WestFieldVertices(chunkIndex, chunkRow);
                     Vector2[] uv = new Vector2[world.Length], uv2 = new Vector2[world.Length]; Vector3[] normals = new Vector3[world.Length];

@@ -126,7 +126,7 @@ namespace CodexSalaPretoTeste
                 Material baseMaterial = sourceRenderer.sharedMaterial;
                 // The shared mesh is copied so its uv2 can change without touching the original
                 // asset; the collider keeps its own mesh.
-                Mesh visual = Own(UnityEngine.Object.Instantiate(source) as Mesh);
+                Mesh visual = Own(UnityEngine.Object.Instantiate(source));
                 visual.name = "Campo_Branco_Detalhe_Visual";
                 Vector3[] points = visual.vertices;
                 Vector2[] detailUvs = new Vector2[points.Length];
@@ -296,8 +296,8 @@ namespace CodexSalaPretoTeste
             // at the end.
             _nativeMeshes = UnityEngine.Object.FindObjectsOfType<MeshFilter>();
             Material floorMaterial = CreateMaterial(new Color(0.065f, 0.075f, 0.086f, 1f), new Color(0.006f, 0.010f, 0.014f, 1f));
-            Material amberMaterial = CreateMaterial(new Color(0.018f, 0.055f, 0.075f, 1f), new Color(0.06f, 0.55f, 0.82f, 1f));
-            Material graniteMaterial = CreateMaterial(new Color(0.070f, 0.075f, 0.080f, 1f), new Color(0.38f, 0.46f, 0.52f, 1f));
+            Material cyanMaterial = CreateMaterial(new Color(0.018f, 0.055f, 0.075f, 1f), new Color(0.06f, 0.55f, 0.82f, 1f));
+            Material whiteMaterial = CreateMaterial(new Color(0.070f, 0.075f, 0.080f, 1f), new Color(0.38f, 0.46f, 0.52f, 1f));
             Material orangeMaterial = CreateMaterial(new Color(0.075f, 0.045f, 0.018f, 1f), new Color(0.85f, 0.32f, 0.055f, 1f));
             // Usa materiais de pedra que o proprio OCK ja carregou.
             Material nativeStone = FindNativeStoneMaterial();
@@ -312,18 +312,18 @@ namespace CodexSalaPretoTeste
             Material passage = CreateMaterial(new Color(0.035f, 0.20f, 0.13f, 1f), new Color(0.025f, 0.28f, 0.16f, 1f));
             // The main floor goes in first so later builders can place on it.
             CreateWalkablePlane("Piso_Principal", RoomCenter, 500f, 500f, floorMaterial);
-            CreateStoneDistrict(stoneBlock, stonePlank, stoneTop, stonePlank, amberMaterial, orangeMaterial, snow);
+            CreateStoneDistrict(stoneBlock, stonePlank, stoneTop, stonePlank, cyanMaterial, orangeMaterial, snow);
             CreateInvisibleBoundary("Limite_Norte", RoomCenter + new Vector3(0f, 6f, 250f), new Vector3(500f, 14f, 2f));
             CreateInvisibleBoundary("Limite_Sul", RoomCenter + new Vector3(0f, 6f, -250f), new Vector3(500f, 14f, 2f));
             CreateInvisibleBoundary("Limite_Leste", RoomCenter + new Vector3(250f, 6f, 0f), new Vector3(2f, 14f, 500f));
             CreateWestFieldBoundaries();
             CreateGroundBoundaryMarks(orangeMaterial);
-            CreateCube("Eixo_Central", RoomCenter + new Vector3(0f, 0.015f, 0f), new Vector3(0.10f, 0.02f, 80f), amberMaterial, false);
-            CreateCube("Limite_Entrada", RoomCenter + new Vector3(0f, 0.02f, -15f), new Vector3(60f, 0.025f, 0.1f), amberMaterial, false);
-            CreateCube("Limite_Arena", RoomCenter + new Vector3(0f, 0.02f, 7f), new Vector3(60f, 0.025f, 0.1f), graniteMaterial, false);
+            CreateCube("Eixo_Central", RoomCenter + new Vector3(0f, 0.015f, 0f), new Vector3(0.10f, 0.02f, 80f), cyanMaterial, false);
+            CreateCube("Limite_Entrada", RoomCenter + new Vector3(0f, 0.02f, -15f), new Vector3(60f, 0.025f, 0.1f), cyanMaterial, false);
+            CreateCube("Limite_Arena", RoomCenter + new Vector3(0f, 0.02f, 7f), new Vector3(60f, 0.025f, 0.1f), whiteMaterial, false);
             CreateCube("Limite_Final", RoomCenter + new Vector3(0f, 0.02f, 19f), new Vector3(60f, 0.025f, 0.1f), orangeMaterial, false);
-            CreateArenaMarkings(amberMaterial, graniteMaterial);
-            CreateColumns(stonePlank, amberMaterial, orangeMaterial);
+            CreateArenaMarkings(cyanMaterial, whiteMaterial);
+            CreateColumns(stonePlank, cyanMaterial, orangeMaterial);
             CreateFinalPlatform(stoneTop, orangeMaterial);
             CreateLight("Luz_Entrada", RoomCenter + new Vector3(0f, 6.8f, -17f), new Color(0.18f, 0.62f, 0.88f), 24f, 1.3f);
             CreateLight("Luz_Arena", RoomCenter + new Vector3(0f, 7.0f, 0f), new Color(0.72f, 0.80f, 0.86f), 31f, 1.45f);
@@ -332,16 +332,16 @@ namespace CodexSalaPretoTeste
             CreateLight("Luz_Lateral_Oeste", RoomCenter + new Vector3(-25f, 4.5f, 0f), new Color(0.22f, 0.48f, 0.68f), 18f, 0.75f);
             CreateDistrictLights();
             CreateNativeDecor();
-            CreateFrozenDistrict(frozenFloor, frozenWall, snow, snowDrift, amberMaterial);
+            CreateFrozenDistrict(frozenFloor, frozenWall, snow, snowDrift, cyanMaterial);
             CreateDistrictBoundary(stoneBlock, stonePlank, stoneTop, snow, snowDrift);
             // Campo nevado continuo;OCK esconde certas malhas por LOD na borda.
             CreateSurroundingSnowField(snow);
             CreateImportedSnowCottages(snow, stonePlank);
             CreateWinterNature(snow, stonePlank);
             Vector3 returnGround = RoomCenter + new Vector3(8f, 0f, -16.5f);
-            CreateEntrancePortalMonument(EntrancePosition, RoomSpawn, stoneBlock, stonePlank, amberMaterial, orangeMaterial);
-            CreateReturnPortalMonument(returnGround, ReturnPosition, stoneBlock, stoneTop, stonePlank, amberMaterial, orangeMaterial);
-            CreatePortalHouse(returnGround, stoneBlock, stonePlank, stoneTop, stonePlank, amberMaterial, orangeMaterial, oldTrim, passage);
+            CreateEntrancePortalMonument(EntrancePosition, RoomSpawn, stoneBlock, stonePlank, cyanMaterial, orangeMaterial);
+            CreateReturnPortalMonument(returnGround, ReturnPosition, stoneBlock, stoneTop, stonePlank, cyanMaterial, orangeMaterial);
+            CreatePortalHouse(returnGround, stoneBlock, stonePlank, stoneTop, stonePlank, cyanMaterial, orangeMaterial, oldTrim, passage);
             FinishMainHouseJoins();
             CreateSettlementProps(snow, snowDrift);
             CreateHouseExteriorProps(stonePlank);

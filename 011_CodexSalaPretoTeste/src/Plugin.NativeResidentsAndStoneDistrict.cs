@@ -95,8 +95,8 @@ namespace CodexSalaPretoTeste
         // e controlada pela visibilidade real da sala.
         IEnumerator AttachNativeSummoner()
         {
-            const float nativePoolTimeout = 45.0f;
-            float nextWaitingLog = Time.realtimeSinceStartup + nativePoolTimeout;
+            const float waitingLogInterval = 45.0f;
+            float nextWaitingLog = Time.realtimeSinceStartup + waitingLogInterval;
             Vector3 spawnPosition = IceDistrictCenter + new Vector3(20.0f, 0.42f, -18.0f);
             while (SceneManager.GetActiveScene().name == TargetScene)
             {
@@ -136,7 +136,7 @@ namespace CodexSalaPretoTeste
                 if (Time.realtimeSinceStartup >= nextWaitingLog)
                 {
                     Logger.LogWarning("[SalaPreta] Ardan ainda nao nasceu; mantendo a rotina de conexao ativa.");
-                    nextWaitingLog = Time.realtimeSinceStartup + nativePoolTimeout;
+                    nextWaitingLog = Time.realtimeSinceStartup + waitingLogInterval;
                 }
                 yield return new WaitForSeconds(0.5f);
             }
@@ -146,8 +146,8 @@ namespace CodexSalaPretoTeste
         // visibilidade e fala.
         IEnumerator AttachFrozenResidents()
         {
-            const float nativePoolTimeout = 45.0f;
-            float nextWaitingLog = Time.realtimeSinceStartup + nativePoolTimeout;
+            const float waitingLogInterval = 45.0f;
+            float nextWaitingLog = Time.realtimeSinceStartup + waitingLogInterval;
             // Each flag marks a resident as placed, so each one is positioned once. Later objects
             // whose names match are skipped, and the first match found wins.
             bool lyraReady = false, orenReady = false, miraReady = false;
@@ -187,7 +187,7 @@ namespace CodexSalaPretoTeste
                 if (Time.realtimeSinceStartup >= nextWaitingLog)
                 {
                     Logger.LogWarning("[SalaPreta] Habitantes glaciais ainda nao nasceram; mantendo a rotina de acabamento ativa.");
-                    nextWaitingLog = Time.realtimeSinceStartup + nativePoolTimeout;
+                    nextWaitingLog = Time.realtimeSinceStartup + waitingLogInterval;
                 }
                 yield return new WaitForSeconds(0.5f);
             }

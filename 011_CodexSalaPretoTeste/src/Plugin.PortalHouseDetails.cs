@@ -515,11 +515,11 @@ namespace CodexSalaPretoTeste
 
         private void CreateSanctuaryArchitecture(Vector3 center, float eaves)
         {
-            Material tile, ceramic;
-            GetSupplyMaterials(out tile, out ceramic);
-            // Wood is a copy of the tile material, keeping its shader and textures, recoloured
-            // without altering tile.
-            Material wood = Own(new Material(tile));
+            Material supplyWood;
+            GetSupplyMaterials(out supplyWood, out _);
+            // Wood is a copy of the supplyWood material, keeping its shader and textures,
+            // recoloured without altering supplyWood.
+            Material wood = Own(new Material(supplyWood));
             wood.color = new Color(0.60f, 0.47f, 0.34f);
             wood.DisableKeyword("_EMISSION");
             Material stone = SanctuaryStone(new Color(0.34f, 0.43f, 0.46f));

@@ -158,33 +158,33 @@ namespace CodexSalaPretoTeste
         private void CreateSurroundingSnowField(Material snow)
         {
             List<Vector3> vertices = new List<Vector3>(); List<Vector2> uvs = new List<Vector2>(); List<int> triangles = new List<int>();
-            for (int ring = 0; ring <= MeadowSegments; ring++)
+            for (int segment = 0; segment <= MeadowSegments; segment++)
             {
                 // The last segment reuses angle 0, so its vertices sit exactly on the first
                 // segment's. The seam pass below depends on that duplicate column.
-                float angle = (ring == MeadowSegments ? 0 : ring) * Mathf.PI * 2f / MeadowSegments;
+                float angle = (segment == MeadowSegments ? 0 : segment) * Mathf.PI * 2f / MeadowSegments;
                 Vector3 direction = new Vector3(Mathf.Sin(angle), 0f, Mathf.Cos(angle));
                 // Dividing the radius by the larger of |sin| and |cos| pushes each point onto a
                 // square rather than a circle, so the inner edge at 60.05 follows a square hole.
                 // At 45 degrees the divisor is about 0.707, which moves the point out by about
                 // 41%.
-                float splineAssumption = Mathf.Max(Mathf.Abs(direction.x), Mathf.Abs(direction.z));
+                float squareFit = Mathf.Max(Mathf.Abs(direction.x), Mathf.Abs(direction.z));
                 float outerEdge = MeadowOuterEdge(angle);
-                for (int ringIndex = 0; ringIndex <= MeadowRings; ringIndex++)
+                for (int ring = 0; ring <= MeadowRings; ring++)
                 {
-                    float radius = Mathf.Lerp(60.05f, outerEdge, (float)ringIndex / MeadowRings);
-                    Vector3 point = direction * (radius / splineAssumption);
+                    float radius = Mathf.Lerp(60.05f, outerEdge, (float)ring / MeadowRings);
+                    Vector3 point = direction * (radius / squareFit);
                     point.y = MeadowHeight(point.x, point.z, outerEdge);
                     vertices.Add(point); uvs.Add(new Vector2(point.x, point.z) / 8f);
                 }
             }
             int ringSize = MeadowRings + 1;
-            for (int ring = 0; ring < MeadowSegments; ring++) for (int step = 0; step < MeadowRings; step++)
+            for (int segment = 0; segment < MeadowSegments; segment++) for (int step = 0; step < MeadowRings; step++)
             {
-                int a = ring * ringSize + step, b = a + 1, c = a + ringSize, d = c + 1;
+                int a = segment * ringSize + step, b = a + 1, c = a + ringSize, d = c + 1;
                 triangles.Add(a); triangles.Add(b); triangles.Add(c); triangles.Add(b); triangles.Add(d); triangles.Add(c);
             }
-            Mesh rawMesh = new Mesh { name = "Campo_Branco_Cidade_Mesh" }; Mesh mesh = Own(rawMesh);
+            Mesh mesh = Own(new Mesh { name = "Campo_Branco_Cidade_Mesh" });
             mesh.SetVertices(vertices); mesh.SetUVs(0, uvs); mesh.SetTriangles(triangles, 0); mesh.RecalculateNormals(); mesh.RecalculateBounds();
             Vector3[] normals = mesh.normals; // Close the circular UV/vertex-normal seam for consistent ambient shading.
             // Normals on the duplicated seam column and on the first column are computed from

@@ -330,7 +330,7 @@ namespace CodexSalaPretoTeste
         {
             // A fixed seed makes the same call give the same wall each run.
             var random = new System.Random(seed);
-            var heights = new Vector3[path.Length][];
+            var sections = new Vector3[path.Length][];
             for (int i = 0; i < path.Length; i++)
             {
                 Vector3 tangent = path[Mathf.Min(i + 1, path.Length - 1)] - path[Mathf.Max(i - 1, 0)];
@@ -344,7 +344,7 @@ namespace CodexSalaPretoTeste
                 Vector3 center = path[i];
                 // A five-point cross-section taken in order around the wall; the side faces below
                 // join section i to section i+1 point by point.
-                heights[i] = new[]
+                sections[i] = new[]
                 {
                     center - side * width,
                     center + side * width,
@@ -363,14 +363,14 @@ namespace CodexSalaPretoTeste
                 {
                     int n = (s + 1) % 5;
                     AddSceneryFace(vertices, uv, triangles,
-                        new[] { heights[i][s], heights[i + 1][s], heights[i + 1][n], heights[i][n] }, inside);
+                        new[] { sections[i][s], sections[i + 1][s], sections[i + 1][n], sections[i][n] }, inside);
                 }
             }
             // The end caps need a reference point one metre inward along the path so their winding
             // faces outward; path needs at least two points.
-            AddSceneryFace(vertices, uv, triangles, heights[0],
+            AddSceneryFace(vertices, uv, triangles, sections[0],
                 path[0] + (path[1] - path[0]).normalized);
-            AddSceneryFace(vertices, uv, triangles, heights[path.Length - 1],
+            AddSceneryFace(vertices, uv, triangles, sections[path.Length - 1],
                 path[path.Length - 1] + (path[path.Length - 2] - path[path.Length - 1]).normalized);
             var mesh = Own(new Mesh { name = name + "_Mesh" }); mesh.SetVertices(vertices); mesh.SetUVs(0, uv); mesh.SetTriangles(triangles, 0);
             mesh.RecalculateNormals(); mesh.RecalculateBounds();

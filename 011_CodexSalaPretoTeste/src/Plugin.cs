@@ -308,20 +308,19 @@ namespace CodexSalaPretoTeste
         }
         private void CreateUnifiedCityPaving(Material stone)
         {
-            Mesh mesh = new Mesh { name = "Piso_Central_Continuo" };
-            Mesh assetMesh = Own(mesh);
+            Mesh mesh = Own(new Mesh { name = "Piso_Central_Continuo" });
             // Sits 2 cm below the centre height so it does not z-fight with the existing ground
             // surfaces.
-            assetMesh.vertices = new[] { new Vector3(-60f, -0.02f, -60f), new Vector3(-60f, -0.02f, 60f), new Vector3(60f, -0.02f, 60f), new Vector3(60f, -0.02f, -60f) };
-            assetMesh.triangles = new[] { 0, 1, 2, 0, 2, 3 };
+            mesh.vertices = new[] { new Vector3(-60f, -0.02f, -60f), new Vector3(-60f, -0.02f, 60f), new Vector3(60f, -0.02f, 60f), new Vector3(60f, -0.02f, -60f) };
+            mesh.triangles = new[] { 0, 1, 2, 0, 2, 3 };
             // UVs run from -15 to 15 across 120 m, tiling the stone 30 times, one repeat every 4
             // m; FinishCentralPaving later replaces these.
-            assetMesh.uv = new[] { new Vector2(-15f, -15f), new Vector2(-15f, 15f), new Vector2(15f, 15f), new Vector2(15f, -15f) };
-            assetMesh.RecalculateNormals(); assetMesh.RecalculateBounds();
+            mesh.uv = new[] { new Vector2(-15f, -15f), new Vector2(-15f, 15f), new Vector2(15f, 15f), new Vector2(15f, -15f) };
+            mesh.RecalculateNormals(); mesh.RecalculateBounds();
             // FinishCentralPaving finds the slab by this exact name, so renaming it here breaks
             // the later finish.
             GameObject carrier = new GameObject("Laje_Cidade_Continua"); carrier.transform.SetParent(_roomRoot.transform, false); carrier.transform.position = RoomCenter;
-            carrier.AddComponent<MeshFilter>().sharedMesh = assetMesh;
+            carrier.AddComponent<MeshFilter>().sharedMesh = mesh;
             MeshRenderer renderer = carrier.AddComponent<MeshRenderer>(); renderer.sharedMaterial = stone; renderer.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
             Logger.LogMessage("[SalaPreta] Piso visual:225 pecas substituidas por1 mesh/2 triangulos; colisao preservada.");
         }
