@@ -22,8 +22,8 @@ namespace CodexChefeFornalha
         private void Update()
         {
             if (Finished) return; bool visible = Visible == null || Visible(); _renderer.enabled = visible; _trail.enabled = visible; if (Paused != null && Paused()) return;
-            // Frame time is capped by the Radius constant (0.25), then sub-stepped at 0.025 s.
-            float frame = Mathf.Min(Time.deltaTime, Radius); int steps = Mathf.Max(1, Mathf.CeilToInt(frame / 0.025f));
+            // Frame time is capped at 0.25 s, then sub-stepped at 0.025 s.
+            float frame = Mathf.Min(Time.deltaTime, 0.25f); int steps = Mathf.Max(1, Mathf.CeilToInt(frame / 0.025f));
             for (int i = 0; i < steps && !Finished; i++)
             {
                 // Last step is shortened so travel never exceeds Range.
