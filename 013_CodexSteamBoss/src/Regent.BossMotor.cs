@@ -352,8 +352,7 @@ namespace CodexSteamBoss
                 var direction = (_aim - origin).normalized;
                 // A three-bolt volley fans out at -12°, 0° and +12° around the aim.
                 if (count == 3) direction = Quaternion.Euler(0, (shot - 1) * 12f, 0) * direction;
-                var object_ = new GameObject("Regent_TechnicalProjectile");
-                var bolt = object_.AddComponent<RegentBolt>();
+                var bolt = new GameObject("Regent_TechnicalProjectile").AddComponent<RegentBolt>();
                 bolt.transform.position = origin;
                 bolt.Initialize(this, direction, count == 3 ? 11f : 14f, 18f, phase == 0 ? 15 : 12, phase, _fx);
                 _bolts.Add(bolt);

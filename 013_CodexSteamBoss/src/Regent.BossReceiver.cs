@@ -37,37 +37,37 @@ namespace CodexSteamBoss
             foreach (var collider in _original)
                 collider.enabled = false;
             _rigidbodies = body.GetComponentsInChildren<Rigidbody>(true);
-            foreach (var body_ in _rigidbodies)
+            foreach (var rigidbody in _rigidbodies)
             {
-                body_.isKinematic = true;
-                body_.useGravity = false;
+                rigidbody.isKinematic = true;
+                rigidbody.useGravity = false;
             }
-            var hitbox = LayerMask.NameToLayer("Hitbox");
-            var locking = LayerMask.NameToLayer("LockingPoints");
-            if (hitbox < 0 || locking < 0) throw new Exception("Native boss layers unavailable");
+            var hitboxLayer = LayerMask.NameToLayer("Hitbox");
+            var lockingLayer = LayerMask.NameToLayer("LockingPoints");
+            if (hitboxLayer < 0 || lockingLayer < 0) throw new Exception("Native boss layers unavailable");
 
             var receiver = new GameObject("Regent_NativeDamageReceiver");
             receiver.transform.SetParent(body.transform, false);
-            receiver.layer = hitbox;
+            receiver.layer = hitboxLayer;
             _hurt = receiver.AddComponent<CapsuleCollider>();
-            var body_hit = receiver.AddComponent<Rigidbody>();
-            body_hit.isKinematic = true;
-            body_hit.useGravity = false;
-            var native = receiver.AddComponent<Hitbox>();
-            native.OwnerChar = body;
-            native.Melee = true;
-            native.Ranged = true;
+            var receiverBody = receiver.AddComponent<Rigidbody>();
+            receiverBody.isKinematic = true;
+            receiverBody.useGravity = false;
+            var hitbox = receiver.AddComponent<Hitbox>();
+            hitbox.OwnerChar = body;
+            hitbox.Melee = true;
+            hitbox.Ranged = true;
             // The character's private hitbox list is replaced with only the new receiver, so
             // damage routes through the capsule this class sizes. It fails loudly if the field is
             // missing.
             var field = typeof(Character).GetField("m_hitboxes", BindingFlags.Instance | BindingFlags.NonPublic);
             if (field == null) throw new MissingFieldException("Character.m_hitboxes");
-            field.SetValue(body, new[] { native });
+            field.SetValue(body, new[] { hitbox });
             SummonCombat.IgnoreOwnColliders(body, _hurt);
 
             var aim = new GameObject("Regent_NativeAim");
             aim.transform.SetParent(body.transform, false);
-            aim.layer = locking;
+            aim.layer = lockingLayer;
             _aim = aim.transform;
             _lock = aim.AddComponent<SphereCollider>();
             _lock.radius = 0.2f;
@@ -114,11 +114,11 @@ namespace CodexSteamBoss
             // Each frame the native body is moved to this object's transform, which the
             // CharacterController drives.
             _body.transform.SetPositionAndRotation(transform.position, transform.rotation);
-            foreach (var body in _rigidbodies)
-                if (body != null)
+            foreach (var rigidbody in _rigidbodies)
+                if (rigidbody != null)
                 {
-                    body.isKinematic = true;
-                    body.useGravity = false;
+                    rigidbody.isKinematic = true;
+                    rigidbody.useGravity = false;
                 }
             // Native parts are forced back off each frame, except the emitter, which must stay
             // active.
