@@ -10,7 +10,7 @@ namespace CodexMarcaCarrasco
     public sealed class MarkMotion : MonoBehaviour
     {
         private Character player, target; private Avatar avatar; private Skill skill; private OverrideLease lease; private PlaybackTail tail;
-        private MarkTimeline clock; private bool nativeCast; private float normalized;
+        private MarkTimeline timeline; private bool nativeCast; private float normalized;
         internal bool NativeInvocation { get; private set; }
         internal bool Active => skill != null;
         internal bool HasVisibleLease => lease != null && lease.Active;
@@ -37,7 +37,7 @@ namespace CodexMarcaCarrasco
                 target = MarkTarget.Find(player); if (target == null) return false;
                 // The overrides are acquired before skill is set, so if acquiring throws, Active
                 // stays false and the lease has already rolled itself back.
-                lease.Acquire(MarkClip.Overrides.Count); skill = value; tail = new PlaybackTail(); clock = new MarkTimeline(); nativeCast = false; normalized = 0f;
+                lease.Acquire(MarkClip.Overrides.Count); skill = value; tail = new PlaybackTail(); timeline = new MarkTimeline(); nativeCast = false; normalized = 0f;
                 Plugin.Log.LogMessage("[MarcaCarrasco] CAST;Sword_Regular_A+Rec;target=" + target.Name + ";nativeAvatar=" + avatar.name);
                 return true;
             }
@@ -72,8 +72,8 @@ namespace CodexMarcaCarrasco
             {
                 try
                 {
-                    clock.Observe(normalized);
-                    if (clock.Started && !nativeCast)
+                    timeline.Observe(normalized);
+                    if (timeline.Started && !nativeCast)
                     {
                         if (!OwnCast) { Fail("Native receiver lost before cost"); return; }
                         // SpellCast is sent once, when the clip passes CastAt, and
@@ -87,7 +87,7 @@ namespace CodexMarcaCarrasco
                     // The mark appears once, at ReleaseAt, and only after the native cast was
                     // sent; the target is checked again because it may have moved or died during
                     // the pose.
-                    if (clock.TryRelease() && nativeCast) { if (MarkTarget.Valid(player, target)) new GameObject("MarcaCarrasco_TresLaminas").AddComponent<MarkField>().Bind(player, MarkTarget.Ground(target)); else Plugin.Log.LogMessage("[MarcaCarrasco] TARGET_LOST;no mark"); }
+                    if (timeline.TryRelease() && nativeCast) { if (MarkTarget.Valid(player, target)) new GameObject("MarcaCarrasco_TresLaminas").AddComponent<MarkField>().Bind(player, MarkTarget.Ground(target)); else Plugin.Log.LogMessage("[MarcaCarrasco] TARGET_LOST;no mark"); }
                 }
                 catch (Exception ex) { Fail("RELEASEFAILED:" + ex); return; }
                 finally { NativeInvocation = false; }
@@ -116,7 +116,7 @@ namespace CodexMarcaCarrasco
         {
             // All per-cast state is cleared before Release, so a release that throws still leaves
             // Active false, and LateUpdate retries through HasVisibleLease.
-            clock?.Cancel(); var was = Active; skill = null; target = null; tail = null; clock = null; nativeCast = false;
+            timeline?.Cancel(); var was = Active; skill = null; target = null; tail = null; timeline = null; nativeCast = false;
             try { lease?.Release(); if (was) Plugin.Log.LogMessage("[MarcaCarrasco] RESTORED;reason=" + reason + ";AvatarUNCHANGED"); }
             catch (Exception ex) { Plugin.Log.LogError("[MarcaCarrasco] RESTOREFAILED:" + ex); }
         }

@@ -43,7 +43,7 @@ namespace CodexMarcaCarrasco
             Ensure(); var go = new GameObject("Carrasco_Corte_" + (index + 1)); go.transform.position = point + Vector3.up * 1.05f;
             var line = Line(go.transform, "Lamina_Espectral", blade, .36f); line.positionCount = 4; line.widthCurve = new AnimationCurve(new Keyframe(0, .25f), new Keyframe(.14f, .9f), new Keyframe(.7f, .55f), new Keyframe(1, 0));
             line.startColor = new Color(.36f, .5f, .92f, .78f); line.endColor = new Color(.77f, .88f, 1f, .92f);
-            var recipe = go.AddComponent<MarkSlash>(); recipe.Bind(line, index);
+            go.AddComponent<MarkSlash>().Bind(line, index);
         }
         internal static Sprite Icon()
         {

@@ -15,11 +15,6 @@ namespace CodexMarcaCarrasco
         public const string Guid = "codex.outward.marca.carrasco";
         public const int SkillId = 9106970;
         internal const Character.SpellCastType WeaponSkillCast = (Character.SpellCastType)51;
-        /// <summary>
-        /// Passed as EffectBehaviour so the cloned template's effects are dropped and replaced by
-        /// the empty effect transforms set below.
-        /// </summary>
-        const EditBehaviours ReplaceEffects = (EditBehaviours)2;
         internal static BepInEx.Logging.ManualLogSource Log;
         Skill prefab;
         Harmony patches;
@@ -60,7 +55,7 @@ namespace CodexMarcaCarrasco
                 sl.RequiredItems = new SL_Skill.SkillItemReq[0];
                 sl.RequiredWeaponTypes = new[] { Weapon.WeaponType.Sword_1H, Weapon.WeaponType.Sword_2H };
                 sl.RequiredOffHandTypes = new Weapon.WeaponType[0]; sl.RequiredWeaponTags = new string[0]; sl.RequireImbue = false;
-                sl.EffectBehaviour = ReplaceEffects; sl.EffectTransforms = new SL_EffectTransform[0];
+                sl.EffectBehaviour = EditBehaviours.Destroy; sl.EffectTransforms = new SL_EffectTransform[0];
                 sl.StartVFX = default(SL_PlayVFX.VFXPrefabs);
                 // Prepare must be attached before ApplyTemplate so the new prefab receives the
                 // icon and stamina settings; the instance-start listener in Awake covers later
