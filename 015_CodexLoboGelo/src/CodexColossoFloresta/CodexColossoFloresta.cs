@@ -165,8 +165,8 @@ namespace CodexColossoFloresta
             Vector3 desired = Dead ? Vector3.zero : Think();
             // Horizontal velocity exists only while walking. Every other phase stops at once, but
             // gravity still applies.
-            bool grounded = Phase == "Chase" || Phase == "Return";
-            _velocity = grounded ? Vector3.MoveTowards(_velocity, desired, 6f * delta) : Vector3.zero;
+            bool walking = Phase == "Chase" || Phase == "Return";
+            _velocity = walking ? Vector3.MoveTowards(_velocity, desired, 6f * delta) : Vector3.zero;
             Vector3 before = transform.position;
             // Splits movement into sub-steps of at most 0.025 seconds. For example, 0.1 seconds
             // becomes 4 moves of 0.025, which keeps gravity and collisions stable.
@@ -199,7 +199,7 @@ namespace CodexColossoFloresta
                 Vector3? ready = Target == null ? null : Target();
                 // The second rock is re-aimed at the current target position. It is cancelled if
                 // the target is gone, more than 22 away, or out of sight.
-                if (!ready.HasValue || (ready.Value - transform.position).magnitude > 22f ||
+                if (!ready.HasValue || (ready.Value - transform.position).magnitude > ShotRange ||
                     Physics.Linecast(transform.position + Vector3.up * 2f, ready.Value + Vector3.up, _environment,
                         QueryTriggerInteraction.Ignore))
                 { Recover(); return Vector3.zero; }
@@ -279,7 +279,7 @@ namespace CodexColossoFloresta
             Vector3 homeDelta = transform.position - Home; homeDelta.y = 0f;
             // Returns home when there is no target or the guardian is more than 24 from Home, the
             // Leash value.
-            bool returning = !target.HasValue || homeDelta.magnitude > 24f;
+            bool returning = !target.HasValue || homeDelta.magnitude > Leash;
             if (target.HasValue)
             {
                 Vector3 distance = target.Value - Home; distance.y = 0f;
@@ -303,7 +303,7 @@ namespace CodexColossoFloresta
             }
             // Within reach but facing 25 degrees or more away, the guardian turns in place instead
             // of walking into the target.
-            if (!returning && distanceToGoal <= 3.1f && Vector3.Angle(transform.forward, delta) >= 25f)
+            if (!returning && distanceToGoal <= Reach && Vector3.Angle(transform.forward, delta) >= 25f)
             {
                 Turn(delta); Phase = "Turn"; Play("Idle"); return Vector3.zero;
             }
@@ -312,14 +312,14 @@ namespace CodexColossoFloresta
                 QueryTriggerInteraction.Ignore);
             if (!returning && los && Vector3.Angle(transform.forward, delta) < 25f)
             {
-                if (distanceToGoal <= 3.1f)
+                if (distanceToGoal <= Reach)
                 {
                     // Attacks at close range alternate between a slam and a combo, starting with
                     // the slam.
                     if ((++_closeCycles % 2) == 0) BeginCombo(); else Begin(false, goal);
                     return Vector3.zero;
                 }
-                if (distanceToGoal >= 6f && distanceToGoal <= 22f && Time.time >= _nextShot)
+                if (distanceToGoal >= 6f && distanceToGoal <= ShotRange && Time.time >= _nextShot)
                 { Begin(true, goal); return Vector3.zero; }
             }
             Vector3 direction = delta.normalized;
@@ -344,8 +344,8 @@ namespace CodexColossoFloresta
                 _environment, QueryTriggerInteraction.Ignore))
             { Phase = "Blocked"; Play("Idle"); return Vector3.zero; }
             Phase = returning ? "Return" : "Chase"; Play("Walk");
-            // Enraged movement speed is 2.7 instead of Speed 2.2.
-            return direction * (Enraged ? 2.7f : 2.2f);
+            // Enraged movement speed is 2.7 instead of Speed.
+            return direction * (Enraged ? 2.7f : Speed);
         }
 
         private void Begin(bool ranged, Vector3 goal)

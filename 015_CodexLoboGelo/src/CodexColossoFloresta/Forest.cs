@@ -53,7 +53,7 @@ internal sealed class ForestEnemy : MonoBehaviour
         var receiverObject = new GameObject("Colosso_ReceptorDano");
         receiverObject.transform.SetParent(body.transform, false); receiverObject.layer = damageLayer;
         var capsule = receiverObject.AddComponent<CapsuleCollider>(); capsule.radius = 0.94f; capsule.height = 3.4f; capsule.center = Vector3.up * 1.7f; capsule.isTrigger = false;
-        var rb2 = receiverObject.AddComponent<Rigidbody>(); rb2.isKinematic = true; rb2.useGravity = false;
+        var receiverBody = receiverObject.AddComponent<Rigidbody>(); receiverBody.isKinematic = true; receiverBody.useGravity = false;
         _receiver = receiverObject.AddComponent<Hitbox>(); _receiver.OwnerChar = body; _receiver.Melee = true; _receiver.Ranged = true;
         SummonCombat.IgnoreOwnColliders(body, capsule);
         var hitField = typeof(Character).GetField("m_hitboxes", BindingFlags.Instance | BindingFlags.NonPublic);

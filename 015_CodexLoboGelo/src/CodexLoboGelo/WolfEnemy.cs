@@ -18,16 +18,16 @@ private float _nextVisibility;
 /// WolfMotor moves the body.
 /// </summary>
 internal void Initialize(Character body){_body=body;var ai=body.GetComponent<CharacterAI>();if(ai!=null)ai.enabled=false;var agent=body.GetComponent<UnityEngine.AI.NavMeshAgent>();if(agent!=null)agent.enabled=false;var control=body.GetComponent<CharacterControl>();if(control!=null)control.enabled=false;body.Animator.applyRootMotion=false;if(body.CharacterController!=null)body.CharacterController.enabled=false;
- _nativeColliders=body.GetComponentsInChildren<Collider>(true);foreach(var collider in _nativeColliders)collider.enabled=false;_rigidbodies=body.GetComponentsInChildren<Rigidbody>(true);foreach(var body2 in _rigidbodies){body2.isKinematic=true;body2.useGravity=false;}
+ _nativeColliders=body.GetComponentsInChildren<Collider>(true);foreach(var collider in _nativeColliders)collider.enabled=false;_rigidbodies=body.GetComponentsInChildren<Rigidbody>(true);foreach(var nativeBody in _rigidbodies){nativeBody.isKinematic=true;nativeBody.useGravity=false;}
  // Throws if the layers are missing, since the receiver and lock point would be unreachable on
  // layer -1.
- int hitbox=LayerMask.NameToLayer("Hitbox"),locking=LayerMask.NameToLayer("LockingPoints");if(hitbox<0||locking<0||(Global.LockingPointsMask&(1<<locking))==0)throw new InvalidOperationException("Native hitbox/lock layers missing");
- var receptorGo=new GameObject("Lobo_ReceptorDano");receptorGo.transform.SetParent(body.transform,false);receptorGo.layer=hitbox;var receiver=receptorGo.AddComponent<CapsuleCollider>();receiver.direction=2;receiver.radius=.46f;receiver.height=2.45f;receiver.center=new Vector3(0,.62f,0);receiver.isTrigger=false;var receiverBody=receptorGo.AddComponent<Rigidbody>();receiverBody.isKinematic=true;receiverBody.useGravity=false;
+ int hitboxLayer=LayerMask.NameToLayer("Hitbox"),lockingLayer=LayerMask.NameToLayer("LockingPoints");if(hitboxLayer<0||lockingLayer<0||(Global.LockingPointsMask&(1<<lockingLayer))==0)throw new InvalidOperationException("Native hitbox/lock layers missing");
+ var receptorGo=new GameObject("Lobo_ReceptorDano");receptorGo.transform.SetParent(body.transform,false);receptorGo.layer=hitboxLayer;var receiver=receptorGo.AddComponent<CapsuleCollider>();receiver.direction=2;receiver.radius=.46f;receiver.height=2.45f;receiver.center=new Vector3(0,.62f,0);receiver.isTrigger=false;var receiverBody=receptorGo.AddComponent<Rigidbody>();receiverBody.isKinematic=true;receiverBody.useGravity=false;
  _hitbox=receptorGo.AddComponent<Hitbox>();_hitbox.OwnerChar=body;_hitbox.Melee=true;_hitbox.Ranged=true;CodexFendaHostil.SummonCombat.IgnoreOwnColliders(body,receiver);
  // Replaces the private hitbox list with the new receiver alone, so native hits register only on
  // it; throws if the field can't be found.
  var hitboxes=typeof(Character).GetField("m_hitboxes",System.Reflection.BindingFlags.Instance|System.Reflection.BindingFlags.NonPublic);if(hitboxes==null)throw new System.MissingFieldException("Character.m_hitboxes");hitboxes.SetValue(body,new[]{_hitbox});
- var lockGo=new GameObject("Lobo_MiraNativa");lockGo.transform.SetParent(body.transform,false);lockGo.transform.localPosition=Vector3.up*.85f;lockGo.layer=locking;_locking=lockGo.AddComponent<SphereCollider>();_locking.radius=.18f;_locking.isTrigger=true;var lockPoint=lockGo.AddComponent<LockingPoint>();lockPoint.OwnerChar=body;lockPoint.HideFlare=false;
+ var lockGo=new GameObject("Lobo_MiraNativa");lockGo.transform.SetParent(body.transform,false);lockGo.transform.localPosition=Vector3.up*.85f;lockGo.layer=lockingLayer;_locking=lockGo.AddComponent<SphereCollider>();_locking.radius=.18f;_locking.isTrigger=true;var lockPoint=lockGo.AddComponent<LockingPoint>();lockPoint.OwnerChar=body;lockPoint.HideFlare=false;
  _emitterCollider=CodexFendaHostil.SummonCombat.EnsureEmitter(body);gameObject.layer=body.gameObject.layer;var cc=gameObject.AddComponent<CharacterController>();ConfigureController(cc);
  _mouth=Find("MouthAnchor");if(_mouth==null)throw new InvalidOperationException("External mouth anchor missing");
  _visual=GetComponentsInChildren<Renderer>();foreach(var visual in _visual)visual.shadowCastingMode=UnityEngine.Rendering.ShadowCastingMode.Off;
@@ -35,7 +35,7 @@ internal void Initialize(Character body){_body=body;var ai=body.GetComponent<Cha
  // The motor chases only while an opponent is within 25 m.
  _motor=gameObject.AddComponent<WolfMotor>();_motor.Initialize(GetComponentInChildren<Animation>(),cc,Global.GeneralEnvironmentMask);_motor.Target=()=>{var target=Plugin.NearestOpponent(transform.position,25);return target==null?(Vector3?)null:target.transform.position;};_motor.Paused=Paused;_motor.Bite=Bite;_motor.Shoot=Shoot;
  _motor.Charge=active=>{if(_charge==null)return;if(active)_charge.Play();else _charge.Stop(true,ParticleSystemStopBehavior.StopEmittingAndClear);};_motor.Trace=Plugin.Instance.Message;
- _health=body.Stats.CurrentHealth;body.OnDeath+=Dead;Plugin.Instance.Message("ATIVO:modelo/rig externos32ossos;IA propria;receptor quadrupede,mira nativa camada"+locking+";210HP.");}
+ _health=body.Stats.CurrentHealth;body.OnDeath+=Dead;Plugin.Instance.Message("ATIVO:modelo/rig externos32ossos;IA propria;receptor quadrupede,mira nativa camada"+lockingLayer+";210HP.");}
  internal static void ConfigureController(CharacterController cc){cc.radius=.62f;cc.height=1.35f;cc.center=Vector3.up*.675f;cc.skinWidth=.025f;cc.stepOffset=.2f;cc.slopeLimit=45;cc.minMoveDistance=0;}
  static bool Paused()=>NetworkLevelLoader.Instance==null||!NetworkLevelLoader.Instance.IsOverallLoadingDone||NetworkLevelLoader.Instance.IsGameplayPaused;
  Transform Find(string name){foreach(var t in GetComponentsInChildren<Transform>(true))if(t.name==name)return t;return null;}

@@ -39,7 +39,7 @@ namespace CodexLobosElementais {
             _nativeColliders = body.GetComponentsInChildren<Collider>(true);
             foreach (var collider in _nativeColliders) collider.enabled = false;
             _rigidbodies = body.GetComponentsInChildren<Rigidbody>(true);
-            foreach (var body2 in _rigidbodies) { body2.isKinematic = true; body2.useGravity = false; }
+            foreach (var nativeBody in _rigidbodies) { nativeBody.isKinematic = true; nativeBody.useGravity = false; }
             var hitLayer = LayerMask.NameToLayer("Hitbox");
             var lockLayer = LayerMask.NameToLayer("LockingPoints");
             if (hitLayer < 0 || lockLayer < 0 || (Global.LockingPointsMask & (1 << lockLayer)) == 0)
@@ -52,8 +52,8 @@ namespace CodexLobosElementais {
             var capsule = receiver.AddComponent<CapsuleCollider>();
             capsule.direction = 2; capsule.radius = 0.46f; capsule.height = 2.45f; capsule.center = new Vector3(0f, 0.62f, 0f);
             capsule.isTrigger = false;
-            var body_rb = receiver.AddComponent<Rigidbody>();
-            body_rb.isKinematic = true; body_rb.useGravity = false;
+            var receiverBody = receiver.AddComponent<Rigidbody>();
+            receiverBody.isKinematic = true; receiverBody.useGravity = false;
             _hitbox = receiver.AddComponent<Hitbox>();
             _hitbox.OwnerChar = body; _hitbox.Melee = true; _hitbox.Ranged = true;
             CodexFendaHostil.SummonCombat.IgnoreOwnColliders(body, capsule);
@@ -85,7 +85,7 @@ namespace CodexLobosElementais {
             _charge.Stop(true, ParticleSystemStopBehavior.StopEmittingAndClear);
             _motor = gameObject.AddComponent<WolfMotor>();
             _motor.Initialize(GetComponentInChildren<Animation>(), controller, Global.GeneralEnvironmentMask);
-            _motor.Target = () => { var player = Plugin.NearestOpponent(transform.position, 25f); return player == null ? (Vector3?)null : player.transform.position; };
+            _motor.Target = () => { var player = Plugin.NearestOpponent(transform.position, WolfMotor.DetectRange); return player == null ? (Vector3?)null : player.transform.position; };
             _motor.Paused = Paused;
             _motor.Bite = Bite;
             _motor.Shoot = Shoot;
@@ -169,7 +169,7 @@ namespace CodexLobosElementais {
         /// no Hitbox yields a null victim, and CanDamage then decides.
         /// </summary>
         private bool IsVictim(Collider col) {
-            var target = col.GetComponentInParent<Hitbox>(); var victim = target == null ? null : target.OwnerChar;
+            var hitbox = col.GetComponentInParent<Hitbox>(); var victim = hitbox == null ? null : hitbox.OwnerChar;
             return CodexFendaHostil.SummonCombat.CanDamage(_body, victim, transform.position);
         }
         /// <summary>

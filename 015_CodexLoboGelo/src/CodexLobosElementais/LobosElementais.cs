@@ -52,17 +52,17 @@ namespace CodexLobosElementais
         private void Update()
         {
             if (Finished) return;
-            bool pics = Visible == null || Visible();
+            bool visible = Visible == null || Visible();
             // Visibility is applied before the pause check, so hiding still takes effect while the
             // game is paused.
-            foreach (var r in _renderers) r.enabled = pics;
+            foreach (var r in _renderers) r.enabled = visible;
             if (Paused != null && Paused()) return;
             float dt = Mathf.Min(Time.deltaTime, .05f); _age += dt;
             // The last step is cut to the range left, so Travelled ends at exactly Range (18). At
             // 12 units/s that takes 1.5 s, well under the 3 s age limit.
             float step = Mathf.Min(Speed * dt, Range - Travelled);
-            if (FindCollision(transform.position, Direction, step, _environment, _targets, Victim, out Collider m, out Vector3 pos))
-            { Finished = true; if (m != null && Victim != null && Victim(m)) Hit?.Invoke(m, pos); Destroy(gameObject); return; }
+            if (FindCollision(transform.position, Direction, step, _environment, _targets, Victim, out Collider collider, out Vector3 point))
+            { Finished = true; if (collider != null && Victim != null && Victim(collider)) Hit?.Invoke(collider, point); Destroy(gameObject); return; }
             transform.position += Direction * step; Travelled += step;
             if (Travelled >= Range - .001f || _age >= 3f) { Finished = true; Destroy(gameObject); }
         }

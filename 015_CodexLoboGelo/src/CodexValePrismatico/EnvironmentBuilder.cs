@@ -220,13 +220,13 @@ namespace CodexValePrismatico
                     {
                         float ratio = (float)i / count;
                         float next = (float)(i + 1) / count;
-                        var left = new Point(
+                        var pieceStart = new Point(
                             Mathf.Lerp(a.X, b.X, ratio),
                             Mathf.Lerp(a.Z, b.Z, ratio));
-                        var right = new Point(
+                        var pieceEnd = new Point(
                             Mathf.Lerp(a.X, b.X, next),
                             Mathf.Lerp(a.Z, b.Z, next));
-                        RoadPiece(left, right, across, index++);
+                        RoadPiece(pieceStart, pieceEnd, across, index++);
                         // Distance is counted per piece, so a post lands after at least 34 units
                         // of road. It sits 6 units off the centre line, alternating sides.
                         postDistance += length / count;
@@ -234,8 +234,8 @@ namespace CodexValePrismatico
                         {
                             postDistance = 0f;
                             TryPost(new Point(
-                                left.X + across.x * 6f * side,
-                                left.Z + across.z * 6f * side),
+                                pieceStart.X + across.x * 6f * side,
+                                pieceStart.Z + across.z * 6f * side),
                                 forward);
                             side = -side;
                         }

@@ -197,7 +197,7 @@ namespace CodexValePrismatico
                 if (slot.Body == null || !Ready(slot.Body)) throw new InvalidOperationException("Receptor nao inicializou");
                 // Guardians face a yaw from their lot coordinates; for -2140,-135 the sum is
                 // -2275, and % 360 gives -115 degrees. The boss always faces 90.
-                Quaternion rotation = Quaternion.Euler(0, slot.Lot.Kind == Kind.Regent ? 90 : (float)((slot.Lot.Point.X + slot.Lot.Point.Z) % 360), 0);
+                Quaternion rotation = Quaternion.Euler(0, slot.Lot.Kind == Kind.Regent ? 90 : (slot.Lot.Point.X + slot.Lot.Point.Z) % 360, 0);
                 slot.Body.Teleport(surface + Vector3.up * 0.04f, rotation); // unica posicao de criacao; combate nao teleporta
                 slot.Body.Invincible = false; slot.Body.QuestInvicibility = false; slot.Body.QuestNonTargetable = false; // bloqueavel
                 slot.Body.Stats.SetHealth(slot.Lot.Health); // estatistica aprovada obrigatoria
