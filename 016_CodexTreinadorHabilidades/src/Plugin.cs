@@ -20,8 +20,8 @@ public sealed class Plugin : BaseUnityPlugin {
     bool spawning;
     List<Character> nearbyPlayers = new();
     void Awake() { Instance = this; SL.OnPacksLoaded += Prepare; if (SL.PacksLoaded) Prepare(); SceneManager.sceneLoaded += Loaded; Logger.LogMessage("[Treinador] Iria em CierzoTutorial;8 habilidades por dialogo;sem aprendizagem automatica;sem custo."); }
-    void Prepare() { if (template != null) return; var char_ = new SL_Character { UID = Uid, Name = "Iria, Mestra de Armas", SaveType = CharSaveType.None, SceneToSpawn = "", StartingPose = Character.SpellCastType.NONE, Scale = Vector3.one, StartSheathed = true, DestroyOnDeath = false, Faction = Character.Factions.NONE, Health = 500f, HealthRegen = 0f, Weapon_ID = -1, Shield_ID = -1, Helmet_ID = -1, Chest_ID = 3100080, Boots_ID = 3100082, Backpack_ID = -1, CharacterVisualsData = new SL_Character.VisualData { Gender = Character.Gender.Female, SkinIndex = 2, HeadVariationIndex = 3, HairStyleIndex = 8, HairColorIndex = 6 }, LootableOnDeath = false, DropWeapons = false, DropPouchContents = false, AutoTeleportWhenFar = false };
-        char_.ApplyTemplate(); template = char_; }
+    void Prepare() { if (template != null) return; var trainer = new SL_Character { UID = Uid, Name = "Iria, Mestra de Armas", SaveType = CharSaveType.None, SceneToSpawn = "", StartingPose = Character.SpellCastType.NONE, Scale = Vector3.one, StartSheathed = true, DestroyOnDeath = false, Faction = Character.Factions.NONE, Health = 500f, HealthRegen = 0f, Weapon_ID = -1, Shield_ID = -1, Helmet_ID = -1, Chest_ID = 3100080, Boots_ID = 3100082, Backpack_ID = -1, CharacterVisualsData = new SL_Character.VisualData { Gender = Character.Gender.Female, SkinIndex = 2, HeadVariationIndex = 3, HairStyleIndex = 8, HairColorIndex = 6 }, LootableOnDeath = false, DropWeapons = false, DropPouchContents = false, AutoTeleportWhenFar = false };
+        trainer.ApplyTemplate(); template = trainer; }
     /// <summary>
     /// Additive loads keep the current scene, so only a full scene change removes the trainer.
     /// </summary>
