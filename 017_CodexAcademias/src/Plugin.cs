@@ -15,13 +15,13 @@ namespace CodexAcademias
         {
             GameObject template = Resources.Load<GameObject>("editor/templates/TrainerTemplate");
             if (template == null) throw new InvalidOperationException("TrainerTemplate ausente");
-            GameObject node = UnityEngine.Object.Instantiate(template);
-            node.name = "Academia_Dialogo_" + spec.Key;
-            node.transform.SetParent(body.transform, false);
+            GameObject clone = UnityEngine.Object.Instantiate(template);
+            clone.name = "Academia_Dialogo_" + spec.Key;
+            clone.transform.SetParent(body.transform, false);
             try
             {
-                NodeCanvas.DialogueTrees.DialogueTreeController controller = node.GetComponentInChildren<NodeCanvas.DialogueTrees.DialogueTreeController>(true);
-                NodeCanvas.DialogueTrees.DialogueActor speaker = node.GetComponentInChildren<NodeCanvas.DialogueTrees.DialogueActor>(true);
+                NodeCanvas.DialogueTrees.DialogueTreeController controller = clone.GetComponentInChildren<NodeCanvas.DialogueTrees.DialogueTreeController>(true);
+                NodeCanvas.DialogueTrees.DialogueActor speaker = clone.GetComponentInChildren<NodeCanvas.DialogueTrees.DialogueActor>(true);
                 NodeCanvas.Framework.Graph graph = controller == null ? null : controller.graph;
                 NodeCanvas.DialogueTrees.DialogueTree tree = graph as NodeCanvas.DialogueTrees.DialogueTree;
                 // A DialogueTreeExt is required because LessonNode casts DLGTree to it to read the
@@ -37,9 +37,9 @@ namespace CodexAcademias
                 actors[0].actor = speaker;
                 actors[0].name = body.Name;
                 Populate(graph, spec);
-                node.SetActive(true); // The vanilla asset behind this node starts disabled.
+                clone.SetActive(true); // The vanilla asset behind this clone starts disabled.
             }
-            catch { UnityEngine.Object.Destroy(node); throw; }
+            catch { UnityEngine.Object.Destroy(clone); throw; }
         }
 
         internal static void Populate(NodeCanvas.Framework.Graph graph, ResidentSpec spec)
@@ -143,11 +143,11 @@ namespace CodexAcademias
                 SceneManager.GetActiveScene().name == spec.Scene &&
                 (player.transform.position - teacher.transform.position).sqrMagnitude < 36f; // 6 metres.
             // This flag reports whether the skill is already learned. It is only queried when the
-            // player passes every proximity check, so it is always false for an invalid player. It
-            // goes into Decide's learned parameter, and nearby goes into Decide's valid parameter.
-            bool valid = nearby && player.Inventory.SkillKnowledge.IsItemLearned(id);
+            // player passes every proximity check, so it is always false for an invalid player.
+            // nearby goes into Decide's valid parameter.
+            bool learned = nearby && player.Inventory.SkillKnowledge.IsItemLearned(id);
             Skill prefab = ResourcesPrefabManager.Instance?.GetItemPrefab(id) as Skill;
-            switch (Catalog.Decide(key, id, nearby, valid, prefab != null))
+            switch (Catalog.Decide(key, id, nearby, learned, prefab != null))
             {
                 case LessonDecision.InvalidTeacher: case LessonDecision.InvalidLesson:
                     return "Esse ensinamento não faz parte da minha escola.";
