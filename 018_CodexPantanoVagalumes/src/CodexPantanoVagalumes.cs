@@ -40,12 +40,12 @@ namespace CodexPantanoVagalumes
         internal static bool Visible(string scene,bool local,float x,float y,float z)
         {
             // Positions are offset by RoomX/RoomZ plus the area centre, so the area centre in
-            // world space is (RoomX+CenterX, RoomZ+CenterZ), about (283, 1666.7); the 230 radius
-            // matches ViewRange.
+            // world space is (RoomX+CenterX, RoomZ+CenterZ), about (283, 1666.7); the radius is
+            // ViewRange.
             double dx=x-RoomX-CenterX, dz=z-RoomZ-CenterZ;
             // A player counts as a viewer only when local, in this scene, above height 220 and
             // within 230 units horizontally of the centre.
-            return scene=="OCK_codexfendacitadel" && local && y>220f && dx*dx+dz*dz<=230f*230f;
+            return scene=="OCK_codexfendacitadel" && local && y>220f && dx*dx+dz*dz<=ViewRange*ViewRange;
         }
         internal static float SpriteAlpha(float x,float y,bool halo)
         {
