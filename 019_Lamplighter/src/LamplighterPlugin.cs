@@ -9,7 +9,7 @@ using UnityEngine;
 namespace Lamplighter
 {
     /// <summary>
-    /// The Harmony id on line 49 repeats this GUID, so both should change together.
+    /// The Harmony id set in Awake repeats this GUID, so both should change together.
     /// </summary>
     [BepInPlugin("com.lamplighter.outward", "Lamplighter", "0.9.30")]
     [BepInDependency("com.sinai.SideLoader", BepInDependency.DependencyFlags.HardDependency)]

@@ -72,7 +72,7 @@ namespace Lamplighter.Runtime
             if (Physics.Raycast(position + Vector3.up * 2.5f, Vector3.down, out hit, 6f, Global.LargeEnvironmentMask)) position = hit.point;
             // The first volley fires 0.35 seconds after placement, and the 18.5-second status ends
             // before the 20-second lifetime.
-            var beacon = new Beacon { Owner = owner, Lantern = profile, Visual = _effects.CreateBeacon(position, profile), ExpiresAt = Time.time + 20f, NextVolleyAt = Time.time + 0.35f };
+            var beacon = new Beacon { Owner = owner, Lantern = profile, Visual = _effects.CreateBeacon(position, profile), ExpiresAt = Time.time + Lifetime, NextVolleyAt = Time.time + 0.35f };
             _beacons.Add(owner, beacon);
             _statuses.Refresh(owner, owner, "Lamplighter Beacon Active", 18.5f);
         }
@@ -113,11 +113,11 @@ namespace Lamplighter.Runtime
             Vector3 origin = beacon.Visual.transform.position;
             var enemies = _world.HostilesWithin(characters, beacon.Owner, origin, BeaconService.Radius);
             // Brilliant Flame
-            bool guiding = Knows(beacon.Owner, -59887);
+            bool brilliant = Knows(beacon.Owner, -59887);
             for (int i = 0; i < enemies.Count; i++)
             {
                 var enemy = enemies[i];
-                if (guiding)
+                if (brilliant)
                 {
                     _statuses.Refresh(enemy, beacon.Owner, "Lamplighter Beacon Weaken", 4f);
                     _statuses.Refresh(enemy, beacon.Owner, "Lamplighter Beacon Sapped", 4f);

@@ -127,14 +127,14 @@ namespace Lamplighter.Runtime
 
             ElementalVfxProfile profile = ElementalVfxProfile.Resolve(lantern.Element);
             // Brilliant casts scale start speed and emission rate by 1.3 in every layer builder.
-            float mass = brilliant ? 1.3f : 1f;
+            float brilliantScale = brilliant ? 1.3f : 1f;
             GameObject root = new GameObject("Lamplighter Lantern Flame V2 - " + profile.Name);
             root.transform.position = anchor.position;
             root.transform.rotation = ResolveForwardRotation(owner);
             List<ParticleSystem> systems = new List<ParticleSystem>(3);
-            systems.Add(CreateBody(root.transform, profile, mass));
-            systems.Add(CreateOuterWisps(root.transform, profile, mass));
-            systems.Add(CreateSecondary(root.transform, profile, mass));
+            systems.Add(CreateBody(root.transform, profile, brilliantScale));
+            systems.Add(CreateOuterWisps(root.transform, profile, brilliantScale));
+            systems.Add(CreateSecondary(root.transform, profile, brilliantScale));
 
             // The hierarchy is logged only for the first cast this controller creates, to keep
             // per-cast log volume down.
@@ -830,8 +830,7 @@ namespace Lamplighter.Runtime
                 for (int x = 0; x < 96; x++)
                 {
                     float along = x / 95f;
-                    float limits = Mathf.Sin(along * Mathf.PI);
-                    float alpha = Mathf.Clamp01(vertical * limits);
+                    float alpha = Mathf.Clamp01(vertical * Mathf.Sin(along * Mathf.PI));
                     pixels[y * 96 + x] = new Color32(255, 255, 255, (byte)(alpha * 255f));
                 }
             }

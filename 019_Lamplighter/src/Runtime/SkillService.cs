@@ -405,7 +405,7 @@ namespace Lamplighter.Runtime
             }
             float declaredDamage = damage == null ? 0.0f : damage.TotalDamage;
             float declaredImpact = impact;
-            bool mistBroken = profile.Element == LanternElement.Ethereal && dealer.StatusEffectMngr != null && dealer.StatusEffectMngr.GetStatusEffectOfName("Mist") != null;
+            bool mistActive = profile.Element == LanternElement.Ethereal && dealer.StatusEffectMngr != null && dealer.StatusEffectMngr.GetStatusEffectOfName("Mist") != null;
 
             string nativeElementalStatusName = null;
             bool nativeElementalStatusApplied = false;
@@ -469,7 +469,7 @@ namespace Lamplighter.Runtime
                 float damageIncreasePercent = declaredDamage > 0.0001f ? brilliantDamageBonus / declaredDamage * 100.0f : 0.0f;
                 float impactIncreasePercent = declaredImpact > 0.0001f ? brilliantImpactBonus / declaredImpact * 100.0f : 0.0f;
                 _log.LogInfo("Lantern Flame audit: element=" + profile.Element + ", declared base tick=" + GetDeclaredTickDamage(profile).ToString("0.###")
-                    + ", game-scaled input=" + declaredDamage.ToString("0.###") + ", Mist active=" + mistBroken + ", Brilliant=" + brilliant
+                    + ", game-scaled input=" + declaredDamage.ToString("0.###") + ", Mist active=" + mistActive + ", Brilliant=" + brilliant
                     + ", intended pre-mitigation=" + preFlatDamage.ToString("0.###") + ", flat-defense compensated input=" + (damage == null ? 0.0f : damage.TotalDamage).ToString("0.###")
                     + ", ignored flat damage defense=" + damageDefense.ToString("0.###")
                     + ", Brilliant damage added=" + brilliantDamageBonus.ToString("0.###") + " (" + damageIncreasePercent.ToString("0.#") + "%)"
