@@ -111,18 +111,18 @@ namespace CodexMetamorfo
     }
     public sealed class VisualLease:IDisposable
     {
-        readonly Transform owner;GameObject troll;GiantMirror giant;bool disposed;
+        readonly Transform owner;GameObject spawnedVisual;GiantMirror giant;bool disposed;
         /// <summary>
         /// At most one visual is active at a time, either a spawned prefab or the enlarged mirror.
         /// </summary>
-        public GameObject VisualRoot{get{return troll!=null?troll:giant?.Root;}}
+        public GameObject VisualRoot{get{return spawnedVisual!=null?spawnedVisual:giant?.Root;}}
         readonly Dictionary<Renderer,bool>masks=new Dictionary<Renderer,bool>();
         public VisualLease(Transform owner){this.owner=owner;}
         /// <summary>
         /// Colliders and physics on the spawned visual are disabled so it cannot collide or fall.
         /// Its animations do not autoplay and are culled off-screen.
         /// </summary>
-        public void Troll(GameObject prefab,Renderer[]native){if(disposed||VisualRoot!=null||prefab==null)throw new InvalidOperationException("Invalid troll lease");if(prefab.GetComponentsInChildren<MonoBehaviour>(true).Length!=0)throw new InvalidOperationException("Troll prefab must not contain gameplay scripts");troll=UnityEngine.Object.Instantiate(prefab,owner,false);troll.name="Codex_Metamorfo_Troll_Visual";troll.transform.localPosition=Vector3.zero;troll.transform.localRotation=Quaternion.identity;foreach(Collider collider in troll.GetComponentsInChildren<Collider>(true))collider.enabled=false;foreach(Rigidbody body in troll.GetComponentsInChildren<Rigidbody>(true)){body.isKinematic=true;body.useGravity=false;}foreach(Animation animation in troll.GetComponentsInChildren<Animation>(true)){animation.playAutomatically=false;animation.cullingType=AnimationCullingType.BasedOnRenderers;}foreach(SkinnedMeshRenderer skinned in troll.GetComponentsInChildren<SkinnedMeshRenderer>(true))skinned.updateWhenOffscreen=false;Refresh(native);}
+        public void Troll(GameObject prefab,Renderer[]native){if(disposed||VisualRoot!=null||prefab==null)throw new InvalidOperationException("Invalid troll lease");if(prefab.GetComponentsInChildren<MonoBehaviour>(true).Length!=0)throw new InvalidOperationException("Troll prefab must not contain gameplay scripts");spawnedVisual=UnityEngine.Object.Instantiate(prefab,owner,false);spawnedVisual.name="Codex_Metamorfo_Troll_Visual";spawnedVisual.transform.localPosition=Vector3.zero;spawnedVisual.transform.localRotation=Quaternion.identity;foreach(Collider collider in spawnedVisual.GetComponentsInChildren<Collider>(true))collider.enabled=false;foreach(Rigidbody body in spawnedVisual.GetComponentsInChildren<Rigidbody>(true)){body.isKinematic=true;body.useGravity=false;}foreach(Animation animation in spawnedVisual.GetComponentsInChildren<Animation>(true)){animation.playAutomatically=false;animation.cullingType=AnimationCullingType.BasedOnRenderers;}foreach(SkinnedMeshRenderer skinned in spawnedVisual.GetComponentsInChildren<SkinnedMeshRenderer>(true))skinned.updateWhenOffscreen=false;Refresh(native);}
         public void Giant(Renderer[]native){if(disposed||VisualRoot!=null)throw new InvalidOperationException("Invalid giant lease");giant=new GiantMirror(owner,1.5f);Refresh(native);if(giant.RendererCount==0)throw new InvalidOperationException("No native mesh renderers to enlarge");Tick();}
         /// <summary>
         /// Wolf and Raven reuse the troll setup and only rename the root.
@@ -140,12 +140,12 @@ namespace CodexMetamorfo
         /// Re-hides native renderers every tick in case other code re-enables them. It also pins
         /// the spawned visual to the owner's origin.
         /// </summary>
-        public void Tick(){if(disposed)return;foreach(var pair in masks)if(pair.Key!=null)pair.Key.forceRenderingOff=true;if(troll!=null){troll.transform.localPosition=Vector3.zero;troll.transform.localRotation=Quaternion.identity;}if(giant!=null)giant.Tick();}
+        public void Tick(){if(disposed)return;foreach(var pair in masks)if(pair.Key!=null)pair.Key.forceRenderingOff=true;if(spawnedVisual!=null){spawnedVisual.transform.localPosition=Vector3.zero;spawnedVisual.transform.localRotation=Quaternion.identity;}if(giant!=null)giant.Tick();}
         /// <summary>
         /// Restores each renderer's recorded hidden state. Calling this twice is harmless because
         /// of the disposed flag.
         /// </summary>
-        public void Dispose(){if(disposed)return;disposed=true;if(troll!=null){VisualDestroy.Remove(troll);troll=null;}if(giant!=null)giant.Dispose();giant=null;foreach(var pair in masks)if(pair.Key!=null)pair.Key.forceRenderingOff=pair.Value;masks.Clear();}
+        public void Dispose(){if(disposed)return;disposed=true;if(spawnedVisual!=null){VisualDestroy.Remove(spawnedVisual);spawnedVisual=null;}if(giant!=null)giant.Dispose();giant=null;foreach(var pair in masks)if(pair.Key!=null)pair.Key.forceRenderingOff=pair.Value;masks.Clear();}
     }
     public sealed class GiantMirror:IDisposable
     {

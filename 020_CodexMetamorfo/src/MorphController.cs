@@ -19,7 +19,7 @@ public sealed class MorphController : MonoBehaviour
     private RavenFlight flight;
     private Animator nativeAnimator;
     private AnimatorCullingMode originalCulling;
-    private Animation trollAnimation;
+    private Animation beastAnimation;
     private string clip;
     private float refresh;
     private bool inputArmed;
@@ -70,11 +70,11 @@ public sealed class MorphController : MonoBehaviour
                 if (kind == FormKind.Raven) appearance.Raven(RavenAssets.Prefab, renderers);
                 else if (kind == FormKind.Wolf) appearance.Wolf(WolfAssets.Prefab, renderers);
                 else appearance.Troll(TrollAssets.Prefab, renderers);
-                trollAnimation = appearance.VisualRoot.GetComponentInChildren<Animation>(true);
+                beastAnimation = appearance.VisualRoot.GetComponentInChildren<Animation>(true);
                 // A missing required clip aborts setup, and the catch below restores everything.
                 foreach (string required in kind == FormKind.Raven ? new[] { "Fly" } : kind == FormKind.Wolf
                     ? new[] { "Idle", "Run", "Bite" } : new[] { "Idle", "Walk", "Attack0", "Attack3" })
-                    if (trollAnimation == null || trollAnimation[required] == null) throw new System.InvalidOperationException("Troll clip absent: " + required);
+                    if (beastAnimation == null || beastAnimation[required] == null) throw new System.InvalidOperationException("Troll clip absent: " + required);
             }
             else appearance.Giant(renderers);
             // The raven gets flight instead of stat changes; the other forms get temporary stats.
@@ -131,12 +131,12 @@ public sealed class MorphController : MonoBehaviour
         // Interact or the second attack picks slot 1, the first attack slot 0; slot 1 has
         // priority.
         int slot = ControlsInput.Interact(id) || ControlsInput.Attack2(id) ? 1 : ControlsInput.Attack1(id) ? 0 : -1;
-        if (slot < 0 || trollAnimation == null) return;
+        if (slot < 0 || beastAnimation == null) return;
         if (Kind == FormKind.Wolf)
         {
             if (slot == 0)
             {
-                float biteLength = trollAnimation["Bite"].length;
+                float biteLength = beastAnimation["Bite"].length;
                 // The bite lasts its clip plus 0.35 s, with contact at 60 percent of the clip.
                 if (!clock.BeginAttack(0, biteLength + 0.35f, biteLength * 0.6f)) return;
                 Play("Bite", true);
@@ -151,7 +151,7 @@ public sealed class MorphController : MonoBehaviour
             return;
         }
         string name = slot == 0 ? "Attack0" : "Attack3";
-        if (!clock.BeginAttack(slot, trollAnimation[name].length)) return;
+        if (!clock.BeginAttack(slot, beastAnimation[name].length)) return;
         Play(name, true);
         Plugin.Log.LogMessage("[Metamorfo] ATTACK " + slot + ";original=" + name + ";contact=50percent;damage=" + MorphRules.Damage(slot));
     }
@@ -212,13 +212,13 @@ public sealed class MorphController : MonoBehaviour
             {
                 bool paused = NetworkLevelLoader.Instance == null || NetworkLevelLoader.Instance.IsGameplayPaused;
                 flight.Tick(appearance.VisualRoot, CaptureInputs(false), paused);
-                trollAnimation["Fly"].speed = paused ? 0f : 1f;
+                beastAnimation["Fly"].speed = paused ? 0f : 1f;
                 return;
             }
             if (!IsBeast) return;
             if (NetworkLevelLoader.Instance == null || NetworkLevelLoader.Instance.IsGameplayPaused)
             {
-                foreach (AnimationState state in trollAnimation) state.speed = 0f;
+                foreach (AnimationState state in beastAnimation) state.speed = 0f;
                 previousPosition = player.transform.position;
                 return;
             }
@@ -226,7 +226,7 @@ public sealed class MorphController : MonoBehaviour
             // reset, so locomotion does not jump afterwards.
             if (clock.Attack >= 0)
             {
-                trollAnimation[clip].speed = 1f;
+                beastAnimation[clip].speed = 1f;
                 previousPosition = player.transform.position;
                 return;
             }
@@ -238,7 +238,7 @@ public sealed class MorphController : MonoBehaviour
             float speed = movement.magnitude / Mathf.Max(Time.deltaTime, 0.001f);
             string locomotion = Kind == FormKind.Wolf ? "Run" : "Walk";
             Play(speed > 0.15f ? locomotion : "Idle", false);
-            trollAnimation[clip].speed = clip == locomotion ? Mathf.Clamp(speed / (Kind == FormKind.Wolf ? 5f : 2.25f), 0.15f, 1.8f) : 1f;
+            beastAnimation[clip].speed = clip == locomotion ? Mathf.Clamp(speed / (Kind == FormKind.Wolf ? 5f : 2.25f), 0.15f, 1.8f) : 1f;
         }
         catch (System.Exception ex) { Plugin.Log.LogError("[Metamorfo] VISUAL_FAILED " + ex); End("visual failure"); }
     }
@@ -247,12 +247,12 @@ public sealed class MorphController : MonoBehaviour
     {
         if (clip == name && !restart) return;
         clip = name;
-        AnimationState state = trollAnimation[name];
+        AnimationState state = beastAnimation[name];
         state.speed = 1f;
         if (restart) state.time = 0f;
         // Locomotion clips loop; attack clips hold their last frame until replaced.
         state.wrapMode = name == "Idle" || name == "Walk" || name == "Run" || name == "Fly" ? WrapMode.Loop : WrapMode.ClampForever;
-        trollAnimation.CrossFade(name, 0.1f);
+        beastAnimation.CrossFade(name, 0.1f);
     }
 
     internal void End(string reason)
@@ -284,7 +284,7 @@ public sealed class MorphController : MonoBehaviour
                 try { if (appearance != null) appearance.Dispose(); }
                 finally
                 {
-                    appearance = null; trollAnimation = null; clip = null; native.Clear();
+                    appearance = null; beastAnimation = null; clip = null; native.Clear();
                     if (nativeAnimator != null) nativeAnimator.cullingMode = originalCulling;
                     nativeAnimator = null;
                     if (wasActive) Plugin.Log?.LogMessage("[Metamorfo] RESTORED " + reason);

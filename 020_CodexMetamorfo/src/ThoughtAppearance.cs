@@ -108,15 +108,15 @@ internal sealed class ThoughtAppearance : IDisposable
                         + ex.Message);
                 }
             }
-            var skeletonSeal = moving.CopyTransform(head);
+            var headCopy = moving.CopyTransform(head);
             torso = moving.CopyTransform(chest);
 
             var seal = new GameObject("AureolaSolarDeElatt");
             // Without a copied head bone the seal hangs from the copy root at a fixed 1.72 units
             // above the owner's feet.
-            seal.transform.SetParent(skeletonSeal != null ? skeletonSeal : moving.Root.transform, false);
-            seal.transform.position = skeletonSeal != null
-                ? skeletonSeal.position + owner.up * 0.06f - owner.forward * 0.15f
+            seal.transform.SetParent(headCopy != null ? headCopy : moving.Root.transform, false);
+            seal.transform.position = headCopy != null
+                ? headCopy.position + owner.up * 0.06f - owner.forward * 0.15f
                 : owner.position + owner.up * 1.72f - owner.forward * 0.15f;
             seal.transform.rotation = owner.rotation;
             for (int ring = 0; ring < 3; ring++)

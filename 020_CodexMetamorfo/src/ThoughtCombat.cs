@@ -295,15 +295,15 @@ namespace CodexMetamorfo
         private static bool Prefix(Character __instance, Weapon _weapon, float _damage, Vector3 _hitDir, Vector3 _hitPoint,
             float _angle, float _angleDir, Character _dealerChar, float _knockBack)
         {
-            if (ThoughtBody.Owners.TryGetValue(__instance, out ThoughtController body))
+            if (ThoughtBody.Owners.TryGetValue(__instance, out ThoughtController thought))
             {
                 // Zero-damage, zero-knockback hits on the body are swallowed without ending
                 // anything.
                 if (_damage <= 0f && _knockBack <= 0f) return false;
-                Character owner = body.Owner;
+                Character owner = thought.Owner;
                 // Finish runs before the hit is passed on, so the player is back at the body when
                 // the damage arrives.
-                body.Finish("golpe no corpo", true);
+                thought.Finish("golpe no corpo", true);
                 if (owner != null && owner.Alive)
                     owner.ReceiveHit(_weapon, _damage, _hitDir, _hitPoint, _angle, _angleDir, _dealerChar, _knockBack);
                 return false;

@@ -50,12 +50,12 @@ namespace CodexMetamorfo
         void Add(float width, Color color, bool soft = false) { var l = ThoughtArt.Line(transform, "FioDeLuz", new Vector3[2], width, color, soft); lines.Add(l); }
         void BuildPetals()
         {
-            // Each of the 8 petals has 21 rows of 2 vertices, giving 336 vertices. The 21 is the
-            // row count plus 1 and must match rows here and in DrawPetals.
+            // Each of the 8 petals has 21 rows of 2 vertices, giving 336 vertices. The 21 in
+            // totalVertices is the row count plus 1 and must match rows here and in DrawPetals.
             const int rows = 20; const int totalVertices=8*21*2; petals=new Mesh{name="PensamentoVivo_LaminasDeClaridade"}; meshes.Add(petals); petalVertices=new Vector3[totalVertices]; petalColors=new Color[totalVertices]; var uv=new Vector2[totalVertices]; var triangles=new List<int>();
             // Each row pair (v,v+1) joins the next pair (v+2,v+3) in two triangles. The last row
             // is skipped so triangles never cross into the next petal.
-            for(int p=0;p<8;p++)for(int i=0;i<=rows;i++){int v=(p*21+i)*2;uv[v]=new Vector2(i/20f,0);uv[v+1]=new Vector2(i/20f,1);if(i<rows)triangles.AddRange(new []{v,v+1,v+2,v+1,v+3,v+2});}
+            for(int p=0;p<8;p++)for(int i=0;i<=rows;i++){int v=(p*(rows+1)+i)*2;uv[v]=new Vector2(i/(float)rows,0);uv[v+1]=new Vector2(i/(float)rows,1);if(i<rows)triangles.AddRange(new []{v,v+1,v+2,v+1,v+3,v+2});}
             petals.vertices=petalVertices;petals.uv=uv;petals.triangles=triangles.ToArray();var petalObject=new GameObject("PetalasDeLuz");petalObject.transform.SetParent(transform,false);petalObject.AddComponent<MeshFilter>().sharedMesh=petals;var petalRenderer=petalObject.AddComponent<MeshRenderer>();petalRenderer.sharedMaterial=ThoughtArt.Soft;petalRenderer.shadowCastingMode=ShadowCastingMode.Off;petalRenderer.receiveShadows=false;
         }
         void DrawPetals(float t,float eased)
@@ -64,7 +64,7 @@ namespace CodexMetamorfo
             // The petal width follows the square root of sin(u*pi), so it is 0 at both ends and
             // bulges near the base. It is then narrowed by a factor of (1-.6u): at u=.5 the
             // half-width is .3*1*.7=.21.
-            for(int p=0;p<8;p++){float angle=p*Mathf.PI/4;Vector3 outward=new Vector3(Mathf.Cos(angle),0,Mathf.Sin(angle)),width=Vector3.Cross(Vector3.up,outward);for(int i=0;i<=rows;i++){float u=i/(float)rows;int v=(p*21+i)*2;Vector3 center=outward*u*reach+Vector3.up*Mathf.Sin(u*Mathf.PI)*lift;float halfWidth=.3f*Mathf.Sqrt(Mathf.Max(0,Mathf.Sin(u*Mathf.PI)))*(1-.6f*u);petalVertices[v]=center-width*halfWidth;petalVertices[v+1]=center+width*halfWidth;Color c=Color.Lerp(new Color(1,.99f,.8f),new Color(1,.68f,.15f),u);c.a=.38f*(1-t);petalColors[v]=petalColors[v+1]=c;}}
+            for(int p=0;p<8;p++){float angle=p*Mathf.PI/4;Vector3 outward=new Vector3(Mathf.Cos(angle),0,Mathf.Sin(angle)),width=Vector3.Cross(Vector3.up,outward);for(int i=0;i<=rows;i++){float u=i/(float)rows;int v=(p*(rows+1)+i)*2;Vector3 center=outward*u*reach+Vector3.up*Mathf.Sin(u*Mathf.PI)*lift;float halfWidth=.3f*Mathf.Sqrt(Mathf.Max(0,Mathf.Sin(u*Mathf.PI)))*(1-.6f*u);petalVertices[v]=center-width*halfWidth;petalVertices[v+1]=center+width*halfWidth;Color c=Color.Lerp(new Color(1,.99f,.8f),new Color(1,.68f,.15f),u);c.a=.38f*(1-t);petalColors[v]=petalColors[v+1]=c;}}
             petals.vertices=petalVertices;petals.colors=petalColors;petals.RecalculateBounds();
         }
         static Mesh Spear()

@@ -14,11 +14,11 @@ internal static class MetamorfoPhysicalContactHit
     internal static bool Apply(UnityEngine.MonoBehaviour source, Character dealer, Character target,
         float damage, UnityEngine.Vector3 direction, float impact, bool blockable)
     {
-        UnityEngine.Vector3 fromDealer = source.transform.position - target.transform.position;
+        UnityEngine.Vector3 toAttacker = source.transform.position - target.transform.position;
         // A source at the target's own position counts as coming from behind (180 degrees), so it
         // can never be blocked.
-        float angle = fromDealer.sqrMagnitude > 0.000001f
-            ? UnityEngine.Vector3.Angle(target.transform.forward, fromDealer) : 180f;
+        float angle = toAttacker.sqrMagnitude > 0.000001f
+            ? UnityEngine.Vector3.Angle(target.transform.forward, toAttacker) : 180f;
         // With a shield the shield and its wider angle are used; otherwise the held weapon.
         Weapon weapon = target.ShieldEquipped ? target.LeftHandWeapon : target.CurrentWeapon;
         float blockAngle = target.ShieldEquipped ? Weapon.SHIELD_BLOCK_ANGLE : Weapon.BLOCK_ANGLE;
