@@ -142,7 +142,7 @@ namespace CodexFlorPredadora
             if (pointLayer < 0 || (Global.LockingPointsMask & (1 << pointLayer)) == 0) throw new System.InvalidOperationException("Mira nativa LockingPoints ausente");
             GameObject point = new GameObject("Flor_Mira_TAB"); point.transform.SetParent(body.transform, false); point.transform.localPosition = Vector3.up * (2.32f * visual.Scale); point.layer = pointLayer;
             SphereCollider tab = point.AddComponent<SphereCollider>(); tab.radius = 0.18f * visual.Scale; tab.isTrigger = true; receivers.Add(tab);
-            LockingPoint native_point = point.AddComponent<LockingPoint>(); native_point.OwnerChar = body; native_point.HideFlare = false;
+            LockingPoint lockingPoint = point.AddComponent<LockingPoint>(); lockingPoint.OwnerChar = body; lockingPoint.HideFlare = false;
             receivers.Add(CodexCombat.SummonInterop.EnsureEmitter(body));
             poison = ResourcesPrefabManager.Instance.GetStatusEffectPrefab("Poisoned"); if (poison == null) Plugin.Instance.Message("AVISO:Poisoned ausente;ataques causam dano mas sem veneno.");
             body.OnDeath += Die; ready = true;
@@ -210,7 +210,7 @@ namespace CodexFlorPredadora
             {
                 Shot shot = shots[i];
                 // Steps at 18 per second but never past the 30 range total.
-                float remaining = Mathf.Min(18f * Time.deltaTime, PlantBrain.SeedRange - shot.Travel);
+                float remaining = Mathf.Min(PlantBrain.SeedSpeed * Time.deltaTime, PlantBrain.SeedRange - shot.Travel);
                 Vector3 delta = shot.Direction * remaining;
                 float travel = Clip(shot.Position, delta, true);
                 Vector3 end = shot.Position + shot.Direction * travel;

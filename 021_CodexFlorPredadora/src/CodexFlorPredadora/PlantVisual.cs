@@ -235,8 +235,7 @@ namespace CodexFlorPredadora
                 Transform pivot = new GameObject("Tentaculo_Pivo_" + i2.ToString()).transform;
                 pivot.SetParent(base.transform, false);
                 pivot.localPosition = new Vector3((i2 == 0) ? -0.46f : 0.46f, 0.1f, 0f);
-                float[] r = this.TendrilRadii();
-                GameObject a = this.Tube("Tentaculo_" + i2.ToString(), pivot, PlantGeometry.Tendril(2f), r, this.green);
+                GameObject a = this.Tube("Tentaculo_" + i2.ToString(), pivot, PlantGeometry.Tendril(2f), this.TendrilRadii(), this.green);
                 this.arms.Add(pivot);
                 this.armMeshes.Add(a.GetComponent<MeshFilter>().sharedMesh);
             }
@@ -482,7 +481,7 @@ namespace CodexFlorPredadora
         {
             // Each ring holds 12 vertices, plus two cap centres at the end; radius must have at
             // least centers.Length entries.
-            Vector3[] vertices = new Vector3[centers.Length * 12 + 2];
+            Vector3[] vertices = new Vector3[centers.Length * Sides + 2];
             for (int ring = 0; ring < centers.Length; ring++)
             {
                 // The tangent uses the neighbouring centres, clamped at both ends, so the first
@@ -494,10 +493,10 @@ namespace CodexFlorPredadora
                 Vector3 reference = (Mathf.Abs(tangent.x) < 0.85f) ? Vector3.right : Vector3.forward;
                 Vector3 normal = (reference - tangent * Vector3.Dot(reference, tangent)).normalized;
                 Vector3 binormal = Vector3.Cross(normal, tangent);
-                for (int side = 0; side < 12; side++)
+                for (int side = 0; side < Sides; side++)
                 {
-                    float a = (float)side * 3.1415927f * 2f / 12f;
-                    vertices[ring * 12 + side] = centers[ring] + radius[ring] * (Mathf.Cos(a) * normal + Mathf.Sin(a) * binormal);
+                    float a = (float)side * 3.1415927f * 2f / Sides;
+                    vertices[ring * Sides + side] = centers[ring] + radius[ring] * (Mathf.Cos(a) * normal + Mathf.Sin(a) * binormal);
                 }
             }
             vertices[vertices.Length - 2] = centers[0];
@@ -509,15 +508,15 @@ namespace CodexFlorPredadora
             int at = 0;
             // Each of the rings-1 segments needs 12 quads of 6 indices; the extra 72 are two
             // 12-triangle end caps. For 12 rings: 11*72+72 = 864 indices.
-            int[] triangles = new int[(rings - 1) * 12 * 6 + 72];
+            int[] triangles = new int[(rings - 1) * Sides * 6 + 72];
             for (int ring = 0; ring < rings - 1; ring++)
             {
-                for (int side = 0; side < 12; side++)
+                for (int side = 0; side < Sides; side++)
                 {
-                    int a = ring * 12 + side;
-                    int b2 = ring * 12 + (side + 1) % 12;
-                    int c = b2 + 12;
-                    int d = a + 12;
+                    int a = ring * Sides + side;
+                    int b2 = ring * Sides + (side + 1) % Sides;
+                    int c = b2 + Sides;
+                    int d = a + Sides;
                     triangles[at++] = a;
                     triangles[at++] = d;
                     triangles[at++] = b2;
@@ -526,17 +525,17 @@ namespace CodexFlorPredadora
                     triangles[at++] = c;
                 }
             }
-            for (int side = 0; side < 12; side++)
+            for (int side = 0; side < Sides; side++)
             {
                 // The cap centres are the two vertices Tube appends after the rings, at indices
                 // rings*12 and rings*12+1; the two caps wind in opposite order so each faces
                 // outward.
-                triangles[at++] = rings * 12;
+                triangles[at++] = rings * Sides;
                 triangles[at++] = side;
-                triangles[at++] = (side + 1) % 12;
-                triangles[at++] = rings * 12 + 1;
-                triangles[at++] = (rings - 1) * 12 + (side + 1) % 12;
-                triangles[at++] = (rings - 1) * 12 + side;
+                triangles[at++] = (side + 1) % Sides;
+                triangles[at++] = rings * Sides + 1;
+                triangles[at++] = (rings - 1) * Sides + (side + 1) % Sides;
+                triangles[at++] = (rings - 1) * Sides + side;
             }
             return triangles;
         }
