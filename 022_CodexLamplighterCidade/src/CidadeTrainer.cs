@@ -36,14 +36,14 @@ namespace CodexLamplighterCidade
         private void Awake()
         {
             instance = this;
-            Type m = AccessTools.TypeByName("Lamplighter.Runtime.TrainerService");
-            MethodInfo tick = AccessTools.Method(m, "Tick");
+            Type trainerServiceType = AccessTools.TypeByName("Lamplighter.Runtime.TrainerService");
+            MethodInfo tick = AccessTools.Method(trainerServiceType, "Tick");
             // Throws so the plugin fails to load rather than running alongside the other mod's
             // trainer.
             if (tick == null) throw new MissingMethodException("Lamplighter trainer Tick");
             harmony = new Harmony("codex.outward.lamplighter.cidade");
             harmony.Patch(tick, prefix: new HarmonyMethod(typeof(Plugin).GetMethod("SkipOriginalTrainer", BindingFlags.NonPublic | BindingFlags.Static)));
-            harmony.Patch(AccessTools.Method(m, "IsTrainer"), prefix: new HarmonyMethod(typeof(Plugin).GetMethod("RecognizeCityTrainer", BindingFlags.NonPublic | BindingFlags.Static)));
+            harmony.Patch(AccessTools.Method(trainerServiceType, "IsTrainer"), prefix: new HarmonyMethod(typeof(Plugin).GetMethod("RecognizeCityTrainer", BindingFlags.NonPublic | BindingFlags.Static)));
             harmony.Patch(AccessTools.Method(typeof(Merchant), "RefreshInventory"), prefix: new HarmonyMethod(typeof(Plugin).GetMethod("SkipLanternRefresh", BindingFlags.NonPublic | BindingFlags.Static)));
             SL.OnPacksLoaded += Prepare;
             if (SL.PacksLoaded) Prepare();
