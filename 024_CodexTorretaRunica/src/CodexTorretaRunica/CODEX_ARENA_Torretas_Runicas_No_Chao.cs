@@ -21,7 +21,7 @@ namespace CodexTorretaRunica {
             // switched off to keep it from moving or acting on its own.
             var ai=body.GetComponent<CharacterAI>(); if(ai!=null)ai.enabled=false; var agent=body.GetComponent<UnityEngine.AI.NavMeshAgent>(); if(agent!=null)agent.enabled=false; var control=body.GetComponent<CharacterControl>(); if(control!=null)control.enabled=false;
             body.Animator.applyRootMotion=false; if(body.CharacterController!=null)body.CharacterController.enabled=false;
-            foreach(var proto in body.GetComponentsInChildren<Hitbox>(true))foreach(var c in proto.GetComponents<Collider>())c.enabled=false;
+            foreach(var hitbox in body.GetComponentsInChildren<Hitbox>(true))foreach(var c in hitbox.GetComponents<Collider>())c.enabled=false;
             var receiverGo=new GameObject("Torreta_Receptor_Nativo_"+spec.Id); receiverGo.transform.SetParent(body.transform,false); receiverGo.layer=LayerMask.NameToLayer("Hitbox");
             // NameToLayer returns -1 for an unknown layer; without the native Hitbox layer the
             // receiver could not be struck.

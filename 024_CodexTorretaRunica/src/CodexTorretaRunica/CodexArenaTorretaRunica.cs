@@ -149,7 +149,7 @@ namespace CodexTorretaRunica
     /// </summary>
     sealed class ArenaPlayerCandidates
     {
-        static readonly Vector3 Center = new Vector3(-17f, 255f, 1874.7f);
+        static readonly Vector3 Center = new Vector3(ArenaCatalog.CenterX, 255f, ArenaCatalog.CenterZ);
         CharacterManager _manager;
         internal List<Character> Query(Vector3 point, float radius)
         {
@@ -390,12 +390,12 @@ namespace CodexTorretaRunica
                 int markers = 0;
                 // Eight markers at 45-degree steps on a 3 m ring; points that miss the arena floor
                 // are skipped, so the count can be under eight.
-                for (int point = 0; point < 8; point++)
+                for (int markerIndex = 0; markerIndex < 8; markerIndex++)
                 {
-                    float angle = point * Mathf.PI * 0.25f;
+                    float angle = markerIndex * Mathf.PI * 0.25f;
                     Vector3 marker;
                     if (TrySurface(surface + new Vector3(Mathf.Sin(angle) * 3f, 0, Mathf.Cos(angle) * 3f), out marker))
-                    { visual.AddMarker(slot.Field.transform.InverseTransformPoint(marker), point); markers++; }
+                    { visual.AddMarker(slot.Field.transform.InverseTransformPoint(marker), markerIndex); markers++; }
                 }
                 slot.Body.gameObject.AddComponent<TurretController>().Initialize(
                     slot.Body, visual, surface, slot.Spec);

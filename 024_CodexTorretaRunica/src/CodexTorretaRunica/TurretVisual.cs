@@ -160,7 +160,7 @@ namespace CodexTorretaRunica {
             // The V coordinate is height×2, so the texture repeats every 0.5 units up the part.
             for(int row=0;row<heights.Length;row++)for(int i=0;i<=segments;i++){float a=i*Mathf.PI*2f/segments;vertices.Add(new Vector3(Mathf.Sin(a)*radii[row],heights[row],Mathf.Cos(a)*radii[row]));uv.Add(new Vector2(i/(float)segments,heights[row]*2f));}
             for(int row=0;row<heights.Length-1;row++)for(int i=0;i<segments;i++){int a=row*(segments+1)+i,b=a+1,c=a+segments+1,d=c+1;indices.AddRange(new[]{a,b,c,b,d,c});}
-            for(int bottom=0;bottom<2;bottom++){int row=bottom==0?0:heights.Length-1,center=vertices.Count;vertices.Add(Vector3.up*heights[row]);uv.Add(new Vector2(.5f,.5f));for(int i=0;i<segments;i++){int a=row*(segments+1)+i,b=a+1;indices.AddRange(bottom==0?new[]{center,b,a}:new[]{center,a,b});}}
+            for(int cap=0;cap<2;cap++){int row=cap==0?0:heights.Length-1,center=vertices.Count;vertices.Add(Vector3.up*heights[row]);uv.Add(new Vector2(.5f,.5f));for(int i=0;i<segments;i++){int a=row*(segments+1)+i,b=a+1;indices.AddRange(cap==0?new[]{center,b,a}:new[]{center,a,b});}}
             var mesh=new Mesh{name=name};mesh.SetVertices(vertices);mesh.SetUVs(0,uv);mesh.SetTriangles(indices,0);mesh.RecalculateNormals();mesh.RecalculateBounds();_owned.Add(mesh);
             var part=new GameObject(name);part.transform.SetParent(parent,false);part.AddComponent<MeshFilter>().sharedMesh=mesh;var renderer=part.AddComponent<MeshRenderer>();renderer.sharedMaterial=material;renderer.shadowCastingMode=UnityEngine.Rendering.ShadowCastingMode.Off;renderer.receiveShadows=false;_renderers.Add(renderer);return part;
         }
