@@ -99,7 +99,7 @@ namespace CodexMissaoMantimentos { using NodeCanvas.DialogueTrees; using SideLoa
    try {
     DialogueTreeController controller=instance.GetComponentInChildren<DialogueTreeController>(true);
     DialogueActor actor=instance.GetComponentInChildren<DialogueActor>(true);
-    var graph=controller==null?null:(NodeCanvas.Framework.Graph)controller.graph;
+    var graph=controller==null?null:controller.graph;
     if (graph==null||actor==null) {
      throw new System.InvalidOperationException("TrainerTemplate incompleto.");
     }

@@ -198,7 +198,7 @@ namespace CodexMissaoMantimentos
                 try
                 {
                     if (_spec.RewardItemId == 0)
-                        _player.Inventory.ReceiveMoneyReward(20);
+                        _player.Inventory.ReceiveMoneyReward(QuestState.Reward);
                     else
                         _player.Inventory.ReceiveItemReward(_spec.RewardItemId, 1, false);
                 }
