@@ -58,9 +58,9 @@ namespace CodexColiseumEnemies
             _hit.height=spec.Height;
             _hit.radius=spec.Radius;
             _hit.center=Vector3.up*spec.Height*0.5f;
-            Rigidbody rididentity=receiver.AddComponent<Rigidbody>();
-            rididentity.isKinematic=true;
-            rididentity.useGravity=false;
+            Rigidbody receiverBody=receiver.AddComponent<Rigidbody>();
+            receiverBody.isKinematic=true;
+            receiverBody.useGravity=false;
             Hitbox hit=receiver.AddComponent<Hitbox>();
             hit.OwnerChar=_body;
             hit.Melee=true;

@@ -60,9 +60,9 @@ namespace CodexColiseumEnemies
             _hit.center=Vector3.up*spec.Height*0.5f;
             // A kinematic rigidbody on the receiver gives its collider its own body, so it is not
             // merged into another one.
-            Rigidbody rididentity=receiver.AddComponent<Rigidbody>();
-            rididentity.isKinematic=true;
-            rididentity.useGravity=false;
+            Rigidbody receiverBody=receiver.AddComponent<Rigidbody>();
+            receiverBody.isKinematic=true;
+            receiverBody.useGravity=false;
             Hitbox hit=receiver.AddComponent<Hitbox>();
             hit.OwnerChar=_body;
             hit.Melee=true;
