@@ -109,7 +109,7 @@ namespace CodexColiseumEnemies {
                 spec.Body.QuestNonTargetable = false; spec.Body.Stats.SetHealth(spec.Health);
                 var prefab = _bundle.LoadAsset<GameObject>("Assets/Generated/MineGhoul/Ghoul.prefab");
                 if (prefab == null) throw new System.IO.IOException("Ghoul prefab missing");
-                spec.Actor = (GameObject)Instantiate(prefab, point, Quaternion.Euler(0f, 180f, 0f));
+                spec.Actor = Instantiate(prefab, point, Quaternion.Euler(0f, 180f, 0f));
                 spec.Actor.name = "Codex_MineGhoul_" + spec.Key;
                 NativeEnemy brain = spec.Actor.AddComponent<NativeEnemy>(); spec.AllowsDamage = AllowsDamage; brain.Initialize(spec);
                 spec.Loot = spec.Actor.AddComponent<CodexSharedLoot.SurpriseDeathLoot>();
