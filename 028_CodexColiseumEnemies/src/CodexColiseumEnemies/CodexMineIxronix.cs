@@ -91,7 +91,7 @@ namespace CodexColiseumEnemies
             // it.
             if(_creating || _enemy.Spawned || Time.realtimeSinceStartup<_next
                 || PhotonNetwork.isNonMasterClientInRoom
-                || SceneManager.GetActiveScene().name != "OCK_codexfrozenmine"||CharacterManager.Instance==null
+                || SceneManager.GetActiveScene().name != Region||CharacterManager.Instance==null
                 ||NetworkLevelLoader.Instance==null
                 ||!NetworkLevelLoader.Instance.IsOverallLoadingDone
                 ||NetworkLevelLoader.Instance.IsGameplayPaused) return;
@@ -374,12 +374,9 @@ namespace CodexColiseumEnemies
             controller.height=spec.Height;controller.radius=spec.Radius;
             controller.center=Vector3.up*spec.Height*.5f;
             controller.skinWidth=.025f;controller.stepOffset=.3f;controller.slopeLimit=45;
-            Animation[] animations=GetComponentsInChildren<Animation>(true);
-            foreach(Animation animation in animations)
+            foreach(Animation animation in GetComponentsInChildren<Animation>(true))
                 animation.cullingType=AnimationCullingType.BasedOnRenderers;
-            SkinnedMeshRenderer[] renderers=
-                GetComponentsInChildren<SkinnedMeshRenderer>(true);
-            foreach(SkinnedMeshRenderer renderer in renderers)
+            foreach(SkinnedMeshRenderer renderer in GetComponentsInChildren<SkinnedMeshRenderer>(true))
                 renderer.updateWhenOffscreen=false;
             _motor=gameObject.AddComponent<IxronixEnemyMotor>();
             _motor.Initialize(spec,new IxronixEnemyVisual(gameObject),controller);
@@ -529,7 +526,7 @@ namespace CodexColiseumEnemies
         /// </summary>
         internal static bool Prefix(Character __instance,CharacterAI _ai)
         {
-            if(_ai!=null||SceneManager.GetActiveScene().name!="OCK_codexfrozenmine")
+            if(_ai!=null||SceneManager.GetActiveScene().name!=IxronixPlugin.Region)
                 return true;
             List<Character> engaged=__instance==null?null:__instance.EngagedCharacters;
             Character target=engaged==null||engaged.Count==0?null:engaged[engaged.Count-1];

@@ -15,9 +15,8 @@ namespace CodexColiseumEnemies {
             // Heal outranks every attack and is skipped at full health, so the timer keeps waiting
             // rather than resetting.
             if (health < maximum && CombatTime >= NextHeal) return IxronixAction.Heal;
-            // FanInterval doubles as the 16-metre range cap; _nextShot gates all three attacks
-            // together.
-            if (!lineOfSight || distance < .25f || distance > FanInterval || CombatTime < _nextShot) return IxronixAction.None;
+            // _nextShot gates all three attacks together.
+            if (!lineOfSight || distance < .25f || distance > 16f || CombatTime < _nextShot) return IxronixAction.None;
             if (nativeBlastAvailable && CombatTime >= _nextBomb) return IxronixAction.IceBomb;
             if (distance >= 3f && CombatTime >= _nextFan) return IxronixAction.IceFan;
             return IxronixAction.IceLance;
