@@ -93,12 +93,12 @@ namespace CodexGolemExterno
             }
             Turn(delta);
             var direction=delta.normalized;
-            var good=transform.position+Vector3.up*1.2f;
+            var probeOrigin=transform.position+Vector3.up*1.2f;
             // Probes 1.15 m ahead at chest height; if blocked it tries 65 degrees left, then
             // right, and stands still as "Blocked" when all three are obstructed.
-            if(Physics.SphereCast(good,.48f,direction,out _,1.15f,_environment,QueryTriggerInteraction.Ignore)){
+            if(Physics.SphereCast(probeOrigin,.48f,direction,out _,1.15f,_environment,QueryTriggerInteraction.Ignore)){
                 var left=Quaternion.Euler(0,-65,0)*direction; var right=Quaternion.Euler(0,65,0)*direction;
-                bool l=!Physics.SphereCast(good,.48f,left,out _,1.15f,_environment,QueryTriggerInteraction.Ignore), r=!Physics.SphereCast(good,.48f,right,out _,1.15f,_environment,QueryTriggerInteraction.Ignore);
+                bool l=!Physics.SphereCast(probeOrigin,.48f,left,out _,1.15f,_environment,QueryTriggerInteraction.Ignore), r=!Physics.SphereCast(probeOrigin,.48f,right,out _,1.15f,_environment,QueryTriggerInteraction.Ignore);
                 if(l)direction=left;else if(r)direction=right;else{Phase="Blocked";Play("Idle");return Vector3.zero;}
                 Turn(direction);
             }
@@ -188,9 +188,9 @@ namespace CodexGolemExterno
             // Native colliders are turned off and rigidbodies made kinematic so only the added
             // receiver, locking point and emitter take part in physics.
             _nativeColliders=body.GetComponentsInChildren<Collider>(true); foreach(var collider in _nativeColliders)collider.enabled=false;
-            _nativeRigidbodies=body.GetComponentsInChildren<Rigidbody>(true); foreach(var body2 in _nativeRigidbodies){body2.isKinematic=true;body2.useGravity=false;}
-            int hitbox=LayerMask.NameToLayer("Hitbox"); if(hitbox<0)throw new InvalidOperationException("Native Hitbox layer missing");
-            var receiverObject=new GameObject("GolemExterno_ReceptorDano");receiverObject.transform.SetParent(body.transform,false);receiverObject.layer=hitbox;
+            _nativeRigidbodies=body.GetComponentsInChildren<Rigidbody>(true); foreach(var nativeBody in _nativeRigidbodies){nativeBody.isKinematic=true;nativeBody.useGravity=false;}
+            int hitboxLayer=LayerMask.NameToLayer("Hitbox"); if(hitboxLayer<0)throw new InvalidOperationException("Native Hitbox layer missing");
+            var receiverObject=new GameObject("GolemExterno_ReceptorDano");receiverObject.transform.SetParent(body.transform,false);receiverObject.layer=hitboxLayer;
             var receiverShape=receiverObject.AddComponent<CapsuleCollider>();receiverShape.radius=.73f;receiverShape.height=2.65f;receiverShape.center=Vector3.up*1.325f;receiverShape.isTrigger=false;
             var receiverBody=receiverObject.AddComponent<Rigidbody>();receiverBody.isKinematic=true;receiverBody.useGravity=false;
             _receiver=receiverObject.AddComponent<Hitbox>();_receiver.OwnerChar=body;_receiver.Melee=true;_receiver.Ranged=true;
