@@ -21,11 +21,11 @@ namespace CodexUivoLoucura
 
         internal static bool SkinSlot(string name, bool nativeSkin, bool defaultFace, int index)
         {
-            string compatible = (name ?? "").ToLowerInvariant();
+            string lowerName = (name ?? "").ToLowerInvariant();
             // Eye, teeth and hair names are excluded first, so they never count as skin even when
             // nativeSkin or a default face is passed.
-            if (compatible.Contains("eye") || compatible.Contains("teeth") || compatible.Contains("hair")) return false;
-            return nativeSkin || compatible.Contains("_skin") || (defaultFace && index == 0);
+            if (lowerName.Contains("eye") || lowerName.Contains("teeth") || lowerName.Contains("hair")) return false;
+            return nativeSkin || lowerName.Contains("_skin") || (defaultFace && index == 0);
         }
 
         internal void Apply(UnityEngine.Renderer renderer, int index, UivoSurface kind)
