@@ -172,12 +172,12 @@ namespace CodexRuinasVivas
             }
             nearby.Clear();
             chars.FindCharactersInRange(new Vector3(70f, 0f, 25f), 205f, ref nearby);
-            bool player = false;
+            bool playerNearby = false;
             // Residents are placed only while a live local player is within 205 units of (70, 0,
             // 25), the town's rough centre.
             foreach (Character c in nearby)
-                if (c != null && c.IsLocalPlayer && c.Alive) { player = true; break; }
-            if (!player) return;
+                if (c != null && c.IsLocalPlayer && c.Alive) { playerNearby = true; break; }
+            if (!playerNearby) return;
             for (int i = 0; i < Residents.Length; i++)
             {
                 // At most one spawn starts per scan; a slot is skipped while its template is
@@ -302,14 +302,14 @@ namespace CodexRuinasVivas
             controller.transform.SetParent(body.transform, false);
             try
             {
-                DialogueTreeController oldController = controller.GetComponentInChildren<DialogueTreeController>(true);
+                DialogueTreeController treeController = controller.GetComponentInChildren<DialogueTreeController>(true);
                 DialogueActor actor = controller.GetComponentInChildren<DialogueActor>(true);
-                Graph oldGraph = oldController == null ? null : oldController.graph;
-                DialogueTree oldTree = oldGraph as DialogueTree;
-                if (!(oldGraph is DialogueTreeExt) || actor == null)
+                Graph graph = treeController == null ? null : treeController.graph;
+                DialogueTree tree = graph as DialogueTree;
+                if (!(graph is DialogueTreeExt) || actor == null)
                     throw new InvalidOperationException("Diálogo nativo incompleto");
                 System.Collections.Generic.List<DialogueTree.ActorParameter> parameters =
-                    At.GetField<DialogueTree>(oldTree, "_actorParameters") as System.Collections.Generic.List<DialogueTree.ActorParameter>;
+                    At.GetField<DialogueTree>(tree, "_actorParameters") as System.Collections.Generic.List<DialogueTree.ActorParameter>;
                 if (parameters == null || parameters.Count == 0)
                     throw new InvalidOperationException("Ator do diálogo ausente");
                 actor.SetName(body.Name);
@@ -320,23 +320,23 @@ namespace CodexRuinasVivas
                 // The graph from the trainer template is emptied and rebuilt: greeting, then a
                 // choice node whose answers each lead back to the choice, and a last "Até logo."
                 // option that ends on a farewell.
-                oldGraph.allNodes.Clear();
-                StatementNodeExt greeting = Line(oldGraph, body.Name, resident.Greeting);
-                MultipleChoiceNodeExt choice = oldGraph.AddNode<MultipleChoiceNodeExt>();
-                oldGraph.primeNode = greeting;
-                oldGraph.ConnectNodes(greeting, choice, -1, -1);
+                graph.allNodes.Clear();
+                StatementNodeExt greeting = Line(graph, body.Name, resident.Greeting);
+                MultipleChoiceNodeExt choice = graph.AddNode<MultipleChoiceNodeExt>();
+                graph.primeNode = greeting;
+                graph.ConnectNodes(greeting, choice, -1, -1);
                 for (int i = 0; i < resident.Questions.Length; i++)
                 {
                     choice.availableChoices.Add(new MultipleChoiceNodeExt.Choice(new Statement(resident.Questions[i])));
-                    StatementNodeExt answer = Line(oldGraph, body.Name, resident.Answers[i]);
+                    StatementNodeExt answer = Line(graph, body.Name, resident.Answers[i]);
                     // Choice port i matches question i, so Answers must be at least as long as
                     // Questions; the goodbye uses port Questions.Length, the option added last.
-                    oldGraph.ConnectNodes(choice, answer, i, -1);
-                    oldGraph.ConnectNodes(answer, choice, -1, -1);
+                    graph.ConnectNodes(choice, answer, i, -1);
+                    graph.ConnectNodes(answer, choice, -1, -1);
                 }
                 choice.availableChoices.Add(new MultipleChoiceNodeExt.Choice(new Statement("Até logo.")));
-                StatementNodeExt goodbye = Line(oldGraph, body.Name, "Que os caminhos tragam você de volta.");
-                oldGraph.ConnectNodes(choice, goodbye, resident.Questions.Length, -1);
+                StatementNodeExt goodbye = Line(graph, body.Name, "Que os caminhos tragam você de volta.");
+                graph.ConnectNodes(choice, goodbye, resident.Questions.Length, -1);
                 controller.SetActive(true);
             }
             catch
