@@ -30,7 +30,7 @@ using System;using System.Collections.Generic;using UnityEngine;namespace CodexA
   /// Samples a sphere direction per pixel so the pattern matches the sphere's UV layout; brightness
   /// stays near 0.8, and the texture is made non-readable after upload.
   /// </summary>
-  Texture2D SunSurface(){int n=128;Color[] cols=new Color[n*n];for(int y=0;y<n;y++)for(int x=0;x<n;x++){double a=x*Math.PI*2/n,v=y*Math.PI/(n-1);double dx=Math.Sin(v)*Math.Cos(a);double dy=Math.Sin(v)*Math.Sin(a);double dz=Math.Cos(v);double texture=Math.Sin(dx*19+dz*11)*Math.Sin(dy*16-dz*13)+.4*Math.Sin(dx*41+dy*29);float w=(float)(.8+texture*.12);cols[y*n+x]=new Color(w,w*.92f,w*.74f,1);}Texture2D t=Own(new Texture2D(n,n,TextureFormat.RGBA32,true));t.name="ArenaSol_Superficie128";t.wrapMode=TextureWrapMode.Repeat;t.filterMode=FilterMode.Trilinear;t.SetPixels(cols);t.Apply(true,true);return t;}
+  Texture2D SunSurface(){int n=128;Color[] cols=new Color[n*n];for(int y=0;y<n;y++)for(int x=0;x<n;x++){double a=x*Math.PI*2/n,v=y*Math.PI/(n-1);double dx=Math.Sin(v)*Math.Cos(a);double dy=Math.Sin(v)*Math.Sin(a);double dz=Math.Cos(v);double noise=Math.Sin(dx*19+dz*11)*Math.Sin(dy*16-dz*13)+.4*Math.Sin(dx*41+dy*29);float w=(float)(.8+noise*.12);cols[y*n+x]=new Color(w,w*.92f,w*.74f,1);}Texture2D t=Own(new Texture2D(n,n,TextureFormat.RGBA32,true));t.name="ArenaSol_Superficie128";t.wrapMode=TextureWrapMode.Repeat;t.filterMode=FilterMode.Trilinear;t.SetPixels(cols);t.Apply(true,true);return t;}
   /// <summary>
   /// Items already destroyed elsewhere compare equal to null in Unity and are skipped.
   /// </summary>
