@@ -100,8 +100,7 @@ public sealed class Plugin : BaseUnityPlugin
         if (PhotonNetwork.isNonMasterClientInRoom ||
             SceneManager.GetActiveScene().name != FrogLot.All[0].Sector ||
             CharacterManager.Instance == null) return;
-        var key = reset.Value;
-        if (key.IsDown()) ResetNearest();
+        if (reset.Value.IsDown()) ResetNearest();
         // Scans run at most four times a second; the hotkey above is still read every frame.
         if (Time.realtimeSinceStartup < nextScan) return;
         nextScan = Time.realtimeSinceStartup + 0.25f;
