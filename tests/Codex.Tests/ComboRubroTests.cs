@@ -11,7 +11,7 @@ namespace Codex.Tests
 
         private static HostRun Run(params string[][] parts) { return HostRun.Start("CierzoNewTerrain", parts.SelectMany(p => p).ToArray()); }
 
-        [Fact] // 009-1
+        [Fact]
         public void SkillIsRegisteredFromTheNativeTechnique()
         {
             HostRun run = Run(new[] { "learn 9106910" });
@@ -19,7 +19,7 @@ namespace Codex.Tests
             Assert.Contains("learned 9106910 Combo Rubro", run.Lines);
         }
 
-        [Fact] // 009-2: the driver is attached on the 3 s pass after loading; before it the native start is refused
+        [Fact] // the driver is attached on the 3 s pass after loading; before it the native start is refused
         public void DriverIsAttachedToThePlayerOnItsPass()
         {
             HostRun run = Run(Armed, new[] { "learn 9106910", "use 9106910", "wait 4", "use 9106910" });
@@ -28,7 +28,7 @@ namespace Codex.Tests
             Assert.Equal(new[] { "could not use 9106910 Combo Rubro", "used 9106910 Combo Rubro" }, run.Lines.Where(l => l.EndsWith("9106910 Combo Rubro") && l.Contains("use")));
         }
 
-        [Fact] // 009-3: the external clip plays four strikes; other sword skills are refused while it holds the override
+        [Fact] // the external clip plays four strikes; other sword skills are refused while it holds the override
         public void CastPlaysFourStrikesAndRestores()
         {
             HostRun run = Run(Armed, new[] { "learn 8200310" }, Cast, new[] { "wait 0.2", "use 8200310", "use 9106910", "wait 6" });
@@ -40,7 +40,7 @@ namespace Codex.Tests
             Assert.Contains(run.Lines, l => l.EndsWith("[ComboRubro] RESTORED;reason=native blend-out complete;hits=4"));
         }
 
-        [Fact] // 009-4: a contact strike hits only what stands within reach ahead
+        [Fact] // a contact strike hits only what stands within reach ahead
         public void ContactStrikeHitsTheTargetAhead()
         {
             HostRun run = Run(Armed, new[] { "spawn Alvo 0 0 2", "spawn Atras 0 0 -2" }, Cast, new[] { "wait 0.5", "show Alvo", "show Atras" });
@@ -49,7 +49,7 @@ namespace Codex.Tests
             Assert.Contains(run.Lines, l => l.StartsWith("Atras ") && l.Contains("health=100.0/100.0"));
         }
 
-        [Fact] // 009-5: the wave flies on and skips what the contact already struck
+        [Fact] // the wave flies on and skips what the contact already struck
         public void WaveHitsFartherTargetsOnce()
         {
             HostRun run = Run(Armed, new[] { "spawn Alvo 0 0 2", "spawn Longe 0 0 6" }, Cast, new[] { "wait 1", "show Longe" });
@@ -58,7 +58,7 @@ namespace Codex.Tests
             Assert.Contains(run.Lines, l => l.StartsWith("Longe ") && l.Contains("health=20.0/100.0"));
         }
 
-        [Fact] // 009-5: an environment wall stops the wave
+        [Fact] // an environment wall stops the wave
         public void WallStopsTheWave()
         {
             HostRun run = Run(Armed, new[] { "object Muro 0 1 4 4 3 0.5", "spawn Longe 0 0 6" }, Cast, new[] { "wait 1", "show Longe" });
@@ -67,14 +67,14 @@ namespace Codex.Tests
             Assert.Contains(run.Lines, l => l.StartsWith("Longe ") && l.Contains("health=100.0/100.0"));
         }
 
-        [Fact] // 009-6
+        [Fact]
         public void HitAddsNativeExtremeBleeding()
         {
             HostRun run = Run(Armed, new[] { "spawn Alvo 0 0 2" }, Cast, new[] { "wait 0.5", "show Alvo" });
             Assert.Contains(run.After("show Alvo"), l => l.Contains("statuses: Bleeding +"));
         }
 
-        [Fact] // 009-7
+        [Fact]
         public void StrikesLeaveBladeAndSparks()
         {
             HostRun run = Run(Armed, new[] { "spawn Alvo 0 0 2" }, Cast, new[] { "wait 0.5", "list" });
@@ -82,7 +82,7 @@ namespace Codex.Tests
             Assert.Contains(run.Lines, l => l.StartsWith("object Rubro_Impacto_Faiscas at (0.00, 1.00, 2.00)"));
         }
 
-        [Fact] // 009-8
+        [Fact]
         public void QuittingMidCastRestores()
         {
             HostRun run = Run(Armed, Cast);

@@ -13,7 +13,7 @@ namespace Codex.Tests
 
         private static string[] Sounds(HostRun run) { return run.Lines.Where(l => l.StartsWith("[Sound] ")).Select(l => l.Substring(8)).ToArray(); }
 
-        [Fact] // 034-1
+        [Fact]
         public void SevenSkillMethodsAreHooked()
         {
             HostRun run = HostRun.Start("CierzoTutorial");
@@ -22,7 +22,7 @@ namespace Codex.Tests
                 run.Lines.Where(l => l.Contains("[HabilidadesSons] Audio ligado: ")).Select(l => l.Substring(l.IndexOf(": ") + 2)));
         }
 
-        [Fact] // 034-2
+        [Fact]
         public void EachComboStrikeSounds()
         {
             HostRun run = Cast(9106910, "wait 6");
@@ -30,7 +30,7 @@ namespace Codex.Tests
             Assert.Equal(Enumerable.Repeat(pair, 4).SelectMany(p => p), Sounds(run));
         }
 
-        [Fact] // 034-3
+        [Fact]
         public void DashStrikeSounds()
         {
             HostRun run = Cast(9106920, "wait 3");
@@ -38,14 +38,14 @@ namespace Codex.Tests
             Assert.EndsWith("volume=0.60", Sounds(run)[1]);
         }
 
-        [Fact] // 034-4
+        [Fact]
         public void LandingSounds()
         {
             HostRun run = Cast(9106930, "wait 2");
             Assert.Equal(new[] { "LocalPlayer_Magic_Wall_Summon_01 at (0.00, 0.00, 0.00) volume=1.00", "LocalPlayer_Magic_GreatRune_EarthMine_AirBurst at (0.00, 0.00, 0.00) volume=0.80" }, Sounds(run));
         }
 
-        [Fact] // 034-5: the throw at the thrower, the impact where the spear strikes
+        [Fact] // the throw at the thrower, the impact where the spear strikes
         public void SpearThrowAndImpactSound()
         {
             HostRun run = HostRun.Start("CierzoTutorial", "object Muro 0 1 12 6 4 1", "learn 9106950", "wait 4", "use 9106950", "wait 4");
@@ -53,7 +53,7 @@ namespace Codex.Tests
             Assert.Contains(run.Lines, l => l.EndsWith("[LancaTempestade] WALL_IMPACT"));
         }
 
-        [Fact] // 034-6: a roar at the start of the howl and a cry 0.45 s into it
+        [Fact] // a roar at the start of the howl and a cry 0.45 s into it
         public void HowlRoars()
         {
             HostRun run = HostRun.Start("CierzoTutorial", "learn 9106960", "wait 4", "use 9106960", "wait 1");
@@ -61,7 +61,7 @@ namespace Codex.Tests
             Assert.Equal(new[] { "Character_Monster_Fetid_Troll_Roar_2 at (0.00, 0.00, 0.00) volume=1.00" }, run.After("wait 1").Where(l => l.StartsWith("[Sound] ")).Select(l => l.Substring(8)));
         }
 
-        [Fact] // 034-7
+        [Fact]
         public void MadnessBuffSounds()
         {
             HostRun run = HostRun.Start("CierzoTutorial", "learn 9106960", "wait 4", "use 9106960", "wait 6");

@@ -10,7 +10,7 @@ namespace Codex.Tests
 
         private static HostRun Run(params string[] commands) { return HostRun.Start("CierzoNewTerrain", Armed.Concat(commands).ToArray()); }
 
-        [Fact] // 014-1
+        [Fact]
         public void SkillIsRegisteredFromTheNativeTechnique()
         {
             HostRun run = HostRun.Start("CierzoNewTerrain", "learn 9106970");
@@ -18,7 +18,7 @@ namespace Codex.Tests
             Assert.Contains("learned 9106970 Marca do Carrasco", run.Lines);
         }
 
-        [Fact] // 014-2: the driver is attached on the 3 s pass after loading; before it the skill is refused
+        [Fact] // the driver is attached on the 3 s pass after loading; before it the skill is refused
         public void DriverIsAttachedOnItsPass()
         {
             HostRun run = HostRun.Start("CierzoNewTerrain", "learn 2000050", "use 2000050", "spawn Alvo 0 0 8", "learn 9106970", "use 9106970", "wait 4", "use 9106970");
@@ -26,7 +26,7 @@ namespace Codex.Tests
             Assert.DoesNotContain(run.Lines, l => l.Contains("AVATARREJECTED"));
         }
 
-        [Fact] // 014-3: a target ahead is needed; the external clip replaces the native cast pose
+        [Fact] // a target ahead is needed; the external clip replaces the native cast pose
         public void CastNeedsATargetAhead()
         {
             HostRun run = Run("spawn Atras 0 0 -8", "use 9106970", "spawn Alvo 0 0 8", "use 9106970");
@@ -35,7 +35,7 @@ namespace Codex.Tests
             Assert.Contains(run.Lines, l => l.EndsWith("[MarcaCarrasco] EXTERNALACTIVE;Human=True;AvatarUNCHANGED"));
         }
 
-        [Fact] // 014-4
+        [Fact]
         public void MarkThenThreeBlades()
         {
             HostRun run = Run("spawn Alvo 0 0 8", "use 9106970", "wait 1", "list", "wait 3", "show Alvo");
@@ -47,7 +47,7 @@ namespace Codex.Tests
             Assert.Contains(run.Lines, l => l.StartsWith("Alvo ") && l.Contains("health=0.0/100.0"));
         }
 
-        [Fact] // 014-4: the target dies before the mark
+        [Fact] // the target dies before the mark
         public void LostTargetLeavesNoMark()
         {
             HostRun run = Run("spawn Alvo 0 0 8", "use 9106970", "hit Alvo 200", "wait 3");
@@ -55,21 +55,21 @@ namespace Codex.Tests
             Assert.DoesNotContain(run.Lines, l => l.Contains("MARCADA") || l.Contains("CORTE:"));
         }
 
-        [Fact] // 014-5: the skill itself is refused while its override is held
+        [Fact] // the skill itself is refused while its override is held
         public void SecondCastRefusedWhileHeld()
         {
             HostRun run = Run("spawn Alvo 0 0 8", "use 9106970", "wait 0.2", "use 9106970");
             Assert.Equal("could not use 9106970 Marca do Carrasco", run.After("use 9106970").Last(l => l.Contains("9106970")));
         }
 
-        [Fact] // 014-6
+        [Fact]
         public void OverridesAreRestoredAfterTheBlendOut()
         {
             HostRun run = Run("spawn Alvo 0 0 8", "use 9106970", "wait 3");
             Assert.Equal(1, run.Count("[MarcaCarrasco] RESTORED;reason=native blend-out complete;AvatarUNCHANGED"));
         }
 
-        [Fact] // 014-6: quitting mid-cast
+        [Fact] // quitting mid-cast
         public void QuittingMidCastRestores()
         {
             HostRun run = Run("spawn Alvo 0 0 8", "use 9106970");

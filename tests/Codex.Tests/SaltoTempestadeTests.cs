@@ -12,7 +12,7 @@ namespace Codex.Tests
 
         private static HostRun Run(string[] before, params string[] after) { return HostRun.Start("CierzoNewTerrain", before.Concat(Leap).Concat(after).ToArray()); }
 
-        [Fact] // 010-1
+        [Fact]
         public void SkillIsRegisteredFromTheNativeTechnique()
         {
             HostRun run = HostRun.Start("CierzoNewTerrain", "learn 9106930");
@@ -20,7 +20,7 @@ namespace Codex.Tests
             Assert.Contains("learned 9106930 Salto da Tempestade", run.Lines);
         }
 
-        [Fact] // 010-2
+        [Fact]
         public void SpeedBuffIsRegisteredBeforeTheSkill()
         {
             HostRun run = HostRun.Start("CierzoNewTerrain");
@@ -38,7 +38,7 @@ namespace Codex.Tests
             Assert.Contains("no item 9106930", output);
         }
 
-        [Fact] // 010-3: the drivers are attached on the 3 s pass after loading; before it the leap is refused
+        [Fact] // the drivers are attached on the 3 s pass after loading; before it the leap is refused
         public void DriversAreAttachedOnTheirPass()
         {
             HostRun run = HostRun.Start("CierzoNewTerrain", "learn 2000050", "use 2000050", "learn 9106930", "use 9106930", "wait 4", "use 9106930");
@@ -46,7 +46,7 @@ namespace Codex.Tests
             Assert.DoesNotContain(run.Lines, l => l.Contains("AVATARREJECTED"));
         }
 
-        [Fact] // 010-4: the visual container rises with the air aura while the body stays on the ground
+        [Fact] // the visual container rises with the air aura while the body stays on the ground
         public void LeapLiftsTheVisualsWithTheAirAura()
         {
             HostRun run = Run(new string[0], "wait 0.3", "show Tempestade_AirAura", "show Player", "wait 3");
@@ -56,7 +56,7 @@ namespace Codex.Tests
             Assert.Contains(run.Lines, l => l.EndsWith("[SaltoTempestade] RESTORED;native blend-out complete"));
         }
 
-        [Fact] // 010-5
+        [Fact]
         public void LandingStrikesAroundTheEpicentre()
         {
             HostRun run = Run(new[] { "spawn Alvo 0 0 4", "spawn Longe 0 0 8" }, "wait 1.5", "list", "show Alvo", "show Longe");
@@ -66,7 +66,7 @@ namespace Codex.Tests
             Assert.Contains(run.Lines, l => l.StartsWith("Longe ") && l.Contains("health=100.0/100.0"));
         }
 
-        [Fact] // 010-5: no ground under the landing, no strike
+        [Fact] // no ground under the landing, no strike
         public void NoGroundNoStrike()
         {
             HostRun run = Run(new string[0], "wait 0.1", "player 0 10 0", "wait 2");
@@ -74,7 +74,7 @@ namespace Codex.Tests
             Assert.DoesNotContain(run.Lines, l => l.Contains("LANDING;"));
         }
 
-        [Fact] // 010-6, 010-2: a step covers 0.13 m before the leap and 0.17 m (+30 %) under the buff
+        [Fact] // a step covers 0.13 m before the leap and 0.17 m (+30 %) under the buff
         public void BuffFollowsTheLandingAndSpeedsThePlayer()
         {
             HostRun run = Run(new[] { "key W" }, "wait 1.5", "show Player", "wait 2", "show Player", "key W", "show Player", "show Tempestade_ChargedAura");
@@ -86,7 +86,7 @@ namespace Codex.Tests
             Assert.Contains(run.Lines, l => l.StartsWith("Tempestade_ChargedAura at (0.00, 1.00, 0.31)"));
         }
 
-        [Fact] // 010-7
+        [Fact]
         public void QuittingMidLeapRestores()
         {
             HostRun run = HostRun.Start("CierzoNewTerrain", Leap);

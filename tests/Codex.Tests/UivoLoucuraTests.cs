@@ -10,7 +10,7 @@ namespace Codex.Tests
 
         private static HostRun Run(params string[] after) { return HostRun.Start("CierzoTutorial", Howl.Concat(after).ToArray()); }
 
-        [Fact] // 030-1
+        [Fact]
         public void SkillAndStatusAreRegisteredAndTheDriverBinds()
         {
             HostRun run = HostRun.Start("CierzoTutorial", "learn 9106960", "wait 4");
@@ -27,7 +27,7 @@ namespace Codex.Tests
             Assert.Contains("no item 9106960", output);
         }
 
-        [Fact] // 030-2
+        [Fact]
         public void HowlPlaysTheExternalAgonyWithItsAura()
         {
             HostRun run = Run("wait 1", "show Loucura_AuraDuranteCast", "wait 5");
@@ -38,7 +38,7 @@ namespace Codex.Tests
             Assert.Contains(run.Lines, l => l.EndsWith("[UivoLoucura] RESTORED;reason=native blend-out complete;AvatarUNCHANGED"));
         }
 
-        [Fact] // 030-3: the buff comes with the completed howl, repaints the player and ends after 30 s
+        [Fact] // the buff comes with the completed howl, repaints the player and ends after 30 s
         public void CompletedHowlGivesTheMadnessBuff()
         {
             HostRun run = Run("wait 6", "show Player", "wait 31", "show Player");
@@ -48,7 +48,7 @@ namespace Codex.Tests
             Assert.Equal(new[] { true, false }, run.Lines.Where(l => l.StartsWith("  statuses:")).Select(l => l.Contains("Codex.Loucura.Transfiguracao")));
         }
 
-        [Fact] // 030-4
+        [Fact]
         public void BuffedPlayerDealsHalfAgainAsMuch()
         {
             HostRun run = HostRun.Start("CierzoTutorial", new[] { "spawn Alvo 0 0 3" }.Concat(Howl).Concat(new[] { "wait 6", "hit Alvo 20", "wait 31", "hit Alvo 20" }).ToArray());
