@@ -240,7 +240,7 @@ internal static class NativeContent
             case Kind.Skill:
             case Kind.AttackSkill:
             {
-                Skill skill = entry.Kind == Kind.AttackSkill ? go.AddComponent<AttackSkill>() : (Skill)go.AddComponent<Skill>();
+                Skill skill = entry.Kind == Kind.AttackSkill ? go.AddComponent<AttackSkill>() : go.AddComponent<Skill>();
                 skill.Cooldown = entry.Kind == Kind.AttackSkill ? 30f : 10f;
                 skill.StaminaCost = entry.Kind == Kind.AttackSkill ? 8f : 0f;
                 skill.ManaCost = entry.Kind == Kind.AttackSkill ? 0f : 5f;

@@ -131,7 +131,7 @@ namespace SideLoader
                 if (target == null) continue;
                 Type tt = target is FieldInfo tf ? tf.FieldType : ((PropertyInfo)target).PropertyType;
                 Type core = Nullable.GetUnderlyingType(tt) ?? tt;
-                if (core == vt || (core.IsEnum && vt.IsEnum && core == vt)) { try { At.TrySet(to, f.Name, value); } catch (ArgumentException) { } }
+                if (core == vt) { try { At.TrySet(to, f.Name, value); } catch (ArgumentException) { } }
             }
         }
     }

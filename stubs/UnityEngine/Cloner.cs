@@ -27,7 +27,7 @@ namespace UnityEngine
 
         private static GameObject CopyObjects(GameObject source, Dictionary<Object, Object> map)
         {
-            var copy = new GameObject(source.name, true);
+            var copy = new GameObject(source.name);
             copy.selfActive = source.activeSelf;
             copy.tag = source.tag;
             copy.layer = source.layer;

@@ -17,18 +17,17 @@ namespace UnityEngine
         private Transform transformRef;
 
         public GameObject() : this("New Game Object") { }
-        public GameObject(string name) : this(name, false) { }
-        public GameObject(string name, params Type[] components) : this(name, false)
-        {
-            foreach (Type t in components) AddComponent(t);
-        }
-        internal GameObject(string name, bool detached)
+        public GameObject(string name)
         {
             this.name = name;
             sceneRef = SceneManager.GetActiveScene();
             transformRef = new Transform();
             transformRef.Attach(this);
             Engine.Register(this);
+        }
+        public GameObject(string name, params Type[] components) : this(name)
+        {
+            foreach (Type t in components) AddComponent(t);
         }
 
         public Transform transform { get { return transformRef; } }

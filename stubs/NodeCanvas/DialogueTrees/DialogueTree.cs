@@ -110,12 +110,12 @@ namespace NodeCanvas.DialogueTrees
                 while (isRunning && next != null)
                 {
                     if (++steps > StepLimit) { Debug.LogError("Dialogue '" + name + "' looped without waiting for a choice."); Stop(false); break; }
-                    DTNode node0 = next as DTNode;
+                    DTNode current = next as DTNode;
                     next = null;
                     moved = false;
-                    if (node0 == null || !allNodes.Contains(node0)) { Stop(false); break; }
-                    currentNode = node0;
-                    Status status = node0.Execute(node0.ResolveAgent(), blackboard);
+                    if (current == null || !allNodes.Contains(current)) { Stop(false); break; }
+                    currentNode = current;
+                    Status status = current.Execute(current.ResolveAgent(), blackboard);
                     if (!isRunning || moved) continue;
                     if (status == Status.Success) Continue(0);
                     else if (status == Status.Failure || status == Status.Error) Stop(false);

@@ -84,8 +84,7 @@ namespace UnityEngine
         {
             get
             {
-                Bounds local = LocalBox();
-                return Transformed(local, LocalSpace());
+                return Transformed(LocalBox(), LocalSpace());
             }
         }
         public virtual Bounds localBounds { get { return LocalBox(); } set { } }
