@@ -6,10 +6,6 @@ using System.Reflection.Emit;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 using UnityEngine.AI;
-using SLItem   = global::Item;
-using SLPerson = global::Character;
-using SLPunk   = global::Punk;
-using SLCharEq = global::CharacterEquipment;
 
 namespace CodexCidadeViva
 {

@@ -1,4 +1,0 @@
-// Stand-in for the game's Punk network helper: named by the code (a using alias) but never called.
-public static class Punk
-{
-}
