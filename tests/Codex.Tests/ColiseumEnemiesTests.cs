@@ -1,7 +1,5 @@
-using System.Globalization;
 using System.Linq;
 using System.Text;
-using System.Text.RegularExpressions;
 using Xunit;
 
 namespace Codex.Tests
@@ -12,12 +10,6 @@ namespace Codex.Tests
         private static readonly string[] Arena = { "object Coliseu_Chao 0 -0.5 120 80 1 80", "player 0 0 110", "wait 5" };
 
         private static HostRun Run(params string[] then) { return HostRun.Start(Scene, Arena.Concat(then).ToArray()); }
-
-        private static float Health(HostRun run, string show, int nth = 0)
-        {
-            int i = run.Lines.Select((l, k) => (l, k)).Where(x => x.l == "> " + show).Select(x => x.k).ElementAt(nth);
-            return float.Parse(Regex.Match(run.Lines[i + 1], @"health=([0-9.]+)/").Groups[1].Value, CultureInfo.InvariantCulture);
-        }
 
         [Fact]
         public void TemplatesCarryNameAndHealth()
@@ -33,8 +25,8 @@ namespace Codex.Tests
             HostRun run = Run("show Troll do Coliseu", "show Orc do Machado", "list");
             Assert.Equal(1, run.Count("[Coliseum] Troll do Coliseu pronto em (-16.00, 0.04, 124.00)"));
             Assert.Equal(1, run.Count("[Coliseum] Orc do Machado pronto em (16.00, 0.04, 124.00)"));
-            Assert.Equal(500f, Health(run, "show Troll do Coliseu"));
-            Assert.Equal(350f, Health(run, "show Orc do Machado"));
+            Assert.Equal(500f, run.Health("show Troll do Coliseu"));
+            Assert.Equal(350f, run.Health("show Orc do Machado"));
             Assert.Contains(run.After("list"), l => l.StartsWith("object Codex_Coliseum_Troll at (-16.00, 0.00, 124.00)"));
         }
 
@@ -43,14 +35,14 @@ namespace Codex.Tests
         {
             // Each swing lands at mid-clip (clips of 1 s) with 0.2 s between swings: 20, 22, 18, 30.
             HostRun run = Run("player -16 0 126", "wait 1.2", "show Player", "wait 1.2", "show Player", "wait 1.2", "show Player", "wait 1.2", "show Player");
-            Assert.Equal(new[] { 80f, 58f, 40f, 10f }, Enumerable.Range(0, 4).Select(i => Health(run, "show Player", i)));
+            Assert.Equal(new[] { 80f, 58f, 40f, 10f }, Enumerable.Range(0, 4).Select(i => run.Health("show Player", i)));
         }
 
         [Fact]
         public void OutsideTheArenaNobodyIsAttacked()
         {
             HostRun run = Run("player -16 0 160", "wait 6", "show Player");
-            Assert.Equal(100f, Health(run, "show Player"));
+            Assert.Equal(100f, run.Health("show Player"));
         }
 
         [Fact]

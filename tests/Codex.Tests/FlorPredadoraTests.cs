@@ -1,4 +1,3 @@
-using System.Globalization;
 using System.Linq;
 using System.Text.RegularExpressions;
 using Xunit;
@@ -12,11 +11,6 @@ namespace Codex.Tests
         private static readonly string[] Swamp = { "object Brejo_Chao 282 254.5 1665 200 1 180", "player 318 255 1670", "wait 20" };
 
         private static HostRun Run(params string[] then) { return HostRun.Start(Scene, Swamp.Concat(then).ToArray()); }
-
-        private static float Health(HostRun run, string show)
-        {
-            return float.Parse(Regex.Match(run.After(show)[0], @"health=([0-9.]+)/").Groups[1].Value, CultureInfo.InvariantCulture);
-        }
 
         [Fact]
         public void SevenTemporaryTemplatesAreRegistered()
@@ -33,7 +27,7 @@ namespace Codex.Tests
             Assert.Equal(7, ready.Length);
             Assert.StartsWith("FLOR 1 PRONTA: (318.00, 255.00, 1628.70);nome=Flor Predadora do Brejo;UID=codex.character.flor.predadora.brejo;apoio=Brejo_Chao;vida=260;escala=1;", ready[0]);
             Assert.StartsWith("FLOR 7 PRONTA: (201.00, 255.00, 1652.70);nome=Rainha Ambar do Brejo;UID=codex.character.flor.predadora.rainha.ambar;apoio=Brejo_Chao;vida=1200;escala=3.2;", ready[6]);
-            Assert.Equal(1200f, Health(run, "show Rainha Ambar do Brejo"));
+            Assert.Equal(1200f, run.Health("show Rainha Ambar do Brejo"));
         }
 
         [Fact]
@@ -48,7 +42,7 @@ namespace Codex.Tests
         public void TheWhipPoisonsAPlayerThreeMetresAway()
         {
             HostRun run = Run("player 318 255 1631.7", "wait 1", "show Player");
-            Assert.Equal(76f, Health(run, "show Player"));
+            Assert.Equal(76f, run.Health("show Player"));
             Assert.StartsWith("  statuses: Poisoned (", run.After("show Player")[1]);
         }
 

@@ -1,7 +1,5 @@
-using System.Globalization;
 using System.Linq;
 using System.Text;
-using System.Text.RegularExpressions;
 using Xunit;
 
 namespace Codex.Tests
@@ -13,11 +11,6 @@ namespace Codex.Tests
         private static readonly string[] Arena = { "object Coliseu_Chao 0 -0.5 120 80 1 80", "player 0 0 100", "wait 5" };
 
         private static HostRun Run(params string[] then) { return HostRun.Start(Scene, Arena.Concat(then).ToArray()); }
-
-        private static float Health(HostRun run, string show)
-        {
-            return float.Parse(Regex.Match(run.After(show)[0], @"health=([0-9.]+)/").Groups[1].Value, CultureInfo.InvariantCulture);
-        }
 
         [Fact]
         public void TemplateIsRegisteredWhenPacksLoad()
@@ -31,7 +24,7 @@ namespace Codex.Tests
         {
             HostRun run = Run("show " + Boss, "list");
             Assert.Equal(1, run.Count("] Ice Golem spawned in frost coliseum at (0.00, 0.04, 120.00)"));
-            Assert.Equal(350f, Health(run, "show " + Boss));
+            Assert.Equal(350f, run.Health("show " + Boss));
             Assert.Contains(run.After("list"), l => l.StartsWith("object Codex_IceGolem_Coliseu at "));
         }
 
@@ -54,7 +47,7 @@ namespace Codex.Tests
             Assert.Equal(new[] { "RightPunch acertou Player:16 fisico/22 impacto,uma vez neste golpe.", "LeftPunch acertou Player:16 fisico/22 impacto,uma vez neste golpe.",
                 "GroundSlam acertou Player:24 fisico/65 impacto,uma vez neste golpe." }, hits);
             Assert.Contains(fight, l => l.EndsWith("[IceGolem] Combo #1: aviso do abalo,raio4.5m."));
-            Assert.Equal(44f, Health(run, "show Player"));
+            Assert.Equal(44f, run.Health("show Player"));
         }
 
         [Fact]
@@ -63,7 +56,7 @@ namespace Codex.Tests
             // 35 m from the arena's centre: within the golem's 40 m reach of sight, outside the 33 m damage circle.
             HostRun run = Run("player 0 0 85", "wait 8", "show Player");
             Assert.Equal(0, run.Count(" acertou "));
-            Assert.Equal(100f, Health(run, "show Player"));
+            Assert.Equal(100f, run.Health("show Player"));
         }
 
         [Fact]

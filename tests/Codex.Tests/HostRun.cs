@@ -1,8 +1,10 @@
 // Starts the host as the README does, on a scene and a list of commands, and keeps what it printed.
 using System;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 
 namespace Codex.Tests
 {
@@ -44,6 +46,19 @@ namespace Codex.Tests
         {
             int i = Array.FindLastIndex(Lines, l => l == "> " + command);
             return i < 0 ? new string[0] : Lines.Skip(i + 1).ToArray();
+        }
+
+        // The line printed after the command's nth echo (from 0).
+        public string Shown(string command, int nth = 0)
+        {
+            int i = Lines.Select((l, k) => (l, k)).Where(x => x.l == "> " + command).Select(x => x.k).ElementAt(nth);
+            return Lines[i + 1];
+        }
+
+        // The current health that the nth echo of a show command printed.
+        public float Health(string show, int nth = 0)
+        {
+            return float.Parse(Regex.Match(Shown(show, nth), @"health=([0-9.]+)/").Groups[1].Value, CultureInfo.InvariantCulture);
         }
     }
 }

@@ -1,7 +1,5 @@
-using System.Globalization;
 using System.Linq;
 using System.Text;
-using System.Text.RegularExpressions;
 using Xunit;
 
 namespace Codex.Tests
@@ -16,17 +14,6 @@ namespace Codex.Tests
         private static readonly string[] Above = { "object MineContinuousWalkableFloor_A -4 -0.5 134 48 1 64", "player -4 10 125", "wait 5" };
 
         private static HostRun Run(string[] start, params string[] then) { return HostRun.Start(Mine, start.Concat(then).ToArray()); }
-
-        private static string Shown(HostRun run, string show, int nth = 0)
-        {
-            int i = run.Lines.Select((l, k) => (l, k)).Where(x => x.l == "> " + show).Select(x => x.k).ElementAt(nth);
-            return run.Lines[i + 1];
-        }
-
-        private static float Health(HostRun run, string show, int nth = 0)
-        {
-            return float.Parse(Regex.Match(Shown(run, show, nth), @"health=([0-9.]+)/").Groups[1].Value, CultureInfo.InvariantCulture);
-        }
 
         [Fact]
         public void HittingTheBossSkipsTheMissingNativeAiMonitorOnce()
@@ -47,7 +34,7 @@ namespace Codex.Tests
         {
             HostRun run = Run(Hall, "show " + Boss, "list");
             Assert.Equal(1, run.Count("[MineIxronix] Ixronix pronta em (-4.00, 0.04, 135.00)"));
-            Assert.Equal(2000f, Health(run, "show " + Boss));
+            Assert.Equal(2000f, run.Health("show " + Boss));
             Assert.Contains(run.After("list"), l => l.StartsWith("object Codex_MineIxronix at "));
         }
 
@@ -55,7 +42,7 @@ namespace Codex.Tests
         public void LanceLanceBombThenFan()
         {
             HostRun run = Run(Hall, "wait 5", "show Player", "wait 8", "show Player", "wait 8", "show Player", "wait 9");
-            Assert.Equal(new[] { 74f, 48f, 14f }, Enumerable.Range(0, 3).Select(i => Health(run, "show Player", i)));
+            Assert.Equal(new[] { 74f, 48f, 14f }, Enumerable.Range(0, 3).Select(i => run.Health("show Player", i)));
             string[] casts = run.Lines.Where(l => l.Contains("[MineIxronix] ") && (l.Contains("GELO:") || l.Contains("ORBE"))).Select(l => l.Substring(l.IndexOf("[MineIxronix] ") + 14)).ToArray();
             Assert.Equal(new[] { "LANCA DE GELO:26Frost/20impacto.", "LANCA DE GELO:26Frost/20impacto.", "ORBE EXPLOSIVO:34Frost/30impacto/3m,efeito nativo.", "RAJADA DE GELO:3x14Frost/12impacto." }, casts);
         }
@@ -65,8 +52,8 @@ namespace Codex.Tests
         {
             // It closes to 4.5 m of the player at z 125, then, hurt below half, backs off to 8 m.
             HostRun run = Run(Above, "show " + Boss, "hit " + Boss + " 1001", "wait 4", "show " + Boss);
-            Assert.Contains(" at (-4.00, 0.00, 129.50) ", Shown(run, "show " + Boss, 0));
-            Assert.Contains(" at (-4.00, 0.00, 133.00) ", Shown(run, "show " + Boss, 1));
+            Assert.Contains(" at (-4.00, 0.00, 129.50) ", run.Shown("show " + Boss, 0));
+            Assert.Contains(" at (-4.00, 0.00, 133.00) ", run.Shown("show " + Boss, 1));
         }
 
         [Fact]
@@ -74,7 +61,7 @@ namespace Codex.Tests
         {
             HostRun run = Run(Above, "hit " + Boss + " 100", "wait 70", "show " + Boss);
             Assert.Equal(1, run.Count("[MineIxronix] AUTOCURA completa: 2000HP; proxima apos60s de combate."));
-            Assert.Equal(2000f, Health(run, "show " + Boss));
+            Assert.Equal(2000f, run.Health("show " + Boss));
         }
 
         [Fact]

@@ -1,7 +1,5 @@
-using System.Globalization;
 using System.Linq;
 using System.Text;
-using System.Text.RegularExpressions;
 using Xunit;
 
 namespace Codex.Tests
@@ -13,12 +11,6 @@ namespace Codex.Tests
         private static readonly string[] Gallery = { "object Mina_Chao 17 -0.5 230 60 1 60", "player 17 0 215", "wait 5" };
 
         private static HostRun Run(params string[] then) { return HostRun.Start(Mine, Gallery.Concat(then).ToArray()); }
-
-        private static float Health(HostRun run, string show, int nth = 0)
-        {
-            int i = run.Lines.Select((l, k) => (l, k)).Where(x => x.l == "> " + show).Select(x => x.k).ElementAt(nth);
-            return float.Parse(Regex.Match(run.Lines[i + 1], @"health=([0-9.]+)/").Groups[1].Value, CultureInfo.InvariantCulture);
-        }
 
         [Fact]
         public void ThreeGhoulTemplatesAreRegistered()
@@ -33,14 +25,14 @@ namespace Codex.Tests
         {
             HostRun run = Run("show Ghoul da Galeria");
             Assert.Equal(1, run.Count("[MineGhoul] Ghoul da Galeria pronto em (17.00, 0.04, 237.00)"));
-            Assert.Equal(260f, Health(run, "show Ghoul da Galeria"));
+            Assert.Equal(260f, run.Health("show Ghoul da Galeria"));
         }
 
         [Fact]
         public void TheGhoulSwingsTwiceInItsMineZone()
         {
             HostRun run = Run("player 17 0 235", "wait 1.2", "show Player", "wait 1.2", "show Player");
-            Assert.Equal(new[] { 82f, 58f }, Enumerable.Range(0, 2).Select(i => Health(run, "show Player", i)));
+            Assert.Equal(new[] { 82f, 58f }, Enumerable.Range(0, 2).Select(i => run.Health("show Player", i)));
         }
 
         [Fact]
@@ -48,7 +40,7 @@ namespace Codex.Tests
         {
             // z 254.5 is 17.5 m from the ghoul, within its 18 m search, but past the zone's edge at z 254.
             HostRun run = Run("player 17 0 254.5", "wait 6", "show Player");
-            Assert.Equal(100f, Health(run, "show Player"));
+            Assert.Equal(100f, run.Health("show Player"));
         }
 
         [Fact]
